@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class VrColorWheelHitProxy : MonoBehaviour
+{
+    public VrColorWheelControl target;
+}
