@@ -4,6 +4,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using TMPro;
 using UnityEngine;
+using Shape4D;
 using UnityEngine.UI;
 using UnityEngine.XR;
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using Shape4D;
 
 public static partial class ShapeModelFactory4D
 {

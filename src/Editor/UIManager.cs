@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Oculus.Interaction;
-using MineMex.LLM;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;

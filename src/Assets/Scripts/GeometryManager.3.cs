@@ -1,4 +1,5 @@
 using UnityEngine;
+using Shape4D;
 using TMPro;
 using System.Linq;
 using UnityEngine.Networking;

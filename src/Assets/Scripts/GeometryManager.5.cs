@@ -3,14 +3,12 @@ using System.Collections.Generic;
 using System.Linq;
 using TMPro;
 using UnityEngine;
+using Shape4D;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using UnityEngine.Events;
 using UnityEngine.XR.Interaction.Toolkit.Interactables;
 using UnityEngine.XR.Interaction.Toolkit.Interactors;
-using ProtoPolytope;
-using ProtoPolytope.Proto4DSDF;
-using ProtoPolytope.Proto4DSDF.Dynamic;
 
 public partial class GeometryManager : MonoBehaviour
 {

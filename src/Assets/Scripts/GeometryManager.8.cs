@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Oculus.Interaction.HandGrab;
-using Fragment = Shape4D.Fragment;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Rendering;

@@ -2,6 +2,7 @@ using System.Collections;
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
+using MineMex;
 using UnityEngine.UI;
 
 public class LabelManager : MonoBehaviour

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using static Shape4D;
+using Shape4D;
 using static ShapeSignature4D;
 
 public static partial class ShapeModelFactory4D

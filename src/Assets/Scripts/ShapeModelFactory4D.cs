@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using Shape4D;
 
 public static partial class ShapeModelFactory4D
 {
@@ -598,7 +599,7 @@ public static partial class ShapeModelFactory4D
         {
             var spec = catalog[i];
             if (!spec.hasRuntimeShape ||
-                spec.status != Shape4D.CoxeterTopologyStatus4D.Implemented ||
+                spec.status != CoxeterImplementationStatus4D.RuntimeGenerated ||
                 (spec.family & (Shape4D.CoxeterTopologyFamily4D.RegularConvex | Shape4D.CoxeterTopologyFamily4D.UniformNonPrismatic)) == 0 ||
                 !spec.expectedCounts.HasVertexCount ||
                 !spec.expectedCounts.HasEdgeCount ||

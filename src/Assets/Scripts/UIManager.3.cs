@@ -1,4 +1,5 @@
 using UnityEngine;
+using MineMex;
 using UnityEngine.UI;
 using TMPro;
 using UnityEngine.EventSystems;
@@ -398,7 +399,7 @@ public partial class UIManager : MonoBehaviour
     private void InstallEmbeddedDebugLicenseToken()
     {
         LicenseGateSettings settings = LicenseGateService.Settings;
-        if (settings.storefront != LicenseStorefrontType.Dev)
+        if (settings.storefront != LicenseGateStorefront.Dev)
         {
             ShowMessage("Test license token install is only available in Dev storefront mode.");
             RefreshDevLicenseStatus(false, false);

@@ -135,11 +135,4 @@ public partial class UIManager : MonoBehaviour
             ShowMessage(string.IsNullOrWhiteSpace(message) ? "Device activated." : message);
         }
     }
-
-    private enum KeyboardRemapPickTarget
-    {
-        None,
-        Negative,
-        Positive
-    }
 }

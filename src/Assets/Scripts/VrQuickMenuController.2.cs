@@ -6,19 +6,6 @@ using UnityEngine.UI;
 using UnityEngine.XR;
 using UnityEngine.XR.ARFoundation;
 
-#if OCULUS_INTERACTION_SDK
-using Oculus.Interaction;
-using RayInteractable = Oculus.Interaction.RayInteractable;
-using IRayInteractable = Oculus.Interaction.IRayInteractable;
-using PointerEvent = Oculus.Interaction.PointerEvent;
-#else
-using IRayInteractable = UnityEngine.MonoBehaviour;
-using RayInteractable = UnityEngine.MonoBehaviour;
-using PointerEvent = Shapes4D.VrQuickMenuController.CompatPointerEvent;
-#endif
-
-namespace Shapes4D
-{
     public partial class VrQuickMenuController : MonoBehaviour
     {
         private void BuildUtilityUiHierarchy()
@@ -643,4 +630,3 @@ namespace Shapes4D
             }
         }
     }
-}

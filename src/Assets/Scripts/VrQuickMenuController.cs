@@ -1,5 +1,6 @@
 using System;
 using UnityEngine;
+using MineMex;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using UnityEngine.XR;

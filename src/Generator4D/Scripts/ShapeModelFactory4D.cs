@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
+using Shape4D;
 
 public static partial class ShapeModelFactory4D
 {

@@ -21,26 +21,11 @@ public sealed partial class ShapeAutomationPanelController : MonoBehaviour, IPoi
     public ScrollRect parameterBrowserScrollRect;
     ShapeAutomationClip currentClip;
     ShapeAutomationCurvePreset selectedCurvePreset = ShapeAutomationCurvePreset.LinearFade;
-    int selectedTrackIndex = -1;
-    int selectedCurveKeyIndex = -1;
-    int selectedCurveSegmentStartIndex = -1;
-    int selectedCurveSegmentEndIndex = -1;
     float curveViewStart = 0f;
-    float curveViewEnd = 1f;
-    string parameterSearchQuery = string.Empty;
     int parameterPickerOffset = 0;
-    string parameterBrowserSearchQuery = string.Empty;
     int parameterBrowserOffset = 0;
-    int selectedBrowserParameterIndex = -1;
-    int parameterBrowserGroupFilterIndex = -1;
-    int parameterBrowserValueKindFilterIndex = -1;
-    bool parameterCatalogExpanded = false;
     bool parameterBrowserRetargetSelectedTrack = false;
-    int parameterBrowserRetargetTrackIndex = -1;
     RectTransform parameterBrowserModalRoot;
-    public List<Button> parameterPickerButtons;
-    readonly List<ShapeAutomationParameterDefinition> availableParameters = new List<ShapeAutomationParameterDefinition>();
-    readonly List<ShapeAutomationParameterDefinition> browserParameters = new List<ShapeAutomationParameterDefinition>();
 
     public void SelectNextAvailableParameter()
     {

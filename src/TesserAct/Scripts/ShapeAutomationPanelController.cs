@@ -602,7 +602,7 @@ public sealed partial class ShapeAutomationPanelController : MonoBehaviour, IPoi
             return null;
         }
 
-        if (definition.GetAvailability(shape) != ShapeAutomationParameterAvailability.Supported)
+        if (definition.GetAvailability(shape) != ShapeAutomationParameterAvailability.Available)
         {
             return null;
         }
@@ -734,7 +734,7 @@ public sealed partial class ShapeAutomationPanelController : MonoBehaviour, IPoi
         }
 
         ShapeAutomationParameterAvailability availability = definition.GetAvailability(selectedShape);
-        if (availability != ShapeAutomationParameterAvailability.Supported)
+        if (availability != ShapeAutomationParameterAvailability.Available)
         {
             reason = availability == ShapeAutomationParameterAvailability.FutureRendererRequired
                 ? definition.displayName + " is not implemented in the runtime automation player yet."
@@ -798,7 +798,7 @@ public sealed partial class ShapeAutomationPanelController : MonoBehaviour, IPoi
         }
 
         ShapeAutomationParameterAvailability availability = definition.GetAvailability(selectedShape);
-        if (availability != ShapeAutomationParameterAvailability.Supported)
+        if (availability != ShapeAutomationParameterAvailability.Available)
         {
             reason = availability == ShapeAutomationParameterAvailability.FutureRendererRequired
                 ? definition.displayName + " is not implemented in the runtime automation player yet."

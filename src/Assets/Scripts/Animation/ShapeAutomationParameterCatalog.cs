@@ -37,7 +37,7 @@ public static class ShapeAutomationParameterCatalog
         var results = new List<ShapeAutomationParameterDefinition>();
         for (int i = 0; i < parameters.Length; i++)
         {
-            if (parameters[i].GetAvailability(shape) == ShapeAutomationParameterAvailability.Supported)
+            if (parameters[i].GetAvailability(shape) == ShapeAutomationParameterAvailability.Available)
             {
                 results.Add(parameters[i]);
             }

@@ -11,36 +11,6 @@ using UnityEngine.UI;
 
 public sealed partial class ShapeAutomationPanelController : MonoBehaviour, IPointerDownHandler, IDragHandler, IPointerUpHandler
 {
-    [Serializable]
-    public sealed class AiShapeCommandPlan
-    {
-        public string message;
-        public List<AiShapeCommand> commands = new List<AiShapeCommand>();
-    }
-
-    [Serializable]
-    public sealed class AiShapeCommand
-    {
-        public string type;
-        public string targetShape;
-        public string targetParameterId;
-        public int targetRuntimeId;
-        public string spawnShape;
-        public string parameterId;
-        public string presetId;
-        public float value;
-        public float minValue;
-        public float maxValue;
-        public float durationSeconds;
-        public float startSeconds;
-        public float surfaceU;
-        public float surfaceV;
-        public string surfaceName;
-        public string curvePreset;
-        public string loopMode;
-        public bool remap;
-    }
-
     private sealed class AiRequestBody
     {
         public string model;

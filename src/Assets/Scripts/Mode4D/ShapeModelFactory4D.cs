@@ -1,5 +1,6 @@
 using System.IO;
 using UnityEngine;
+using Shape4D;
 
 /// <summary>
 /// Factory for 4D shape models.

@@ -1,4 +1,3 @@
-using GarteRenGame.Core.Services;
 using System.Linq;
 using UnityEngine;
 
@@ -444,7 +443,7 @@ public partial class GeometryManager : MonoBehaviour
         }
 
         ShapeDialProfile profile = ResolveShapeDialProfile(profileRoot, shape, overrideProfile);
-        PsychedelicEdgeColorMode edgeColorMode = ResolveEdgeColorEffectMode(profile);
+        EdgeColorEffectMode edgeColorMode = ResolveEdgeColorEffectMode(profile);
         if (UsesPerEdgeVertexColors(edgeColorMode))
         {
             return true;

@@ -389,7 +389,7 @@ public sealed class LicenseGateController : MonoBehaviour
         }
 
         LicenseGateSettings settings = LicenseGateService.Settings;
-        return settings.storefront == LicenseStorefront.Direct &&
+        return settings.storefront == LicenseGateStorefront.Direct &&
             (settings.showDevBypassBanner || result.state == LicenseGateState.Verified);
     }
 

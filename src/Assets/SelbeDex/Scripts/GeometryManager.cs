@@ -474,7 +474,7 @@ public partial class GeometryManager : MonoBehaviour
             if (track == null ||
                 !ShapeAutomationParameterCatalog.TryGet(track.parameterId, out definition) ||
                 !definition.currentlyImplemented ||
-                definition.GetAvailability(targetShape) != ShapeParameterAvailability.Available)
+                definition.GetAvailability(targetShape) != ShapeAutomationParameterAvailability.Available)
             {
                 clip.tracks.RemoveAt(i);
                 continue;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using MineMex.Runtime;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -169,7 +168,6 @@ public partial class VrQuickMenuController : MonoBehaviour
     private int lastInspectorDrawerToggleFrame = -1;
     private int lastInspectorConditionalLayoutHash = int.MinValue;
     private readonly Dictionary<Graphic, Color> baseMenuGraphicColors = new Dictionary<Graphic, Color>();
-    private static readonly List<VrQuickMenuController> ActiveControllers = new List<VrQuickMenuController>();
     private void PulsePointer(PointerState pointer, float amplitudeScale, float durationScale)
     {
         if (hapticsRouter == null || pointer == null)

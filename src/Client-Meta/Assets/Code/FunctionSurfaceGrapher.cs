@@ -1,16 +1,6 @@
 using System;
 using UnityEngine;
 
-public enum GraphFunctionType
-{
-    SineCosine,
-    Gaussian,
-    Saddle,
-    Ripple,
-    MexicanHat,
-    CustomEquation
-}
-
 [RequireComponent(typeof(MeshFilter))]
 [RequireComponent(typeof(MeshRenderer))]
 public class FunctionSurfaceGrapher : MonoBehaviour

@@ -2,51 +2,6 @@ using System;
 using System.Linq;
 using UnityEngine;
 
-public enum ShapeAutomationParameterGroup
-{
-    Playback,
-    Camera,
-    Light,
-    Global,
-    Renderer,
-    Color,
-    Shape,
-    MaterialGeometry,
-    FractalDuoCross
-}
-
-public enum ShapeAutomationValueKind
-{
-    Float,
-    Bool,
-    Enum,
-    Discrete,
-    Integer,
-    String
-}
-
-public enum ShapeAutomationUpdatePolicy
-{
-    Cheap,
-    FractalScope,
-    FullRebuild,
-    UvTransform
-}
-
-public enum ShapeAutomationExportSupport
-{
-    Supported,
-    Fallback,
-    NotRepresentable
-}
-
-public enum ShapeAutomationParameterAvailability
-{
-    Available,
-    ShapeNotSupported,
-    FutureRendererRequired
-}
-
 public sealed class ShapeAutomationParameterDefinition
 {
     private readonly Func<Shape4D.Shape4DType, bool> supportPredicate;

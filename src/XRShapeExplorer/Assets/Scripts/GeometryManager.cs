@@ -295,8 +295,8 @@ public partial class GeometryManager : MonoBehaviour
             return false;
         }
 
-        ShapeAutomationAvailability availability = definition.GetAvailability(shape);
-        if (availability != ShapeAutomationAvailability.Available)
+        ShapeAutomationParameterAvailability availability = definition.GetAvailability(shape);
+        if (availability != ShapeAutomationParameterAvailability.Available)
         {
             reason = $"{definition.displayName} is not available for {shape}.";
             return false;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Shape4D;
-using MineMex.Audio;
 
 public partial class GeometryManager : MonoBehaviour
 {

@@ -7,8 +7,6 @@ using UnityEngine.UI;
 using TMPro;
 using Oculus.Interaction.HandGrab;
 using Oculus.Interaction.Input;
-using MineMex.Core;
-using MineMex.Math;
 
 public partial class VrQuickMenuController : MonoBehaviour
 {

@@ -1,6 +1,7 @@
 using System;
 using TMPro;
 using UnityEngine;
+using MineMex;
 using UnityEngine.EventSystems;
 using UnityEngine.Networking;
 using UnityEngine.UI;
@@ -32,7 +33,6 @@ public partial class VrQuickMenuController : MonoBehaviour
     public GeometryManager geometryManager;
     public GraphWorkspaceController graphWorkspaceController;
     public QuestHandsAndControllersRig questRig;
-    public VrHapticsRouter hapticsRouter;
     public MetaQuestNativeUiBridge metaNativeUiBridge;
     public QuestXriUiBridge xriUiBridge;
     public SelbeDexStartupIntro startupIntro;
@@ -53,14 +53,6 @@ public partial class VrQuickMenuController : MonoBehaviour
     public bool enableRuntimeLogSendAction;
     public RuntimeDiagnosticsReporter runtimeDiagnosticsReporter;
 
-    static bool leftPointerCapturesScene;
-    static bool rightPointerCapturesScene;
-    static float leftPointerHoverDistance;
-    static float rightPointerHoverDistance;
-    static bool leftPointerHasHoverPoint;
-    static bool rightPointerHasHoverPoint;
-    static Vector3 leftPointerHoverPoint;
-    static Vector3 rightPointerHoverPoint;
 
     InputDevice leftDevice;
     InputDevice rightDevice;
@@ -73,8 +65,6 @@ public partial class VrQuickMenuController : MonoBehaviour
     bool previousSecondaryButton;
     bool worldMenusInitialized;
     bool sectionGroupingApplied;
-    [Header("Behavior")]
-    public bool startVisible = false;
     bool mainMenuVisible;
     bool menuSuppressedByStartupIntro;
     bool xrSessionActive;
@@ -464,10 +454,6 @@ public partial class VrQuickMenuController : MonoBehaviour
     bool inspectorUsesSolidBackground;
     bool inspectorDrawerCollapsed;
     FeaturePanelCategory activeFeaturePanelCategory;
-    Coroutine runtimeLogSendCoroutine;
-    Coroutine updateCheckCoroutine;
-    bool runtimeLogSendInProgress;
-    bool bugReportSendInProgress;
 
     public static bool IsAnyMenuVisible { get; private set; }
     public static bool BlocksSceneInteraction { get; private set; }

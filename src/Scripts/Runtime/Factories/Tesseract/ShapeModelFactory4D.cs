@@ -1,4 +1,5 @@
 using UnityEngine;
+using Shape4D;
 
 public static partial class ShapeModelFactory4D
 {

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
+using Shape4D;
 
 /// <summary>
 /// Generates 4D shape meshes programmatically for the full MineMex library.
