@@ -1,0 +1,312 @@
+// Stand-in for Unity's Color, Color32 and ColorUtility (not Unity): written from the program's callers.
+using System;
+using System.Globalization;
+
+namespace UnityEngine
+{
+    [Serializable]
+    public struct Color : IEquatable<Color>
+    {
+        public float r;
+        public float g;
+        public float b;
+        public float a;
+
+        public Color(float r, float g, float b, float a)
+        {
+            this.r = r;
+            this.g = g;
+            this.b = b;
+            this.a = a;
+        }
+
+        public Color(float r, float g, float b)
+        {
+            this.r = r;
+            this.g = g;
+            this.b = b;
+            a = 1f;
+        }
+
+        public float this[int index]
+        {
+            get
+            {
+                switch (index)
+                {
+                    case 0: return r;
+                    case 1: return g;
+                    case 2: return b;
+                    case 3: return a;
+                    default: throw new IndexOutOfRangeException("Invalid Color index(" + index + ")!");
+                }
+            }
+            set
+            {
+                switch (index)
+                {
+                    case 0: r = value; break;
+                    case 1: g = value; break;
+                    case 2: b = value; break;
+                    case 3: a = value; break;
+                    default: throw new IndexOutOfRangeException("Invalid Color index(" + index + ")!");
+                }
+            }
+        }
+
+        public static Color red => new Color(1f, 0f, 0f, 1f);
+        public static Color green => new Color(0f, 1f, 0f, 1f);
+        public static Color blue => new Color(0f, 0f, 1f, 1f);
+        public static Color white => new Color(1f, 1f, 1f, 1f);
+        public static Color black => new Color(0f, 0f, 0f, 1f);
+        public static Color yellow => new Color(1f, 0.92156863f, 0.015686275f, 1f);
+        public static Color cyan => new Color(0f, 1f, 1f, 1f);
+        public static Color magenta => new Color(1f, 0f, 1f, 1f);
+        public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1f);
+        public static Color grey => new Color(0.5f, 0.5f, 0.5f, 1f);
+        public static Color clear => new Color(0f, 0f, 0f, 0f);
+
+        public float grayscale => 0.299f * r + 0.587f * g + 0.114f * b;
+        public float maxColorComponent => Math.Max(Math.Max(r, g), b);
+        public Color linear => new Color(Mathf.GammaToLinearSpace(r), Mathf.GammaToLinearSpace(g), Mathf.GammaToLinearSpace(b), a);
+        public Color gamma => new Color(Mathf.LinearToGammaSpace(r), Mathf.LinearToGammaSpace(g), Mathf.LinearToGammaSpace(b), a);
+
+        public static Color Lerp(Color a, Color b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
+
+        public static Color LerpUnclamped(Color a, Color b, float t)
+        {
+            return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
+        }
+
+        public static Color HSVToRGB(float H, float S, float V) => HSVToRGB(H, S, V, true);
+
+        public static Color HSVToRGB(float H, float S, float V, bool hdr)
+        {
+            Color c = white;
+            if (S == 0f)
+            {
+                c.r = V;
+                c.g = V;
+                c.b = V;
+                return c;
+            }
+
+            if (V == 0f)
+            {
+                c.r = 0f;
+                c.g = 0f;
+                c.b = 0f;
+                return c;
+            }
+
+            float h = H * 6f;
+            int sector = (int)Math.Floor(h);
+            float t = h - sector;
+            float p = V * (1f - S);
+            float q = V * (1f - S * t);
+            float u = V * (1f - S * (1f - t));
+            switch (sector)
+            {
+                case 0: c.r = V; c.g = u; c.b = p; break;
+                case 1: c.r = q; c.g = V; c.b = p; break;
+                case 2: c.r = p; c.g = V; c.b = u; break;
+                case 3: c.r = p; c.g = q; c.b = V; break;
+                case 4: c.r = u; c.g = p; c.b = V; break;
+                case 5: c.r = V; c.g = p; c.b = q; break;
+                case 6: c.r = V; c.g = u; c.b = p; break;
+                case -1: c.r = V; c.g = p; c.b = q; break;
+                default: c.r = 0f; c.g = 0f; c.b = 0f; break;
+            }
+
+            if (!hdr)
+            {
+                c.r = Mathf.Clamp01(c.r);
+                c.g = Mathf.Clamp01(c.g);
+                c.b = Mathf.Clamp01(c.b);
+            }
+
+            return c;
+        }
+
+        public static void RGBToHSV(Color rgbColor, out float H, out float S, out float V)
+        {
+            if (rgbColor.b > rgbColor.g && rgbColor.b > rgbColor.r)
+            {
+                RGBToHSVHelper(4f, rgbColor.b, rgbColor.r, rgbColor.g, out H, out S, out V);
+            }
+            else if (rgbColor.g > rgbColor.r)
+            {
+                RGBToHSVHelper(2f, rgbColor.g, rgbColor.b, rgbColor.r, out H, out S, out V);
+            }
+            else
+            {
+                RGBToHSVHelper(0f, rgbColor.r, rgbColor.g, rgbColor.b, out H, out S, out V);
+            }
+        }
+
+        static void RGBToHSVHelper(float offset, float dominant, float one, float two, out float H, out float S, out float V)
+        {
+            V = dominant;
+            if (V == 0f)
+            {
+                S = 0f;
+                H = 0f;
+                return;
+            }
+
+            float small = one > two ? two : one;
+            float diff = V - small;
+            if (diff != 0f)
+            {
+                S = diff / V;
+                H = offset + (one - two) / diff;
+            }
+            else
+            {
+                S = 0f;
+                H = offset + (one - two);
+            }
+
+            H /= 6f;
+            if (H < 0f)
+            {
+                H += 1f;
+            }
+        }
+
+        public static Color operator +(Color a, Color b) => new Color(a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a);
+        public static Color operator -(Color a, Color b) => new Color(a.r - b.r, a.g - b.g, a.b - b.b, a.a - b.a);
+        public static Color operator *(Color a, Color b) => new Color(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a);
+        public static Color operator *(Color a, float b) => new Color(a.r * b, a.g * b, a.b * b, a.a * b);
+        public static Color operator *(float b, Color a) => new Color(a.r * b, a.g * b, a.b * b, a.a * b);
+        public static Color operator /(Color a, float b) => new Color(a.r / b, a.g / b, a.b / b, a.a / b);
+        public static bool operator ==(Color lhs, Color rhs) => (Vector4)lhs == (Vector4)rhs;
+        public static bool operator !=(Color lhs, Color rhs) => !(lhs == rhs);
+
+        public static implicit operator Vector4(Color c) => new Vector4(c.r, c.g, c.b, c.a);
+        public static implicit operator Color(Vector4 v) => new Color(v.x, v.y, v.z, v.w);
+
+        public bool Equals(Color other) => r.Equals(other.r) && g.Equals(other.g) && b.Equals(other.b) && a.Equals(other.a);
+        public override bool Equals(object other) => other is Color c && Equals(c);
+        public override int GetHashCode() => ((Vector4)this).GetHashCode();
+
+        public override string ToString()
+        {
+            CultureInfo c = CultureInfo.InvariantCulture;
+            return "RGBA(" + r.ToString("F3", c) + ", " + g.ToString("F3", c) + ", " + b.ToString("F3", c) + ", " + a.ToString("F3", c) + ")";
+        }
+    }
+
+    [Serializable]
+    public struct Color32 : IEquatable<Color32>
+    {
+        public byte r;
+        public byte g;
+        public byte b;
+        public byte a;
+
+        public Color32(byte r, byte g, byte b, byte a)
+        {
+            this.r = r;
+            this.g = g;
+            this.b = b;
+            this.a = a;
+        }
+
+        public static implicit operator Color32(Color c)
+        {
+            return new Color32(ToByte(c.r), ToByte(c.g), ToByte(c.b), ToByte(c.a));
+        }
+
+        public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
+
+        static byte ToByte(float f) => (byte)Math.Round(Mathf.Clamp01(f) * 255f);
+
+        public bool Equals(Color32 other) => r == other.r && g == other.g && b == other.b && a == other.a;
+        public override bool Equals(object other) => other is Color32 c && Equals(c);
+        public override int GetHashCode() => r | (g << 8) | (b << 16) | (a << 24);
+        public override string ToString() => "RGBA(" + r + ", " + g + ", " + b + ", " + a + ")";
+    }
+
+    public static class ColorUtility
+    {
+        public static string ToHtmlStringRGB(Color color)
+        {
+            Color32 c = color;
+            return c.r.ToString("X2") + c.g.ToString("X2") + c.b.ToString("X2");
+        }
+
+        public static string ToHtmlStringRGBA(Color color)
+        {
+            Color32 c = color;
+            return c.r.ToString("X2") + c.g.ToString("X2") + c.b.ToString("X2") + c.a.ToString("X2");
+        }
+
+        public static bool TryParseHtmlString(string htmlString, out Color color)
+        {
+            color = new Color(0f, 0f, 0f, 1f);
+            if (string.IsNullOrEmpty(htmlString))
+            {
+                return false;
+            }
+
+            if (htmlString[0] != '#')
+            {
+                return TryNamed(htmlString.ToLowerInvariant(), ref color);
+            }
+
+            string hex = htmlString.Substring(1);
+            if (hex.Length == 3 || hex.Length == 4)
+            {
+                string wide = "";
+                foreach (char ch in hex)
+                {
+                    wide += new string(ch, 2);
+                }
+
+                hex = wide;
+            }
+
+            if ((hex.Length != 6 && hex.Length != 8) || !uint.TryParse(hex, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out uint v))
+            {
+                return false;
+            }
+
+            if (hex.Length == 6)
+            {
+                v = (v << 8) | 0xFFu;
+            }
+
+            color = new Color32((byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v);
+            return true;
+        }
+
+        static bool TryNamed(string name, ref Color color)
+        {
+            switch (name)
+            {
+                case "red": color = Color.red; return true;
+                case "cyan": case "aqua": color = Color.cyan; return true;
+                case "blue": color = Color.blue; return true;
+                case "darkblue": color = new Color32(0, 0, 160, 255); return true;
+                case "lightblue": color = new Color32(173, 216, 230, 255); return true;
+                case "purple": color = new Color32(128, 0, 128, 255); return true;
+                case "yellow": color = new Color32(255, 255, 0, 255); return true;
+                case "lime": color = Color.green; return true;
+                case "fuchsia": case "magenta": color = Color.magenta; return true;
+                case "white": color = Color.white; return true;
+                case "silver": color = new Color32(192, 192, 192, 255); return true;
+                case "grey": case "gray": color = new Color32(128, 128, 128, 255); return true;
+                case "black": color = Color.black; return true;
+                case "orange": color = new Color32(255, 165, 0, 255); return true;
+                case "brown": color = new Color32(165, 42, 42, 255); return true;
+                case "maroon": color = new Color32(128, 0, 0, 255); return true;
+                case "green": color = new Color32(0, 128, 0, 255); return true;
+                case "olive": color = new Color32(128, 128, 0, 255); return true;
+                case "navy": color = new Color32(0, 0, 128, 255); return true;
+                case "teal": color = new Color32(0, 128, 128, 255); return true;
+                default: return false;
+            }
+        }
+    }
+}
