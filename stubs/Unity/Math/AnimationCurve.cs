@@ -101,8 +101,6 @@ namespace UnityEngine
 
         public int length => m_Keys.Count;
 
-        public Keyframe this[int index] => m_Keys[index];
-
         void Sort()
         {
             Keyframe[] sorted = m_Keys.ToArray();
@@ -117,17 +115,6 @@ namespace UnityEngine
             {
                 m_Keys[i] = sorted[order[i]];
             }
-        }
-
-        public int AddKey(float time, float value)
-        {
-            int index = AddKey(new Keyframe(time, value));
-            if (index >= 0)
-            {
-                SmoothTangents(index, 0f);
-            }
-
-            return index;
         }
 
         public int AddKey(Keyframe key)
@@ -160,10 +147,6 @@ namespace UnityEngine
 
             return at;
         }
-
-        public void RemoveKey(int index) => m_Keys.RemoveAt(index);
-
-        public void ClearKeys() => m_Keys.Clear();
 
         public void SmoothTangents(int index, float weight)
         {

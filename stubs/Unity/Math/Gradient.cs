@@ -1,15 +1,8 @@
-// Stand-in for Unity's Gradient, GradientColorKey, GradientAlphaKey and GradientMode (not Unity): written from the program's callers.
+// Stand-in for Unity's Gradient, GradientColorKey and GradientAlphaKey (not Unity): written from the program's callers.
 using System;
 
 namespace UnityEngine
 {
-    public enum GradientMode
-    {
-        Blend = 0,
-        Fixed = 1,
-        PerceptualBlend = 2
-    }
-
     [Serializable]
     public struct GradientColorKey
     {
@@ -42,18 +35,24 @@ namespace UnityEngine
         GradientColorKey[] m_ColorKeys = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
         GradientAlphaKey[] m_AlphaKeys = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
 
-        public GradientMode mode { get; set; }
-
         public GradientColorKey[] colorKeys
         {
             get => (GradientColorKey[])m_ColorKeys.Clone();
-            set => m_ColorKeys = Sorted(value, k => k.time);
+            set
+            {
+                m_ColorKeys = (GradientColorKey[])value.Clone();
+                Array.Sort(m_ColorKeys, (a, b) => a.time.CompareTo(b.time));
+            }
         }
 
         public GradientAlphaKey[] alphaKeys
         {
             get => (GradientAlphaKey[])m_AlphaKeys.Clone();
-            set => m_AlphaKeys = Sorted(value, k => k.time);
+            set
+            {
+                m_AlphaKeys = (GradientAlphaKey[])value.Clone();
+                Array.Sort(m_AlphaKeys, (a, b) => a.time.CompareTo(b.time));
+            }
         }
 
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
@@ -62,50 +61,43 @@ namespace UnityEngine
             this.alphaKeys = alphaKeys;
         }
 
-        static T[] Sorted<T>(T[] keys, Func<T, float> time)
-        {
-            T[] copy = (T[])(keys ?? new T[0]).Clone();
-            float[] times = Array.ConvertAll(copy, k => time(k));
-            Array.Sort(times, copy);
-            return copy;
-        }
-
         public Color Evaluate(float time)
         {
-            Color c = Sample(m_ColorKeys, k => k.time, k => (Vector4)k.color, time);
-            c.a = Sample(m_AlphaKeys, k => k.time, k => new Vector4(k.alpha, 0f, 0f, 0f), time).x;
+            Color c = Color.white;
+            if (m_ColorKeys.Length > 0)
+            {
+                int i = Segment(Array.ConvertAll(m_ColorKeys, k => k.time), time, out float f);
+                c = Color.Lerp(m_ColorKeys[i].color, m_ColorKeys[Math.Min(i + 1, m_ColorKeys.Length - 1)].color, f);
+            }
+
+            c.a = 1f;
+            if (m_AlphaKeys.Length > 0)
+            {
+                int i = Segment(Array.ConvertAll(m_AlphaKeys, k => k.time), time, out float f);
+                c.a = Mathf.Lerp(m_AlphaKeys[i].alpha, m_AlphaKeys[Math.Min(i + 1, m_AlphaKeys.Length - 1)].alpha, f);
+            }
+
             return c;
         }
 
-        Vector4 Sample<T>(T[] keys, Func<T, float> time, Func<T, Vector4> value, float t)
+        static int Segment(float[] times, float t, out float fraction)
         {
-            if (keys.Length == 0)
+            fraction = 0f;
+            if (t <= times[0])
             {
-                return Vector4.one;
+                return 0;
             }
 
-            if (t <= time(keys[0]))
+            for (int i = 1; i < times.Length; i++)
             {
-                return value(keys[0]);
-            }
-
-            for (int i = 1; i < keys.Length; i++)
-            {
-                float t1 = time(keys[i]);
-                if (t <= t1)
+                if (t <= times[i])
                 {
-                    if (mode == GradientMode.Fixed)
-                    {
-                        return value(keys[i]);
-                    }
-
-                    float t0 = time(keys[i - 1]);
-                    float f = t1 > t0 ? (t - t0) / (t1 - t0) : 1f;
-                    return Vector4.LerpUnclamped(value(keys[i - 1]), value(keys[i]), f);
+                    fraction = Mathf.InverseLerp(times[i - 1], times[i], t);
+                    return i - 1;
                 }
             }
 
-            return value(keys[keys.Length - 1]);
+            return times.Length - 1;
         }
     }
 }
