@@ -197,7 +197,7 @@ namespace UnityEngine.StandIn
                 return copy;
             }
 
-            bool deep = type.Assembly == typeof(Object).Assembly ? !(value is IEnumerable) : (!stub && type.IsSerializable);
+            bool deep = type.Assembly == typeof(Object).Assembly ? !(value is IEnumerable) : (!stub && type.IsDefined(typeof(SerializableAttribute), false));
             if (!deep)
             {
                 return stub && !(value is IEnumerable) ? value : Keep;

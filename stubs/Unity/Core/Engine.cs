@@ -251,7 +251,7 @@ namespace UnityEngine.StandIn
 
         private static void Propagate(GameObject go, bool active)
         {
-            if (!go.activeSelfFlag || go.destroyed || go.activeInHierarchy != active)
+            if (go.destroyed || go.activeInHierarchy != active)
             {
                 return;
             }
@@ -273,7 +273,10 @@ namespace UnityEngine.StandIn
 
             foreach (Transform child in go.transform.children.ToArray())
             {
-                Propagate(child.gameObject, active);
+                if (child.gameObject.activeSelfFlag)
+                {
+                    Propagate(child.gameObject, active);
+                }
             }
         }
 
