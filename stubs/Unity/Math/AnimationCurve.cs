@@ -136,16 +136,16 @@ namespace UnityEngine
 
         public int MoveKey(int index, Keyframe key)
         {
+            float oldTime = m_Keys[index].time;
             m_Keys.RemoveAt(index);
             int at = AddKey(key);
-            if (at < 0)
+            if (at >= 0)
             {
-                m_Keys.Insert(index, key);
-                Sort();
-                return index;
+                return at;
             }
 
-            return at;
+            key.time = oldTime;
+            return AddKey(key);
         }
 
         public void SmoothTangents(int index, float weight)
