@@ -1,0 +1,62 @@
+// The start of MineMex outside Unity: what Unity's player and the main scene do, through the stand-in's host.
+using System;
+using UnityEngine;
+using UnityEngine.StandIn;
+
+public static class Program
+{
+    public static int Main()
+    {
+        Host.Reset();
+        Host.RunInitializeOnLoadMethods();
+        BuildScene();
+        Host.Step();
+
+        string line;
+        while (!Host.IsQuitRequested && (line = Console.ReadLine()) != null)
+        {
+            line = line.Trim();
+            if (line.Equals("quit", StringComparison.OrdinalIgnoreCase))
+            {
+                break;
+            }
+
+            foreach (string name in line.Split('+', StringSplitOptions.RemoveEmptyEntries))
+            {
+                if (TryParseKey(name.Trim(), out KeyCode key))
+                {
+                    Host.TapKey(key);
+                }
+                else
+                {
+                    Console.WriteLine("Unknown key: " + name.Trim());
+                }
+            }
+
+            Host.Step();
+        }
+
+        Application.Quit();
+        Host.Step();
+        return 0;
+    }
+
+    // The main scene: its objects, their components and inspector references, built in code.
+    private static void BuildScene()
+    {
+    }
+
+    private static bool TryParseKey(string name, out KeyCode key)
+    {
+        if (name.Length == 1 && char.IsDigit(name[0]))
+        {
+            name = "Alpha" + name;
+        }
+        else if (name.Equals("Shift", StringComparison.OrdinalIgnoreCase) || name.Equals("Ctrl", StringComparison.OrdinalIgnoreCase) || name.Equals("Alt", StringComparison.OrdinalIgnoreCase))
+        {
+            name = "Left" + (name.Length == 4 ? "Control" : name);
+        }
+
+        return Enum.TryParse(name, true, out key) && !char.IsDigit(name[0]) && Enum.IsDefined(typeof(KeyCode), key);
+    }
+}
