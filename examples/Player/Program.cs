@@ -1,5 +1,7 @@
 // The start of MineMex outside Unity: what Unity's player and the main scene do, through the stand-in's host.
 using System;
+using System.Collections.Concurrent;
+using System.Threading;
 using UnityEngine;
 using UnityEngine.StandIn;
 
@@ -10,30 +12,45 @@ public static class Program
         Host.Reset();
         Host.RunInitializeOnLoadMethods();
         BuildScene();
-        Host.Step();
 
-        string line;
-        while (!Host.IsQuitRequested && (line = Console.ReadLine()) != null)
+        BlockingCollection<string> lines = new BlockingCollection<string>();
+        Thread reader = new Thread(() =>
         {
-            line = line.Trim();
-            if (line.Equals("quit", StringComparison.OrdinalIgnoreCase))
+            string typed;
+            while ((typed = Console.ReadLine()) != null)
             {
-                break;
+                lines.Add(typed.Trim());
             }
 
-            foreach (string name in line.Split('+', StringSplitOptions.RemoveEmptyEntries))
+            lines.CompleteAdding();
+        });
+        reader.IsBackground = true;
+        reader.Start();
+
+        while (!Host.IsQuitRequested && !lines.IsCompleted)
+        {
+            if (lines.TryTake(out string line))
             {
-                if (TryParseKey(name.Trim(), out KeyCode key))
+                if (line.Equals("quit", StringComparison.OrdinalIgnoreCase))
                 {
-                    Host.TapKey(key);
+                    break;
                 }
-                else
+
+                foreach (string name in line.Split('+', StringSplitOptions.RemoveEmptyEntries))
                 {
-                    Console.WriteLine("Unknown key: " + name.Trim());
+                    if (TryParseKey(name.Trim(), out KeyCode key))
+                    {
+                        Host.TapKey(key);
+                    }
+                    else
+                    {
+                        Console.WriteLine("Unknown key: " + name.Trim());
+                    }
                 }
             }
 
             Host.Step();
+            Thread.Sleep((int)(Host.FrameSeconds * 1000f));
         }
 
         Application.Quit();

@@ -37,7 +37,7 @@ namespace UnityEngine.StandIn
             GameObject clone = CloneTree(source, map);
             foreach (KeyValuePair<Object, Object> pair in map)
             {
-                if (pair.Key is Component && !(pair.Key is Transform))
+                if (pair.Key is Component)
                 {
                     CopyFields(pair.Key, pair.Value, map, 0);
                 }
