@@ -350,18 +350,21 @@ namespace UnityEngine
 
                 Type target = type.IsEnum ? Enum.GetUnderlyingType(type) : type;
                 object parsed;
-                if (target == typeof(float) || target == typeof(double))
+                try
                 {
-                    parsed = Convert.ChangeType(double.Parse(number.Text, CultureInfo.InvariantCulture), target, CultureInfo.InvariantCulture);
-                }
-                else
-                {
-                    decimal d = decimal.Parse(number.Text, NumberStyles.Float, CultureInfo.InvariantCulture);
-                    parsed = Convert.ChangeType(decimal.Truncate(d), target == typeof(char) ? typeof(ushort) : target, CultureInfo.InvariantCulture);
-                    if (target == typeof(char))
+                    if (target == typeof(float) || target == typeof(double))
                     {
-                        parsed = (char)(ushort)parsed;
+                        parsed = Convert.ChangeType(double.Parse(number.Text, CultureInfo.InvariantCulture), target, CultureInfo.InvariantCulture);
                     }
+                    else
+                    {
+                        decimal d = decimal.Truncate(decimal.Parse(number.Text, NumberStyles.Float, CultureInfo.InvariantCulture));
+                        parsed = target == typeof(char) ? (object)(char)(ushort)d : Convert.ChangeType(d, target, CultureInfo.InvariantCulture);
+                    }
+                }
+                catch (OverflowException)
+                {
+                    return Skip;
                 }
 
                 return type.IsEnum ? Enum.ToObject(type, parsed) : parsed;
