@@ -778,7 +778,7 @@ public static partial class H4UniformIncidence4D
         {
             int[] tetrahedralCell = baseTopology.Primal.TetrahedralCells[i];
             cellVertices.Add(BuildIncidentDirectedVertices(baseTopology.Adjacency[i], vertexIndices, i));
-            cellFaces.Add(BuildTruncatedHundredTwentyTetrahedralCellFaces(tetrahedralCell, i, vertexCellFaces));
+            cellFaces.Add(BuildRectifiedHundredTwentyTetrahedralCellFaces(tetrahedralCell, i, vertexCellFaces));
         }
 
         for (int i = 0; i < baseTopology.Primal.Model.VertexCount; i++)
@@ -787,7 +787,7 @@ public static partial class H4UniformIncidence4D
                 baseTopology,
                 vertexIndices,
                 i));
-            cellFaces.Add(BuildTruncatedHundredTwentyDodecahedralCellFaces(
+            cellFaces.Add(BuildRectifiedHundredTwentyDodecahedralCellFaces(
                 baseTopology,
                 primalFaceBaseFaces,
                 vertexCellFaces,

@@ -1958,7 +1958,7 @@ public static class CoxeterWythoffEngine4D
         return builder.ToString();
     }
 
-    private static string SetKey(int[] indices)
+    internal static string SetKey(int[] indices)
     {
         int[] sorted = (int[])indices.Clone();
         Array.Sort(sorted);

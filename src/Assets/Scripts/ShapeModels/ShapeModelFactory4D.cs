@@ -462,7 +462,7 @@ public static partial class ShapeModelFactory4D
         return adjacency;
     }
 
-    private static void AddTriangleCellMembership(Dictionary<TriangleKey, List<int>> map, TriangleKey triangle, int cellIndex)
+    internal static void AddTriangleCellMembership<TKey>(Dictionary<TKey, List<int>> map, TKey triangle, int cellIndex)
     {
         if (!map.TryGetValue(triangle, out List<int> cells))
         {
@@ -473,7 +473,7 @@ public static partial class ShapeModelFactory4D
         cells.Add(cellIndex);
     }
 
-    private static void AddEdgeCellMembership(Dictionary<Vector2Int, List<int>> map, Vector2Int edge, int cellIndex)
+    internal static void AddEdgeCellMembership(Dictionary<Vector2Int, List<int>> map, Vector2Int edge, int cellIndex)
     {
         if (!map.TryGetValue(edge, out List<int> cells))
         {
@@ -484,7 +484,7 @@ public static partial class ShapeModelFactory4D
         cells.Add(cellIndex);
     }
 
-    private static int[] OrderDualFaceAroundPrimalEdge(Vector2Int primalEdge, List<int> incidentCells, Vector4[] primalVertices, Vector4[] dualVertices)
+    internal static int[] OrderDualFaceAroundPrimalEdge(Vector2Int primalEdge, List<int> incidentCells, Vector4[] primalVertices, Vector4[] dualVertices)
     {
         if (incidentCells == null || incidentCells.Count <= 2)
             return incidentCells != null ? incidentCells.ToArray() : System.Array.Empty<int>();
@@ -511,7 +511,7 @@ public static partial class ShapeModelFactory4D
         return ordered;
     }
 
-    private static void BuildOrthogonalComplementBasis(Vector4 axisA, Vector4 axisB, out Vector4 basisU, out Vector4 basisV)
+    internal static void BuildOrthogonalComplementBasis(Vector4 axisA, Vector4 axisB, out Vector4 basisU, out Vector4 basisV)
     {
         basisU = Vector4.zero;
         basisV = Vector4.zero;
@@ -550,7 +550,7 @@ public static partial class ShapeModelFactory4D
             basisV = new Vector4(0f, 1f, 0f, 0f);
     }
 
-    private static Vector4 RejectFromBasis(Vector4 value, params Vector4[] basis)
+    internal static Vector4 RejectFromBasis(Vector4 value, params Vector4[] basis)
     {
         Vector4 result = value;
         if (basis == null)
@@ -568,7 +568,7 @@ public static partial class ShapeModelFactory4D
         return result;
     }
 
-    private static Vector4 SafeNormalize4D(Vector4 value)
+    internal static Vector4 SafeNormalize4D(Vector4 value)
     {
         float magnitude = value.magnitude;
         if (magnitude <= 1e-6f)

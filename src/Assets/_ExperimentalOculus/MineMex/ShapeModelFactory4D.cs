@@ -702,7 +702,7 @@ public static partial class ShapeModelFactory4D
         return ((long)from << 32) ^ (uint)to;
     }
 
-    private static Vector2Int Ordered(int a, int b)
+    internal static Vector2Int Ordered(int a, int b)
     {
         return a <= b ? new Vector2Int(a, b) : new Vector2Int(b, a);
     }

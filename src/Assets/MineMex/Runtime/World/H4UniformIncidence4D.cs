@@ -219,7 +219,7 @@ public static partial class H4UniformIncidence4D
         {
             var cellVertices = baseTopology.TetrahedralCells[cell];
             cellVertices322.Add(BuildDirectedPairVertices(cellVertices, directedVertexLookup));
-            cells.Add(BuildTruncatedTetrahedralCellFaces(cellVertices, cell, triangleFaceLookup, vertexCellFaces));
+            cells.Add(BuildRectifiedTetrahedralCellFaces(cellVertices, cell, triangleFaceLookup, vertexCellFaces));
         }
 
         NormalizeVertices(vertices, scale);
