@@ -101,8 +101,6 @@ namespace UnityEngine
 
         public int length => m_Keys.Count;
 
-        public Keyframe this[int index] => m_Keys[index];
-
         void Sort()
         {
             Keyframe[] sorted = m_Keys.ToArray();
@@ -117,17 +115,6 @@ namespace UnityEngine
             {
                 m_Keys[i] = sorted[order[i]];
             }
-        }
-
-        public int AddKey(float time, float value)
-        {
-            int index = AddKey(new Keyframe(time, value));
-            if (index >= 0)
-            {
-                SmoothTangents(index, 0f);
-            }
-
-            return index;
         }
 
         public int AddKey(Keyframe key)
@@ -149,21 +136,17 @@ namespace UnityEngine
 
         public int MoveKey(int index, Keyframe key)
         {
+            float oldTime = m_Keys[index].time;
             m_Keys.RemoveAt(index);
             int at = AddKey(key);
-            if (at < 0)
+            if (at >= 0)
             {
-                m_Keys.Insert(index, key);
-                Sort();
-                return index;
+                return at;
             }
 
-            return at;
+            key.time = oldTime;
+            return AddKey(key);
         }
-
-        public void RemoveKey(int index) => m_Keys.RemoveAt(index);
-
-        public void ClearKeys() => m_Keys.Clear();
 
         public void SmoothTangents(int index, float weight)
         {
