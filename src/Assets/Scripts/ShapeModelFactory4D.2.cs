@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using Shape4D;
-using static ShapeSignature4D;
 
 public static partial class ShapeModelFactory4D
 {

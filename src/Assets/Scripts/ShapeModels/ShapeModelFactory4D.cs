@@ -314,7 +314,7 @@ public static partial class ShapeModelFactory4D
         return new ShapeModel4D(vertices, edgeSet, faces);
     }
 
-    public static ShapeModel4D CreateCustom(Vector4[] vertices, IEnumerable<Vector2Int> edges)
+    public static ShapeModel4D CreateCustom(Vector4[] vertices = null, IEnumerable<Vector2Int> edges = null)
     {
         if (vertices == null || vertices.Length == 0)
             vertices = new[] { Vector4.zero };

@@ -59,7 +59,7 @@ public sealed class ShapeModel4D
 
     public ShapeModel4D(
         Vector4[] vertices,
-        IEnumerable<Vector2Int> edges,
+        IEnumerable<Vector2Int> edges = null,
         IEnumerable<int[]> faces = null,
         IEnumerable<Cell4D> cells = null)
     {
