@@ -15,7 +15,7 @@ public partial class Rotatable4DObject : MonoBehaviour, IRotatable4D
             return;
         }
 
-        bool filterByW = edgeVisibilityMode != EdgeVisibilityMode.AllLayers && vertices != null && vertices.Length > 0;
+        bool filterByW = edgeVisibilityMode != EdgeVisibilityMode.All && vertices != null && vertices.Length > 0;
         float minW = 0f;
         float maxW = 0f;
 

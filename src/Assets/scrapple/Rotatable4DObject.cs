@@ -970,7 +970,7 @@ public partial class Rotatable4DObject : MonoBehaviour, IRotatable4D
         
         if (useSmoothContinuousSurface &&
             IsContinuousSurfaceColorShape(proceduralShape) &&
-            faceColorEffectMode == FaceColorEffectMode.CellCycle)
+            faceColorEffectMode == FaceColorEffectMode.Off)
         {
             return EvaluateSeamlessContinuousBlendColor(vertexIndex, phase);
         }

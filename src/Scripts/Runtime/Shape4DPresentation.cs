@@ -47,7 +47,7 @@ public partial class Rotatable4DObject : MonoBehaviour, IRotatable4D
             return atmosphericColor;
         }
 
-        if (useSmoothContinuousSurface && IsContinuousSurfaceColorShape(proceduralShape) && faceColorEffectMode == FaceColorEffectMode.RainbowCycle)
+        if (useSmoothContinuousSurface && IsContinuousSurfaceColorShape(proceduralShape) && faceColorEffectMode == FaceColorEffectMode.Off)
         {
             return EvaluateSeamlessContinuousBlendColor(vertexIndex, phase);
         }
@@ -601,7 +601,7 @@ public partial class Rotatable4DObject : MonoBehaviour, IRotatable4D
 
         if (useSmoothContinuousSurface &&
             IsContinuousSurfaceColorShape(proceduralShape) &&
-            faceColorEffectMode == FaceColorEffectMode.RainbowCycle)
+            faceColorEffectMode == FaceColorEffectMode.Off)
         {
             Vector4 facePoint4D = Vector4.zero;
             int facePointCount = 0;
