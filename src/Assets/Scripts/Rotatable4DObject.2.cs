@@ -208,7 +208,7 @@ public partial class Rotatable4DObject : MonoBehaviour, IRotatable4D
             TryGenerateTesseractFaces(model, currentProjectedVertices);
         }
 
-        UpdateProjection();
+        UpdateEdgeVisuals();
         RefreshPsychedelicFaceColors();
     }
 
