@@ -12,17 +12,10 @@ namespace UnityEngine.EventSystems
         protected virtual void OnEnable() { }
         protected virtual void Start() { }
         protected virtual void OnDisable() { }
-        protected virtual void OnDestroy() { }
-        protected virtual void OnRectTransformDimensionsChange() { }
 
         public virtual bool IsActive()
         {
             return isActiveAndEnabled;
-        }
-
-        internal void NotifyDimensionsChanged()
-        {
-            OnRectTransformDimensionsChange();
         }
     }
 
@@ -123,11 +116,52 @@ namespace UnityEngine.EventSystems
         public virtual Camera eventCamera => null;
     }
 
-    public abstract class BaseInputModule : UIBehaviour { }
+    public abstract class BaseInputModule : UIBehaviour
+    {
+        public virtual void Process() { }
+    }
 
     public abstract class PointerInputModule : BaseInputModule { }
 
-    public class StandaloneInputModule : PointerInputModule { }
+    // Keyboard navigation as Unity's default input axes give it: the Submit key and the Horizontal/Vertical axes
+    // go to the selected object, a held direction repeating after half a second. There is no pointer to raycast.
+    public class StandaloneInputModule : PointerInputModule
+    {
+        private Vector2 lastMove;
+        private float nextMoveTime;
+
+        public override void Process()
+        {
+            EventSystem system = GetComponent<EventSystem>();
+            GameObject selected = system != null ? system.currentSelectedGameObject : null;
+            if (selected == null || !system.sendNavigationEvents)
+            {
+                return;
+            }
+
+            if (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter))
+            {
+                ExecuteEvents.Execute(selected, new BaseEventData(system), ExecuteEvents.submitHandler);
+            }
+
+            Vector2 move = new Vector2(Input.GetAxisRaw("Horizontal"), Input.GetAxisRaw("Vertical"));
+            bool pressed = lastMove == Vector2.zero;
+            lastMove = move;
+            if (move == Vector2.zero || (!pressed && Time.unscaledTime < nextMoveTime))
+            {
+                return;
+            }
+
+            nextMoveTime = Time.unscaledTime + (pressed ? 0.5f : 0.1f);
+            var axis = new AxisEventData(system)
+            {
+                moveDir = Mathf.Abs(move.x) > Mathf.Abs(move.y)
+                    ? (move.x > 0f ? MoveDirection.Right : MoveDirection.Left)
+                    : (move.y > 0f ? MoveDirection.Up : MoveDirection.Down)
+            };
+            ExecuteEvents.Execute(selected, axis, ExecuteEvents.moveHandler);
+        }
+    }
 
     public class EventSystem : UIBehaviour
     {
@@ -169,6 +203,22 @@ namespace UnityEngine.EventSystems
         protected override void OnDisable()
         {
             systems.Remove(this);
+        }
+
+        private void Update()
+        {
+            if (current != this)
+            {
+                return;
+            }
+            foreach (BaseInputModule module in GetComponents<BaseInputModule>())
+            {
+                if (module.IsActive())
+                {
+                    module.Process();
+                    break;
+                }
+            }
         }
 
         protected override void Start()

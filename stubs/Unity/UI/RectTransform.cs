@@ -265,25 +265,31 @@ namespace UnityEngine
             }
         }
 
+        private static readonly Dictionary<System.Type, MethodInfo> dimensionsMessages = new Dictionary<System.Type, MethodInfo>();
+
         private void SendDimensionsChanged()
         {
             foreach (MonoBehaviour behaviour in GetComponents<MonoBehaviour>())
             {
-                if (behaviour == null || !behaviour.isActiveAndEnabled)
+                if (behaviour != null && behaviour.isActiveAndEnabled)
                 {
-                    continue;
-                }
-                for (System.Type type = behaviour.GetType(); type != null && type != typeof(MonoBehaviour); type = type.BaseType)
-                {
-                    MethodInfo method = type.GetMethod("OnRectTransformDimensionsChange",
-                        BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, System.Type.EmptyTypes, null);
-                    if (method != null)
-                    {
-                        method.Invoke(behaviour, null);
-                        break;
-                    }
+                    StandIn.Engine.Send(behaviour, DimensionsMessage(behaviour.GetType()));
                 }
             }
+        }
+
+        private static MethodInfo DimensionsMessage(System.Type behaviourType)
+        {
+            if (!dimensionsMessages.TryGetValue(behaviourType, out MethodInfo method))
+            {
+                for (System.Type type = behaviourType; method == null && type != typeof(MonoBehaviour); type = type.BaseType)
+                {
+                    method = type.GetMethod("OnRectTransformDimensionsChange",
+                        BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, System.Type.EmptyTypes, null);
+                }
+                dimensionsMessages[behaviourType] = method;
+            }
+            return method;
         }
     }
 
