@@ -51,7 +51,6 @@ namespace UnityEngine
         public Material(Shader shader)
         {
             this.shader = shader;
-            name = string.Empty;
         }
 
         public Material(Material source)
