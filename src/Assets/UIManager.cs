@@ -47,7 +47,7 @@ public partial class UIManager : MonoBehaviour
         y -= height + spacing;
     }
 
-    private void PlaceDesktopPickerGrid(Button[] buttons, ref float y, bool visible)
+    private void PlaceDesktopPickerGrid(Button[] buttons, ref float y, bool visible = true)
     {
         SetDesktopPickerGridVisible(buttons, visible);
         if (!visible || buttons == null || buttons.Length == 0 || buttons[0] == null)
@@ -425,7 +425,7 @@ public partial class UIManager : MonoBehaviour
             && geometryManager.GetSelectedShapeVertexEffectUsesTrails();
     }
 
-    private static void CollectDirectChildren(RectTransform parent, List<RectTransform> destination, System.Predicate<RectTransform> exclude)
+    private static void CollectDirectChildren(RectTransform parent, List<RectTransform> destination, System.Predicate<RectTransform> exclude = null)
     {
         destination.Clear();
         if (parent == null)

@@ -482,9 +482,9 @@ public partial class UIManager : MonoBehaviour
                 wanderPlaneYWToggle,
                 wanderPlaneZWToggle
             },
-            columnCount: 3,
-            xGap: 8f,
-            yGap: 20f);
+            columns: 3,
+            defaultGap: 8f,
+            leftMargin: 20f);
     }
 
     private void ToggleDesktopVertexEffectSection()

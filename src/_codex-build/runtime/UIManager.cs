@@ -472,7 +472,7 @@ public partial class UIManager : MonoBehaviour
         return true;
     }
 
-    private void LoadHoneycombPresentationPreset(Shape4D.Shape4DType shape, bool facesVisible)
+    private void LoadHoneycombPresentationPreset(Shape4D.Shape4DType shape, bool makeVisible)
     {
         if (!GeometryManager.IsHoneycombPreviewShape(shape))
         {
@@ -485,7 +485,7 @@ public partial class UIManager : MonoBehaviour
             return;
         }
 
-        geometryManager.SetSelectionFacesVisible(facesVisible);
+        geometryManager.SetSelectionFacesVisible(makeVisible);
         SyncShapeDialValuesFromGeometry();
         VrQuickMenuController.NotifyWorldMenuLayoutChanged();
     }
