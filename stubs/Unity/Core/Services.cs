@@ -91,6 +91,10 @@ namespace UnityEngine
         public static void Box(Rect position, string text)
         {
         }
+
+        public static void DrawTexture(Rect position, Texture image)
+        {
+        }
     }
 
     public static class GUILayout
