@@ -81,4 +81,20 @@ public class EngineCoreTests : IDisposable
         Assert.Contains("\"error\":\"\"", written);
         Assert.Contains("\"id\":\"quest\",\"title\":\"\"", written);
     }
+
+    [Fact]
+    public void ChallengeWinsAndBestDifficultyPersistAcrossARestart()
+    {
+        ProgressionUnlockService.RecordChallengeWin(ChallengeDifficulty.Hard, 1500f);
+        ProgressionUnlockService.RecordChallengeWin(ChallengeDifficulty.Easy, 700f);
+        Host.Reset();
+
+        Assert.Equal(2, ProgressionUnlockService.GetTotalWins());
+        Assert.Equal((int)ChallengeDifficulty.Hard, PlayerPrefs.GetInt("Progression.BestDifficulty"));
+        Assert.True(File.Exists(Path.Combine(dataDir, "PlayerPrefs.txt")));
+
+        ProgressionUnlockService.ResetForTests();
+        Host.Reset();
+        Assert.Equal(0, ProgressionUnlockService.GetTotalWins());
+    }
 }
