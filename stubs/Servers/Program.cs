@@ -1,4 +1,4 @@
-// Starts the server stand-ins: dotnet run --project stubs/Servers -- <port> [--manifest <file>] [--uploads <dir>]
+// Starts the server stand-ins: dotnet run --project stubs/Servers -- <port> [--manifest <file>] [--uploads <dir>] [--vision-answer <text>]
 using System;
 using System.Threading;
 
@@ -10,7 +10,7 @@ namespace MineMex.Servers
         {
             if (args.Length == 0 || !int.TryParse(args[0], out int port))
             {
-                Console.Error.WriteLine("usage: <port> [--manifest <release.json>] [--uploads <folder>]");
+                Console.Error.WriteLine("usage: <port> [--manifest <release.json>] [--uploads <folder>] [--vision-answer <text>]");
                 return 2;
             }
 
@@ -24,6 +24,10 @@ namespace MineMex.Servers
                 else if (args[i] == "--uploads")
                 {
                     options.UploadDirectory = args[i + 1];
+                }
+                else if (args[i] == "--vision-answer")
+                {
+                    options.VisionAnswer = args[i + 1];
                 }
             }
 

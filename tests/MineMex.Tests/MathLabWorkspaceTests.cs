@@ -1,0 +1,66 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+public class MathLabWorkspaceTests : IDisposable
+{
+    private readonly string dataDir = Path.Combine(Path.GetTempPath(), "minemex-mathlab-" + Guid.NewGuid().ToString("N"));
+    private readonly List<string> messages = new List<string>();
+    private readonly FunctionSurfaceGrapher grapher;
+
+    public MathLabWorkspaceTests()
+    {
+        Environment.SetEnvironmentVariable("MINEMEX_DATA_DIR", dataDir);
+        Environment.SetEnvironmentVariable("MINEMEX_LLM_VISION_ENDPOINT", null);
+        Host.Reset();
+        GameEventBus.ResetForTests();
+        GameEventBus.MessageRequested += messages.Add;
+        grapher = new GameObject("FunctionSurface").AddComponent<FunctionSurfaceGrapher>();
+        grapher.resolution = 12;
+    }
+
+    public void Dispose()
+    {
+        Host.Reset();
+        GameEventBus.ResetForTests();
+        Environment.SetEnvironmentVariable("MINEMEX_DATA_DIR", null);
+        if (Directory.Exists(dataDir))
+        {
+            Directory.Delete(dataDir, true);
+        }
+    }
+
+    private void AssertSurfaceIs(Func<float, float, float> f)
+    {
+        Mesh mesh = grapher.GetComponent<MeshFilter>().sharedMesh;
+        Assert.Equal(12 * 12, mesh.vertexCount);
+        Assert.All(mesh.vertices, v => Assert.Equal(f(v.x, v.z) * grapher.verticalScale, v.y, 3));
+    }
+
+    [Fact]
+    public void UploadLabGraphsTheNewestFunctionFileAndRefusesAMalformedOne()
+    {
+        GraphFunctionUploadLab lab = new GameObject("GraphWorkspace").AddComponent<GraphFunctionUploadLab>();
+        lab.grapher = grapher;
+        Host.Step();
+        string folder = lab.EnsureAndGetUploadFolderPath();
+        File.WriteAllText(Path.Combine(folder, "older.txt"), "z = x + y");
+        File.SetLastWriteTimeUtc(Path.Combine(folder, "older.txt"), DateTime.UtcNow.AddMinutes(-5));
+        File.WriteAllText(Path.Combine(folder, "saddle.json"), "{\"expression\": \"z = x^2 - 2*y\"}");
+
+        lab.ImportLatestFunctionFile(false, true);
+        Assert.Equal(GraphFunctionType.CustomEquation, grapher.functionType);
+        Assert.Equal("x^2-2*y", grapher.customExpression);
+        AssertSurfaceIs((x, y) => x * x - 2f * y);
+
+        File.WriteAllText(Path.Combine(folder, "broken.txt"), "z = sin(x + ");
+        File.SetLastWriteTimeUtc(Path.Combine(folder, "broken.txt"), DateTime.UtcNow.AddMinutes(1));
+        lab.ImportLatestFunctionFile(false, true);
+        Assert.Contains(messages, m => m.Contains("broken.txt was not applied"));
+        Assert.Equal("x^2-2*y", grapher.customExpression);
+        AssertSurfaceIs((x, y) => x * x - 2f * y);
+    }
+}
