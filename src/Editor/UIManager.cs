@@ -634,7 +634,7 @@ public partial class UIManager : MonoBehaviour
         return color;
     }
 
-    private static Color WithAlpha(Color color, float alpha)
+    internal static Color WithAlpha(Color color, float alpha)
     {
         color.a = Mathf.Clamp01(alpha);
         return color;

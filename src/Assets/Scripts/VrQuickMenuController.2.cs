@@ -151,7 +151,7 @@ using UnityEngine.XR.ARFoundation;
                 "MenuActionDock",
                 new Vector2(184f, 152f),
                 controlsDrawerToggleAnchoredPosition,
-                WithAlpha(UiPanelRaised, 0.86f));
+                UIManager.WithAlpha(UiPanelRaised, 0.86f));
             Image dockImage = menuActionDockRoot.GetComponent<Image>();
             if (dockImage != null)
             {

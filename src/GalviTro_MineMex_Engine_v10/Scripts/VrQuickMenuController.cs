@@ -389,7 +389,7 @@ public partial class VrQuickMenuController : MonoBehaviour
     private void HandleInspectorSystemSnapshotPressed()
     {
         RuntimeBreadcrumbLog.BeginVerboseCapture("manual-snapshot", 5f);
-        WriteRuntimeDebugSnapshot("manual-snapshot", forceFlush: true, includeTransformDump: true);
+        WriteRuntimeDebugSnapshot("manual-snapshot", true, true);
         GameEventBus.PublishMessage("Diagnostics snapshot captured. Repro capture armed for 5 minutes.");
         UpdateInspectorPanel();
     }
@@ -407,7 +407,7 @@ public partial class VrQuickMenuController : MonoBehaviour
             return;
         }
 
-        WriteRuntimeDebugSnapshot("manual-send", forceFlush: true, includeTransformDump: true);
+        WriteRuntimeDebugSnapshot("manual-send", true, true);
         if (!RuntimeBreadcrumbUpload.TryReadLog(out string logPath, out string logText))
         {
             GameEventBus.PublishMessage("No runtime log found yet.");
@@ -450,7 +450,7 @@ public partial class VrQuickMenuController : MonoBehaviour
             return;
         }
 
-        WriteRuntimeDebugSnapshot("manual-bug-report", forceFlush: true, includeTransformDump: true);
+        WriteRuntimeDebugSnapshot("manual-bug-report", true, true);
         if (runtimeDiagnosticsReporter != null)
         {
             bugReportSendInProgress = true;

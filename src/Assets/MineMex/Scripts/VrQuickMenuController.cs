@@ -516,7 +516,7 @@ public partial class VrQuickMenuController : MonoBehaviour
         {
             panelRoot.gameObject.SetActive(true);
         }
-        ScheduleDeferredMenuGeometryRefresh(forceLayoutRebuild: true, 0f);
+        ScheduleDeferredMenuGeometryRefresh(true, 0f);
         return true;
     }
 
@@ -539,7 +539,7 @@ public partial class VrQuickMenuController : MonoBehaviour
         {
             panelRoot.gameObject.SetActive(true);
         }
-        ScheduleDeferredMenuGeometryRefresh(forceLayoutRebuild: true, 0f);
+        ScheduleDeferredMenuGeometryRefresh(true, 0f);
         return true;
     }
 
@@ -699,7 +699,7 @@ public partial class VrQuickMenuController : MonoBehaviour
         activeTmpInputField = null;
         activeLegacyInputField = null;
         activeTextEntryOriginalValue = string.Empty;
-        ScheduleDeferredMenuGeometryRefresh(forceLayoutRebuild: true, 0f);
+        ScheduleDeferredMenuGeometryRefresh(true, 0f);
     }
 
     private void BeginDrag(PointerState pointer, MenuHit hit)

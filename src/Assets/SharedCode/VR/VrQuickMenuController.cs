@@ -485,7 +485,7 @@ public partial class VrQuickMenuController : MonoBehaviour
             updateCheckCoroutine = null;
         }
 
-        EndActiveTextEntry(applySubmittedValue: true);
+        EndActiveTextEntry(commit: true);
         ShowQuickMenu(null, false);
         leftQuickMenuHoldBeganAt = -1f;
         rightQuickMenuHoldBeganAt = -1f;

@@ -177,7 +177,7 @@ public partial class VrQuickMenuController : MonoBehaviour
         viewport.sizeDelta = new Vector2(detachedPanelPixelSize.x - 56f, detachedPanelPixelSize.y - 112f);
         viewport.anchoredPosition = new Vector2(-10f, -24f);
         Image viewportImage = viewportObject.GetComponent<Image>();
-        viewportImage.color = WithAlpha(UiCardSoft, 0.18f);
+        viewportImage.color = UIManager.WithAlpha(UiCardSoft, 0.18f);
         viewportImage.raycastTarget = true;
 
         GameObject contentObject = new GameObject("Content", typeof(RectTransform));

@@ -94,11 +94,11 @@ public partial class VrQuickMenuController : MonoBehaviour
         if (shapeSelectorOverlay != null)
         {
             shapeSelectorOverlay.ApplyMenuAppearanceTheme(
-                WithAlpha(panel, Mathf.Max(0.35f, inspectorMenuOpacity)),
-                WithAlpha(button, Mathf.Max(0.35f, inspectorMenuOpacity)),
-                WithAlpha(accent, 1f),
+                UIManager.WithAlpha(panel, Mathf.Max(0.35f, inspectorMenuOpacity)),
+                UIManager.WithAlpha(button, Mathf.Max(0.35f, inspectorMenuOpacity)),
+                UIManager.WithAlpha(accent, 1f),
                 textColor,
-                WithAlpha(EvaluateUiThemeColor(inspectorBackgroundHue, inspectorBackgroundGray), 0.62f));
+                UIManager.WithAlpha(EvaluateUiThemeColor(inspectorBackgroundHue, inspectorBackgroundGray), 0.62f));
         }
 
         float opacity = Mathf.Clamp(inspectorMenuOpacity, 0.35f, 1f);
@@ -153,21 +153,21 @@ public partial class VrQuickMenuController : MonoBehaviour
 
         if (IsMenuInputGraphic(graphic))
         {
-            return WithAlpha(Color.Lerp(baseColor, input, 0.82f), baseColor.a);
+            return UIManager.WithAlpha(Color.Lerp(baseColor, input, 0.82f), baseColor.a);
         }
         if (ContainsNameToken(graphicName, "Handle", "Fill", "Accent", "Selected", "Highlight", "GrabHalo"))
         {
-            return WithAlpha(Color.Lerp(baseColor, accent, 0.78f), baseColor.a);
+            return UIManager.WithAlpha(Color.Lerp(baseColor, accent, 0.78f), baseColor.a);
         }
         if (graphic.GetComponent<Button>() != null || graphic.GetComponentInParent<Toggle>(true) != null || ContainsNameToken(graphicName, "Button", "Tab", "Key"))
         {
-            return WithAlpha(Color.Lerp(baseColor, button, 0.76f), baseColor.a);
+            return UIManager.WithAlpha(Color.Lerp(baseColor, button, 0.76f), baseColor.a);
         }
         if (ContainsNameToken(graphicName, "Scrollbar", "Track"))
         {
-            return WithAlpha(Color.Lerp(baseColor, panel, 0.46f), baseColor.a);
+            return UIManager.WithAlpha(Color.Lerp(baseColor, panel, 0.46f), baseColor.a);
         }
-        return WithAlpha(Color.Lerp(baseColor, panel, 0.66f), baseColor.a);
+        return UIManager.WithAlpha(Color.Lerp(baseColor, panel, 0.66f), baseColor.a);
     }
 
     private void ApplyMenuTextBrightness(Color textColor)
@@ -213,7 +213,7 @@ public partial class VrQuickMenuController : MonoBehaviour
             TextMeshProUGUI graphic = tmpTexts[i];
             if (graphic != null && !ShouldPreserveSemanticTextColor(graphic.color))
             {
-                graphic.color = WithAlpha(textColor, graphic.color.a);
+                graphic.color = UIManager.WithAlpha(textColor, graphic.color.a);
             }
         }
 
@@ -223,7 +223,7 @@ public partial class VrQuickMenuController : MonoBehaviour
             Text graphic = uiTexts[i];
             if (graphic != null && !ShouldPreserveSemanticTextColor(graphic.color))
             {
-                graphic.color = WithAlpha(textColor, graphic.color.a);
+                graphic.color = UIManager.WithAlpha(textColor, graphic.color.a);
             }
         }
     }
@@ -557,7 +557,7 @@ public partial class VrQuickMenuController : MonoBehaviour
         Color panel = inspectorMenuPanelColorCustomized
             ? EvaluateUiThemeColor(inspectorMenuHue, inspectorMenuGray)
             : UiPanelShell;
-        return WithAlpha(panel, panel.a);
+        return UIManager.WithAlpha(panel, panel.a);
     }
 
     private void ApplyCollapsedInspectorTogglePresentation()
@@ -603,7 +603,7 @@ public partial class VrQuickMenuController : MonoBehaviour
             Image dockImage = menuActionDockRoot.GetComponent<Image>();
             if (dockImage != null)
             {
-                dockImage.color = WithAlpha(UiPanelRaised, 0.86f);
+                dockImage.color = UIManager.WithAlpha(UiPanelRaised, 0.86f);
                 dockImage.raycastTarget = true;
             }
             EnsureFloatingBorder(menuActionDockRoot, "MenuActionDockBorder", 0.55f);

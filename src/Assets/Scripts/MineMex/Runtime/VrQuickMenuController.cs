@@ -437,7 +437,7 @@ public partial class VrQuickMenuController : MonoBehaviour
     Action inspectorPrimaryAction;
     Action inspectorSecondaryAction;
     Action inspectorTertiaryAction;
-    PointerState quickMenuOwner = PointerState.None;
+    PointerState quickMenuOwner = null;
     float nextControlsLegendRefreshAt;
     TouchScreenKeyboard activeTouchKeyboard;
     TMP_InputField activeTmpInputField;

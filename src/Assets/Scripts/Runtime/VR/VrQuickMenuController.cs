@@ -51,7 +51,7 @@ public partial class VrQuickMenuController : MonoBehaviour
             inspectorObjectControlsViewport.sizeDelta = new Vector2(menuWidth - 28f, menuHeight - 64f);
             inspectorObjectControlsViewport.anchoredPosition = new Vector2(0f, -18f);
             Image inspectorViewportImage = viewportObject.GetComponent<Image>();
-            inspectorViewportImage.color = WithAlpha(UiCardSoft, 0.26f);
+            inspectorViewportImage.color = UIManager.WithAlpha(UiCardSoft, 0.26f);
             inspectorViewportImage.raycastTarget = true;
 
             GameObject contentObject = new GameObject("InspectorObjectControlsContent", typeof(RectTransform));
