@@ -308,7 +308,7 @@ public partial class SelbeDexStartupIntro : MonoBehaviour
         }
 
         Matrix4x4 rotation = ComposeControlsDemo4DRotation(input);
-        controlsDemoEngineTesseractController.SetRotation(rotation, animate: false);
+        controlsDemoEngineTesseractController.SetRotation(rotation, notify: false);
 
         Transform previewTransform = controlsDemoEngineTesseract.transform;
         previewTransform.localRotation = Quaternion.Euler(

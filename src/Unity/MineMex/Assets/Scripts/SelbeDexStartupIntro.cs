@@ -6,6 +6,8 @@ public partial class SelbeDexStartupIntro : MonoBehaviour
 {
     private void CacheReferences()
     {
+        BuildPresentationUiIfNeeded();
+
         if (challengeManager == null)
         {
             challengeManager = FindAnyObjectByType<TesseractChallengeManager>();
@@ -33,7 +35,7 @@ public partial class SelbeDexStartupIntro : MonoBehaviour
                 : Camera.main;
         }
 
-        if (logoRoot != null)
+        if (logoRoot != null && baseLogoScale == Vector3.zero)
         {
             baseLogoScale = logoRoot.localScale;
         }
