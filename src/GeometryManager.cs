@@ -24,7 +24,7 @@ public partial class GeometryManager : MonoBehaviour
     public bool verticesVisible = true;
     public bool edgesVisible = true;
     public bool edgePsychedelicMode = true;
-    public EdgeVisibilityMode edgeVisibilityMode = EdgeVisibilityMode.Normal;
+    public EdgeVisibilityMode edgeVisibilityMode = EdgeVisibilityMode.All;
     public const float MinVertexTrailLifetimeSeconds = 0.04f;
     public const float MaxVertexTrailLifetimeSeconds = 2.5f;
     public const float DefaultVertexTrailLifetimeSeconds = 0.24f;
@@ -130,7 +130,7 @@ public partial class GeometryManager : MonoBehaviour
     private int defaultSdfCsgPresetIndex = ShapeModelFactory4D.DefaultSdfCsgPresetIndex;
     private bool defaultVerticesVisible = true;
     private bool defaultEdgesVisible = true;
-    private EdgeVisibilityMode defaultEdgeVisibilityMode = EdgeVisibilityMode.Normal;
+    private EdgeVisibilityMode defaultEdgeVisibilityMode = EdgeVisibilityMode.All;
     private bool defaultAutoRotateEnabled = false;
     private bool appliedDuocylinderCenterSubdivision = false;
     private bool suppressRuntimeUndoCapture = false;
@@ -251,7 +251,7 @@ public partial class GeometryManager : MonoBehaviour
             ShowPrimary(false);
         }
 
-        bool restoredLayout = restoreAmbientLayoutOnStart && TryRestoreAmbientLayout(showMessage: false);
+        bool restoredLayout = restoreAmbientLayoutOnStart && TryRestoreAmbientLayout(showStatusMessage: false);
         if (!restoredLayout && loadOnStart)
         {
             LoadShape(currentShape);
@@ -277,13 +277,13 @@ public partial class GeometryManager : MonoBehaviour
     {
         if (paused)
         {
-            SaveAmbientLayoutIfEnabled(force: true);
+            SaveAmbientLayoutIfEnabled();
             return;
         }
 
         if (restoreAmbientLayoutOnStart && ambientModeEnabled && GetLoadedShapeCount() <= 0)
         {
-            TryRestoreAmbientLayout(showMessage: false);
+            TryRestoreAmbientLayout(showStatusMessage: false);
         }
     }
 
@@ -291,13 +291,13 @@ public partial class GeometryManager : MonoBehaviour
     {
         if (!hasFocus)
         {
-            SaveAmbientLayoutIfEnabled(force: true);
+            SaveAmbientLayoutIfEnabled();
             return;
         }
 
         if (restoreAmbientLayoutOnStart && ambientModeEnabled && GetLoadedShapeCount() <= 0)
         {
-            TryRestoreAmbientLayout(showMessage: false);
+            TryRestoreAmbientLayout(showStatusMessage: false);
         }
     }
 

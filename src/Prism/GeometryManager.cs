@@ -499,7 +499,7 @@ public partial class GeometryManager : MonoBehaviour
                 shapeRoot,
                 shapeType,
                 profile,
-                rebuildMesh: false);
+                rebuildMeshContinuity: false);
             applied = true;
         });
 
@@ -634,7 +634,7 @@ public partial class GeometryManager : MonoBehaviour
                 shapeRoot,
                 shapeType,
                 profile,
-                rebuildMesh: SupportsContinuityGeometryRebuild(shapeType));
+                rebuildMeshContinuity: SupportsContinuityGeometryRebuild(shapeType));
             applied = true;
         });
 

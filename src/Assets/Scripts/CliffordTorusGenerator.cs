@@ -307,7 +307,7 @@ public class CliffordTorusGenerator : MonoBehaviour
         return surfaceMaterial;
     }
 
-    static Shader ResolveShader(params string[] names)
+    internal static Shader ResolveShader(params string[] names)
     {
         for (int i = 0; i < names.Length; i++)
         {
@@ -323,14 +323,14 @@ public class CliffordTorusGenerator : MonoBehaviour
         return fallback;
     }
 
-    static void ApplyMaterialColor(Material material, Color color)
+    internal static void ApplyMaterialColor(Material material, Color color)
     {
         if (material == null) return;
         if (material.HasProperty("_Color")) material.color = color;
         if (material.HasProperty("_BaseColor")) material.SetColor("_BaseColor", color);
     }
 
-    static void ConfigureSurfaceMaterial(Material material, bool transparent)
+    internal static void ConfigureSurfaceMaterial(Material material, bool transparent)
     {
         if (material == null) return;
 

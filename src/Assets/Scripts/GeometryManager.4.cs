@@ -553,8 +553,7 @@ public partial class GeometryManager : MonoBehaviour {
 
                 return HasCustomShapeOverride() ? customShapeOverrideModel : ShapeModelFactory4D.CreateCustom();
 
-            case Shape4D.Shape4DType.TesseractEdgeRaycast:
-            case Shape4D.Shape4DType.HypercubeWireframe:
+            case Shape4D.Shape4DType.Tesseract:
             default:
                 return ShapeModelFactory4D.Create(shape);
         }

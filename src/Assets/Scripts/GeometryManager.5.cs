@@ -33,15 +33,15 @@ public partial class GeometryManager : MonoBehaviour
         rotatable.vertexPrefab = defaultVertexPrefab != null ? defaultVertexPrefab : GetRuntimeVertexTemplate();
         rotatable.edgePrefab = defaultEdgePrefab != null ? defaultEdgePrefab : GetRuntimeEdgeTemplate();
         rotatable.SetProceduralShape(shape, generateOnAssign: false);
-        ShapeModel4D model = BuildProceduralModelForShape(shape, loadProfile: loadProfile);
-        ApplyProceduralLineMeshMode(rotatable, shape, loadProfile: loadProfile, model: model);
+        ShapeModel4D model = BuildProceduralModelForShape(shape, overrideProfile: loadProfile);
+        ApplyProceduralLineMeshMode(rotatable, shape, overrideProfile: loadProfile, model: model);
         rotatable.maxGeneratedVertexVisualObjects = ResolveGeneratedVertexVisualBudget(shape, model);
         if (model != null)
         {
             rotatable.SetModel(model, generateOnAssign: false);
         }
 
-        ApplyDuocylinderColorContinuity(rotatable, shape, loadProfile: loadProfile);
+        ApplyDuocylinderColorContinuity(rotatable, shape, overrideProfile: loadProfile);
         rotatable.Generate();
         return root;
     }
@@ -615,7 +615,7 @@ public partial class GeometryManager : MonoBehaviour
 
     private bool SelectShapeRootForGrab(GameObject selectionRoot)
     {
-        if (!TrySetCurrentShapeRoot(selectionRoot, publishSelectionMessage: false))
+        if (!TrySetCurrentShapeRoot(selectionRoot, refreshInteractionState: false))
         {
             return false;
         }
@@ -626,7 +626,7 @@ public partial class GeometryManager : MonoBehaviour
 
     private bool AddShapeRootToSelectionForGrab(GameObject selectionRoot)
     {
-        if (!TrySetCurrentShapeRoot(selectionRoot, publishSelectionMessage: false))
+        if (!TrySetCurrentShapeRoot(selectionRoot, refreshInteractionState: false))
         {
             return false;
         }

@@ -48,7 +48,7 @@ public partial class GeometryManager : MonoBehaviour
         if (IsPrimaryShapeLoaded())
         {
             ShapeDialProfile profile = ResolveShapeDialProfile(primaryRotatable.gameObject, primaryShapeType, null);
-            if (profile != null && ResolveVertexEffectMode(profile) != VertexEffectMode.None)
+            if (profile != null && ResolveVertexEffectMode(profile) != VertexEffectMode.Off)
             {
                 ApplyVertexColorToRoot(primaryRotatable.gameObject, profile);
             }
@@ -64,7 +64,7 @@ public partial class GeometryManager : MonoBehaviour
 
             Shape4D.Shape4DType wrapperShapeType = ResolveShapeTypeForWrapper(wrapper);
             ShapeDialProfile profile = ResolveShapeDialProfile(wrapper, wrapperShapeType, null);
-            if (profile == null || ResolveVertexEffectMode(profile) == VertexEffectMode.None)
+            if (profile == null || ResolveVertexEffectMode(profile) == VertexEffectMode.Off)
             {
                 continue;
             }

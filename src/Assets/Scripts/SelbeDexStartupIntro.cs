@@ -40,7 +40,7 @@ public partial class SelbeDexStartupIntro : MonoBehaviour
     public SidebarCategoryTabController categoryTabController;
     public GeometryManager geometryManager;
     public VrQuickMenuController vrQuickMenu;
-    public Shape4D.Shape4DType contextGuideStarterShape = Shape4D.Shape4DType.Hypercube;
+    public Shape4D.Shape4DType contextGuideStarterShape = Shape4D.Shape4DType.Tesseract;
 
     [Header("Behavior")]
     public bool playAutomaticallyOnStartup = true;

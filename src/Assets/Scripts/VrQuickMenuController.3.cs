@@ -47,7 +47,7 @@ public partial class VrQuickMenuController : MonoBehaviour
                                              geometryManager.GetSelectedShapeSupportsPolytopeSliceControls();
         FaceColorEffectMode faceColorEffectMode = hasSelection
             ? geometryManager.GetSelectedShapeFaceColorEffectMode()
-            : FaceColorEffectMode.None;
+            : FaceColorEffectMode.Off;
         bool faceHueOrbitEnabled = hasSelection && faceColorEffectMode == FaceColorEffectMode.HueOrbit;
         bool faceStrobeEnabled = hasSelection && faceColorEffectMode == FaceColorEffectMode.SolidStrobe;
         bool faceGradientEnabled = hasSelection && faceColorEffectMode == FaceColorEffectMode.PastelGradient;
@@ -55,16 +55,16 @@ public partial class VrQuickMenuController : MonoBehaviour
         bool spectralFilamentEnabled = hasSelection && geometryManager.GetSelectedShapeSpectralFilamentPreset();
         bool faceRampEnabled = hasSelection && faceColorEffectMode == FaceColorEffectMode.ColorRamp;
         bool facePaletteEnabled = hasSelection && faceColorEffectMode == FaceColorEffectMode.FacePalette;
-        bool faceEffectEnabled = hasSelection && faceColorEffectMode != FaceColorEffectMode.None;
+        bool faceEffectEnabled = hasSelection && faceColorEffectMode != FaceColorEffectMode.Off;
         bool hiddenEnabled = hasSelection && geometryManager.GetSelectedShapeHidden();
         bool lockedEnabled = hasSelection && geometryManager.GetSelectedShapeLocked();
         bool soloedEnabled = hasSelection && geometryManager.GetSelectedShapeSoloed();
 
         EdgeColorEffectMode edgeColorEffectMode = hasSelection
             ? geometryManager.GetSelectedShapeEdgeColorEffectMode()
-            : EdgeColorEffectMode.None;
+            : EdgeColorEffectMode.Off;
         bool edgeStrobeEnabled = hasSelection && edgesVisible &&
-                                 edgeColorEffectMode != EdgeColorEffectMode.None;
+                                 edgeColorEffectMode != EdgeColorEffectMode.Off;
         bool faceEffectUsesSpeedSlider = hasSelection && facesVisible &&
                                          (psychedelicEnabled || faceEffectEnabled);
         bool colorSpeedSliderActive = edgeStrobeEnabled || faceEffectUsesSpeedSlider;
@@ -413,7 +413,7 @@ public partial class VrQuickMenuController : MonoBehaviour
             hasSelection && verticesVisible);
         UpdateInspectorVertexEffectPickerButtons(
             hasSelection && verticesVisible,
-            hasSelection ? geometryManager.GetSelectedShapeVertexEffectMode() : VertexEffectMode.None,
+            hasSelection ? geometryManager.GetSelectedShapeVertexEffectMode() : VertexEffectMode.Off,
             selectionSuffix);
         SetInspectorObjectControlButton(
             inspectorEdgeEffectCycleButton,
@@ -575,7 +575,7 @@ public partial class VrQuickMenuController : MonoBehaviour
         SetInspectorStatusChip(4, $"Labels: {(labelsVisible ? "On" : "Off")}", labelsVisible);
         SetInspectorStatusChip(5, $"Auto: {(autoRotationEnabled ? "On" : "Off")}", autoRotationEnabled);
         SetInspectorStatusChip(6, $"Cycle: {(psychedelicEnabled ? "On" : "Off")}", psychedelicEnabled);
-        SetInspectorStatusChip(7, edgeFxStatus, hasSelection && edgeColorEffectMode != EdgeColorEffectMode.None);
+        SetInspectorStatusChip(7, edgeFxStatus, hasSelection && edgeColorEffectMode != EdgeColorEffectMode.Off);
         SetInspectorStatusChip(8, $"Solo: {(soloedEnabled ? "On" : "Off")}", soloedEnabled);
         SetInspectorStatusChip(9, $"Hidden: {(hiddenEnabled ? "On" : "Off")}", hiddenEnabled);
         SetInspectorStatusChip(10, $"Locked: {(lockedEnabled ? "On" : "Off")}", lockedEnabled);

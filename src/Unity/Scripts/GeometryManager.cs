@@ -334,7 +334,7 @@ public partial class GeometryManager : MonoBehaviour
             else
             {
                 rotatable.SetBatchedEdgeEffectColors(
-                    effectsEnabled ? effectMode : EdgeColorEffectMode.Solid,
+                    effectsEnabled ? effectMode : EdgeColorEffectMode.Off,
                     baseHue,
                     rotation,
                     opacity);

@@ -573,7 +573,7 @@ public partial class UIManager : MonoBehaviour
     private bool desktopVertexEffectsWereActive = false;
     private bool desktopEdgeEffectsWereActive = false;
     private bool desktopFaceEffectsWereActive = false;
-    private Shape4D.Shape4DType lastCatalogLoadShape = Shape4D.Shape4DType.Simplex;
+    private Shape4D.Shape4DType lastCatalogLoadShape = Shape4D.Shape4DType.FiveCell;
     private bool controlsCategoryListenerBound = false;
     private KeyboardRemapPickTarget activeKeyboardRemapPickTarget = KeyboardRemapPickTarget.None;
 

@@ -317,7 +317,7 @@ public class FunctionSurfaceGrapher : MonoBehaviour
         Debug.LogWarning("FunctionSurfaceGrapher: failed to compile custom expression '" + normalized + "'. " + error);
     }
 
-    private static Material CreateRuntimeSurfaceMaterial(Color color)
+    internal static Material CreateRuntimeSurfaceMaterial(Color color)
     {
         Shader shader = Shader.Find("Standard");
         if (shader == null)

@@ -401,7 +401,7 @@ public partial class GeometryManager : MonoBehaviour
                     root,
                     shape,
                     profile,
-                    rebuildSurface: SupportsContinuityGeometryRebuild(shape));
+                    rebuildMeshContinuity: SupportsContinuityGeometryRebuild(shape));
                 return true;
             case "geometry.meshContinuity":
                 profile.duocylinderSurfaceContinuity = Mathf.Clamp01(coerced);
@@ -409,7 +409,7 @@ public partial class GeometryManager : MonoBehaviour
                     root,
                     shape,
                     profile,
-                    rebuildSurface: SupportsContinuityGeometryRebuild(shape));
+                    rebuildMeshContinuity: SupportsContinuityGeometryRebuild(shape));
                 return true;
             case "geometry.colorContinuity":
                 profile.duocylinderColorContinuity = Mathf.Clamp01(coerced);
@@ -474,8 +474,8 @@ public partial class GeometryManager : MonoBehaviour
                 ApplyAutomationEdgeRefresh(root, profile);
                 return true;
             case "edges.disco.enabled":
-                profile.edgeColorEffectMode = coerced >= 0.5f ? EdgeColorEffectMode.AnimatedDisco : EdgeColorEffectMode.Fixed;
-                profile.edgePsychedelicModeEnabled = profile.edgeColorEffectMode != EdgeColorEffectMode.Fixed;
+                profile.edgeColorEffectMode = coerced >= 0.5f ? EdgeColorEffectMode.RainbowEdges : EdgeColorEffectMode.Off;
+                profile.edgePsychedelicModeEnabled = profile.edgeColorEffectMode != EdgeColorEffectMode.Off;
                 if (profile.edgePsychedelicModeEnabled)
                 {
                     profile.edgesVisible = true;
@@ -489,7 +489,7 @@ public partial class GeometryManager : MonoBehaviour
                 return true;
             case "edges.effectMode":
                 profile.edgeColorEffectMode = SanitizeEdgeColorEffectMode((EdgeColorEffectMode)Mathf.RoundToInt(coerced));
-                profile.edgePsychedelicModeEnabled = profile.edgeColorEffectMode != EdgeColorEffectMode.Fixed;
+                profile.edgePsychedelicModeEnabled = profile.edgeColorEffectMode != EdgeColorEffectMode.Off;
                 if (profile.edgePsychedelicModeEnabled)
                 {
                     profile.edgesVisible = true;
@@ -529,7 +529,7 @@ public partial class GeometryManager : MonoBehaviour
                 return true;
             case "vertices.effectMode":
                 profile.vertexEffectMode = SanitizeVertexEffectMode((VertexEffectMode)Mathf.RoundToInt(coerced));
-                if (profile.vertexEffectMode != VertexEffectMode.Solid)
+                if (profile.vertexEffectMode != VertexEffectMode.Off)
                 {
                     profile.verticesVisible = true;
                 }

@@ -235,7 +235,7 @@ public partial class GeometryManager : MonoBehaviour
 
         string scopeKey = GetLabelScopeKey(shapeInstance);
 
-        if (!showVertexLabelsForAllShapes && shape != Shape4DType.Point)
+        if (!showVertexLabelsForAllShapes && shape != Shape4DType.Tesseract)
         {
             labelManager.ClearLabels(LabelType.Vertex, scopeKey);
             return;
@@ -576,7 +576,7 @@ public partial class GeometryManager : MonoBehaviour
             : ResolveShapeTypeForWrapper(root);
         ShapeDialProfile profile = ResolveShapeDialProfile(root, shapeType);
         FaceColorEffectMode effectMode = ResolveFaceColorEffectMode(profile);
-        bool usePsychedelicAnimation = effectMode != FaceColorEffectMode.None;
+        bool usePsychedelicAnimation = effectMode != FaceColorEffectMode.Off;
         bool colorOrbitRequested = effectMode == FaceColorEffectMode.HueOrbit;
         bool enableSurfaceMotion = profile != null
             ? profile.psychedelicModeEnabled || usePsychedelicAnimation
@@ -584,7 +584,7 @@ public partial class GeometryManager : MonoBehaviour
         bool requestFlowMotion = profile != null && (
             colorOrbitRequested ||
             profile.edgePsychedelicModeEnabled ||
-            ResolveEdgeColorEffectMode(profile) != FaceColorEffectMode.None ||
+            ResolveEdgeColorEffectMode(profile) != EdgeColorEffectMode.Off ||
             profile.autoRotateEnabled
         );
 

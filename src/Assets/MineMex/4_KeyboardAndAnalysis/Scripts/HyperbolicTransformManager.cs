@@ -420,7 +420,7 @@ public class HyperbolicTransformManager : MonoBehaviour
         return positions;
     }
 
-    private static bool IsLineMesh(Mesh mesh)
+    internal static bool IsLineMesh(Mesh mesh)
     {
         if (mesh == null || mesh.subMeshCount <= 0)
             return false;

@@ -467,7 +467,7 @@ public sealed partial class ShapeAutomationPanelController : MonoBehaviour, IPoi
         }
 
         geometryManager.RecordObjectLayoutUndoState();
-        bool restored = geometryManager.TryRestoreAmbientLayout(animate: true);
+        bool restored = geometryManager.TryRestoreAmbientLayout();
         if (restored)
         {
             CaptureSelectedObject();
@@ -485,7 +485,7 @@ public sealed partial class ShapeAutomationPanelController : MonoBehaviour, IPoi
             return false;
         }
 
-        bool cleared = geometryManager.ClearAmbientLayout(animate: true);
+        bool cleared = geometryManager.ClearAmbientLayout();
         reason = cleared ? "Ambient layout cleared." : "No saved ambient layout to clear.";
         return true;
     }
