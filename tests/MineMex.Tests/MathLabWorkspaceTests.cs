@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading;
+using MineMex.Servers;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
@@ -62,5 +64,33 @@ public class MathLabWorkspaceTests : IDisposable
         Assert.Contains(messages, m => m.Contains("broken.txt was not applied"));
         Assert.Equal("x^2-2*y", grapher.customExpression);
         AssertSurfaceIs((x, y) => x * x - 2f * y);
+    }
+
+    [Fact]
+    public void ScannerQueuesAScanWithoutEndpointAndGraphsWhatTheChatServiceReadsOnRetry()
+    {
+        using StandInServer server = StandInServer.Start(0, new StandInServerOptions { VisionAnswer = "The equation is:\n$z = \\sin(x) \\cdot y$" });
+        GraphEquationScanner scanner = new GameObject("GraphWorkspace").AddComponent<GraphEquationScanner>();
+        scanner.grapher = grapher;
+        scanner.providerMode = EquationScanProviderMode.LlmVision;
+        Host.Step();
+        File.WriteAllBytes(Path.Combine(scanner.EnsureAndGetScanFolderPath(), "equation.png"), new Texture2D(8, 4).EncodeToPNG());
+
+        scanner.ScanLatestImage();
+        Host.Frames(2);
+        Assert.Contains(messages, m => m.Contains("equation.png queued for retry (1 queued)") && m.Contains("no LLM vision endpoint"));
+        Assert.Equal(GraphFunctionType.SineCosine, grapher.functionType);
+
+        scanner.ConfigureLlmVision(server.BaseUrl + "v1", "vision-test", false);
+        scanner.RetryQueuedScansNow(true);
+        for (int i = 0; i < 400 && grapher.functionType != GraphFunctionType.CustomEquation; i++)
+        {
+            Host.Step();
+            Thread.Sleep(5);
+        }
+
+        Assert.Equal("sin(x)*y", grapher.customExpression);
+        AssertSurfaceIs((x, y) => Mathf.Sin(x) * y);
+        Assert.Contains(messages, m => m.Contains("Equation scanned from equation.png: z=sin(x)*y"));
     }
 }
