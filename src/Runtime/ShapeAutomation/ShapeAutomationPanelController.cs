@@ -20,7 +20,7 @@ public sealed partial class ShapeAutomationPanelController : MonoBehaviour, IPoi
     public TMP_InputField automationPresetSubgroupInput;
     public ScrollRect parameterBrowserScrollRect;
     ShapeAutomationClip currentClip;
-    ShapeAutomationCurvePreset selectedCurvePreset = ShapeAutomationCurvePreset.LinearFade;
+    ShapeAutomationCurvePreset selectedCurvePreset = ShapeAutomationCurvePreset.Linear;
     float curveViewStart = 0f;
     int parameterPickerOffset = 0;
     int parameterBrowserOffset = 0;

@@ -172,12 +172,12 @@ public sealed class RuntimeAutomationBootstrap : MonoBehaviour
         // shows, then settle a frame before playback starts.
         automationPlayer.Pause();
         automationPlayer.ClearApplyCache();
-        automationPlayer.SetPlaybackTime(0f, connectAudio: false);
-        automationPanel.TrySeekPreviewTime(0f, connectAudio: false, out _);
+        automationPlayer.SetPlaybackTime(0f, restartPlaybackIfStopped: false);
+        automationPanel.TrySeekPreviewTime(0f, updateReadout: false, out _);
         yield return new WaitForEndOfFrame();
         yield return null;
         automationPlayer.ClearApplyCache();
-        automationPanel.TrySeekPreviewTime(0f, connectAudio: false, out _);
+        automationPanel.TrySeekPreviewTime(0f, updateReadout: false, out _);
     }
 
     IEnumerator PrepareImportedPlayerForPlayback()

@@ -11,6 +11,7 @@ using UnityEngine.UI;
 
 public sealed partial class ShapeAutomationPanelController : MonoBehaviour, IPointerDownHandler, IDragHandler, IPointerUpHandler
 {
+    [Serializable]
     private sealed class AiRequestBody
     {
         public string model;
@@ -18,6 +19,7 @@ public sealed partial class ShapeAutomationPanelController : MonoBehaviour, IPoi
         public double temperature;
     }
 
+    [Serializable]
     private sealed class AiMessage
     {
         public string role;
@@ -30,16 +32,19 @@ public sealed partial class ShapeAutomationPanelController : MonoBehaviour, IPoi
         }
     }
 
+    [Serializable]
     private sealed class OpenAiChatResponse
     {
         public OpenAiChoice[] choices;
     }
 
+    [Serializable]
     private sealed class OpenAiChoice
     {
         public OpenAiMessage message;
     }
 
+    [Serializable]
     private sealed class OpenAiMessage
     {
         public string content;

@@ -405,7 +405,7 @@ public sealed partial class ShapeAutomationPanelController : MonoBehaviour, IPoi
         Shape4D.Shape4DType _;
         if (!geometryManager.TryGetAutomationTargetShape(runtimeId, out _))
         {
-            ClearPendingTargetChange(applyToEditor: true);
+            ClearPendingTargetChange(clearLastKept: true);
             HideTargetChangeModal();
             UpdateReadout(string.Format("Selected object {0} is no longer available.", runtimeId));
             return;
@@ -421,7 +421,7 @@ public sealed partial class ShapeAutomationPanelController : MonoBehaviour, IPoi
 
         selectedTrackIndex = HasTracks() ? Mathf.Clamp(selectedTrackIndex, 0, currentClip.tracks.Count - 1) : -1;
         ResetCurveSelection();
-        ClearPendingTargetChange(applyToEditor: true);
+        ClearPendingTargetChange(clearLastKept: true);
         HideTargetChangeModal();
         UpdateReadout(string.Format("Automation target switched to object {0}.", runtimeId));
     }
@@ -430,7 +430,7 @@ public sealed partial class ShapeAutomationPanelController : MonoBehaviour, IPoi
     {
         int currentRuntimeId = currentClip != null ? currentClip.objectRuntimeId : -1;
         lastKeptTargetChangeSelectionRuntimeId = pendingTargetChangeSelectionRuntimeId;
-        ClearPendingTargetChange(applyToEditor: false);
+        ClearPendingTargetChange(clearLastKept: false);
         HideTargetChangeModal();
         UpdateReadout(currentRuntimeId != -1
             ? string.Format("Kept editing automation target object {0}.", currentRuntimeId)

@@ -54,8 +54,8 @@ public sealed partial class ShapeAutomationPanelController : MonoBehaviour, IPoi
             temperature = 0.1f,
             messages = new[]
             {
-                new AiChatMessage { role = "system", content = AiSystemPrompt },
-                new AiChatMessage { role = "user", content = BuildAiPlannerUserPrompt(userPrompt) }
+                new AiChatMessage { role = "system", content = BuildAiSystemPrompt() },
+                new AiChatMessage { role = "user", content = BuildAiUserPrompt(userPrompt) }
             }
         };
 
@@ -89,7 +89,7 @@ public sealed partial class ShapeAutomationPanelController : MonoBehaviour, IPoi
                 yield break;
             }
 
-            if (!TryParseAiPlan(content, out AiShapeCommandPlan plan, out error))
+            if (!TryParseAiCommandPlan(content, out AiShapeCommandPlan plan, out error))
             {
                 UpdateReadout(error);
                 yield break;

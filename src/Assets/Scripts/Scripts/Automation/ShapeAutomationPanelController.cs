@@ -142,7 +142,7 @@ public sealed partial class ShapeAutomationPanelController : MonoBehaviour, IPoi
                 targetRuntimeId,
                 seed,
                 duration,
-                sanitizeForRuntime: true,
+                replaceTargetClip: true,
                 ResolveLoopMode(command.loopMode, ShapeAutomationLoopMode.Loop),
                 out ShapeAutomationClip clip,
                 out reason))
@@ -174,7 +174,7 @@ public sealed partial class ShapeAutomationPanelController : MonoBehaviour, IPoi
                 : $"AI Automation {DateTime.Now:HHmmss}";
         string groupName = !string.IsNullOrWhiteSpace(command.groupName) ? command.groupName : "Favorites";
         string subgroupName = !string.IsNullOrWhiteSpace(command.subgroupName) ? command.subgroupName : "General";
-        SaveCurrentAutomationFavorite(presetName, groupName, subgroupName, allowOverwrite: true);
+        SaveCurrentAutomationFavorite(presetName, groupName, subgroupName);
         reason = $"Automation saved as {presetName}.";
         return true;
     }
@@ -467,7 +467,7 @@ public sealed partial class ShapeAutomationPanelController : MonoBehaviour, IPoi
         }
 
         geometryManager.RecordObjectLayoutUndoState();
-        bool restored = geometryManager.TryRestoreAmbientLayout(animate: true);
+        bool restored = geometryManager.TryRestoreAmbientLayout(true);
         if (restored)
         {
             CaptureSelectedObject();
@@ -485,7 +485,7 @@ public sealed partial class ShapeAutomationPanelController : MonoBehaviour, IPoi
             return false;
         }
 
-        bool cleared = geometryManager.ClearAmbientLayout(animate: true);
+        bool cleared = geometryManager.ClearAmbientLayout(true);
         reason = cleared ? "Ambient layout cleared." : "No saved ambient layout to clear.";
         return true;
     }
