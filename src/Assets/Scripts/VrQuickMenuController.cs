@@ -219,7 +219,7 @@ public partial class VrQuickMenuController : MonoBehaviour
         UpdateVisibilityState();
     }
 
-    public static void RecenterVisibleMenusAfterHeadsetResume(bool forceVisible)
+    public static void RecenterVisibleMenusAfterHeadsetResume(bool forceMenuVisible)
     {
         for (var i = ActiveControllers.Count - 1; i >= 0; i--)
         {
@@ -230,7 +230,7 @@ public partial class VrQuickMenuController : MonoBehaviour
                 continue;
             }
 
-            controller.RecenterAfterHeadsetResume(forceVisible);
+            controller.RecenterAfterHeadsetResume(forceMenuVisible);
         }
     }
 
