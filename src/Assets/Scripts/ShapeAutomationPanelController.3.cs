@@ -346,6 +346,30 @@ public sealed partial class ShapeAutomationPanelController : MonoBehaviour, IPoi
         curveZoomInButton = CreateRuntimeAiButton(curveRow, "BtnCurveZoomIn", "Zoom +", 76f);
         curveZoomOutButton = CreateRuntimeAiButton(curveRow, "BtnCurveZoomOut", "Zoom -", 76f);
         curveZoomFitButton = CreateRuntimeAiButton(curveRow, "BtnCurveZoomFit", "Fit", 60f);
+
+        conflictModalRoot = CreateRuntimeConfirmModal("AutomationConflictModal", out conflictModalText, out conflictContinueButton, "Continue", out conflictCancelButton, "Cancel", out conflictDontShowAgainButton);
+        targetChangeModalRoot = CreateRuntimeConfirmModal("AutomationTargetChangeModal", out targetChangeModalText, out targetChangeSwitchButton, "Switch Target", out targetChangeKeepButton, "Keep Editing", out targetChangeDontShowAgainButton);
+    }
+
+    private RectTransform CreateRuntimeConfirmModal(string name, out TMP_Text message, out Button confirm, string confirmLabel, out Button cancel, string cancelLabel, out Button dontShowAgain)
+    {
+        GameObject modalObject = new GameObject(name, typeof(RectTransform), typeof(Image), typeof(VerticalLayoutGroup));
+        RectTransform modal = modalObject.GetComponent<RectTransform>();
+        modal.SetParent(panelRoot, false);
+        modal.sizeDelta = new Vector2(760f, 220f);
+        modalObject.GetComponent<Image>().color = new Color(0.03f, 0.05f, 0.09f, 0.99f);
+        VerticalLayoutGroup layout = modalObject.GetComponent<VerticalLayoutGroup>();
+        layout.padding = new RectOffset(18, 18, 16, 16);
+        layout.spacing = 10f;
+        layout.childControlWidth = true;
+        layout.childControlHeight = true;
+        message = CreateRuntimeAiLabel(modal, name + "Text", string.Empty, 720f, 16f, TextAlignmentOptions.TopLeft);
+        message.GetComponent<LayoutElement>().preferredHeight = 120f;
+        RectTransform buttons = CreateParameterBrowserRow(modal, name + "Buttons", 40f);
+        confirm = CreateRuntimeAiButton(buttons, name + "Confirm", confirmLabel, 160f);
+        cancel = CreateRuntimeAiButton(buttons, name + "Cancel", cancelLabel, 160f);
+        dontShowAgain = CreateRuntimeAiButton(buttons, name + "DontShowAgain", "[ ] Do not show again", 220f);
+        return modal;
     }
 
     private static void BindButton(Button button, UnityAction action)
