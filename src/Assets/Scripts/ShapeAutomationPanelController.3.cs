@@ -372,15 +372,17 @@ public sealed partial class ShapeAutomationPanelController : MonoBehaviour, IPoi
         return modal;
     }
 
+    // The button runs this action only: earlier runtime listeners (such as one added when it was built) are replaced.
     private static void BindButton(Button button, UnityAction action)
     {
         if (button != null && action != null)
         {
+            button.onClick.RemoveAllListeners();
             button.onClick.AddListener(action);
         }
     }
 
-    // Controls rebuilt at runtime are bound on every pass; the same handler is never added twice.
+    // Controls rebuilt at runtime are bound on every pass; the same handler is never added twice and others stay.
     private static void BindButtonOnce(Button button, UnityAction action)
     {
         if (button == null || action == null)
