@@ -673,7 +673,8 @@ public class HandRotationController : MonoBehaviour
             return false;
         }
 
-        logicalVertex = (Vector4)IndexToVertex(index);
+        Vector4Int vertex = IndexToVertex(index);
+        logicalVertex = new Vector4(vertex.x, vertex.y, vertex.z, vertex.w);
         return true;
     }
 

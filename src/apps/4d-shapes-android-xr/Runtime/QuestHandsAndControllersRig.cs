@@ -2064,7 +2064,7 @@ public class QuestHandsAndControllersRig : MonoBehaviour
         TryRecoverPrimaryContentVisibilityAndPlacement(
             forceLoadedShapePlacement: !headsetResumeRecoveryPreserveLoadedShapePlacement,
             preserveExistingPlacement: headsetResumeRecoveryPreserveLoadedShapePlacement);
-        VrQuickMenuController.RecenterVisibleMenusAfterHeadsetResume(forceMenuVisible: headsetResumeRecoveryForceMenuVisible);
+        VrQuickMenuController.RecenterVisibleMenusAfterHeadsetResume(forceVisible: headsetResumeRecoveryForceMenuVisible);
         headsetResumePlacementRecoveryApplied = true;
         headsetResumePlacementRecoveryEndsAt = -1f;
         headsetResumeRecoveryPreserveLoadedShapePlacement = false;
