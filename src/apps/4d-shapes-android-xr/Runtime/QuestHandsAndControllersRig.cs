@@ -2064,7 +2064,7 @@ public class QuestHandsAndControllersRig : MonoBehaviour
         TryRecoverPrimaryContentVisibilityAndPlacement(
             forceLoadedShapePlacement: !headsetResumeRecoveryPreserveLoadedShapePlacement,
             preserveExistingPlacement: headsetResumeRecoveryPreserveLoadedShapePlacement);
-        VrQuickMenuController.RecenterVisibleMenusAfterHeadsetResume(forceVisible: headsetResumeRecoveryForceMenuVisible);
+        VrQuickMenuController.RecenterVisibleMenusAfterHeadsetResume(forceMenuVisible: headsetResumeRecoveryForceMenuVisible);
         headsetResumePlacementRecoveryApplied = true;
         headsetResumePlacementRecoveryEndsAt = -1f;
         headsetResumeRecoveryPreserveLoadedShapePlacement = false;
