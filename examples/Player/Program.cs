@@ -11,7 +11,7 @@ public static class Program
     {
         Host.Reset();
         Host.RunInitializeOnLoadMethods();
-        BuildScene();
+        MainScene.Build();
 
         BlockingCollection<string> lines = new BlockingCollection<string>();
         Thread reader = new Thread(() =>
@@ -56,11 +56,6 @@ public static class Program
         Application.Quit();
         Host.Step();
         return 0;
-    }
-
-    // The main scene: its objects, their components and inspector references, built in code.
-    private static void BuildScene()
-    {
     }
 
     private static bool TryParseKey(string name, out KeyCode key)

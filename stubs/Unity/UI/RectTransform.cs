@@ -293,6 +293,7 @@ namespace UnityEngine
         }
     }
 
+    [RequireComponent(typeof(RectTransform))]
     public sealed class Canvas : Behaviour
     {
         private RenderMode m_RenderMode = RenderMode.ScreenSpaceOverlay;

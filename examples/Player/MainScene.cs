@@ -1,0 +1,162 @@
+// The main scene of MineMex built in code: its objects, their components and the inspector references
+// their code reads and never finds itself. Everything else the program's own code finds or builds.
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+
+public static class MainScene
+{
+    // The sidebar holds a row with a control for each of UIManager's button, toggle, slider, input and colour picker fields.
+    private static readonly Type[] SidebarControls = { typeof(Button), typeof(Toggle), typeof(Slider), typeof(TMP_InputField), typeof(MenuColorPickerControl) };
+
+    // Objects are built inactive, wired, then woken in the order built (as a scene load wakes them).
+    // Without the licence gate the scene is the one tests see behind it.
+    public static void Build(bool withLicenseGate = true)
+    {
+        List<GameObject> roots = new List<GameObject>();
+
+        Camera camera = Root<Camera>(roots, "Main Camera");
+        camera.gameObject.tag = "MainCamera";
+        camera.transform.position = new Vector3(0f, 0f, -6f);
+        camera.gameObject.AddComponent<AudioListener>();
+        OrbitCameraController orbit = camera.gameObject.AddComponent<OrbitCameraController>();
+
+        XRRuntimeBootstrap xrBootstrap = Root<XRRuntimeBootstrap>(roots, "XRRuntimeBootstrap");
+        xrBootstrap.targetCamera = camera;
+        Root<EventSystem>(roots, "EventSystem").gameObject.AddComponent<StandaloneInputModule>();
+        Canvas canvas = Root<Canvas>(roots, "Canvas");
+        canvas.renderMode = RenderMode.ScreenSpaceOverlay;
+        canvas.gameObject.AddComponent<CanvasScaler>();
+        canvas.gameObject.AddComponent<GraphicRaycaster>();
+
+        Rotatable4DObject tesseract = Root<Rotatable4DObject>(roots, "Tesseract");
+        Rotatable4DController tesseractController = tesseract.gameObject.AddComponent<Rotatable4DController>();
+        RotationPlaneInput rotationInput = tesseract.gameObject.AddComponent<RotationPlaneInput>();
+        orbit.target = tesseract.transform;
+
+        GeometryManager geometry = Root<GeometryManager>(roots, "GeometryManager");
+        LabelManager labels = Root<LabelManager>(roots, "LabelManager");
+        OverlayManager overlay = Root<OverlayManager>(roots, "OverlayManager");
+        ThemeManager theme = Root<ThemeManager>(roots, "ThemeManager");
+        ModeManager mode = Root<ModeManager>(roots, "ModeManager");
+        ObjectRegistry registry = Root<ObjectRegistry>(roots, "ObjectRegistry");
+        TesseractChallengeManager challenge = Root<TesseractChallengeManager>(roots, "TesseractChallengeManager");
+        RuntimeDiagnosticsReporter diagnostics = Root<RuntimeDiagnosticsReporter>(roots, "RuntimeDiagnosticsReporter");
+        geometry.labelManager = labels;
+        geometry.primaryRotatable = tesseract;
+        geometry.primaryRotationInput = rotationInput;
+        rotationInput.geometryManager = geometry;
+        mode.geometryManager = geometry;
+        mode.overlayManager = overlay;
+        mode.labelManager = labels;
+
+        UIManager ui = canvas.gameObject.AddComponent<UIManager>();
+        ui.geometryManager = geometry;
+        ui.modeManager = mode;
+        ui.labelManager = labels;
+        ui.themeManager = theme;
+        ui.overlayManager = overlay;
+        ui.shadingManager = Root<ShadingManager>(roots, "ShadingManager");
+        ui.focusViewController = Root<FocusViewController>(roots, "FocusViewController");
+        ui.focusViewController.labelManager = labels;
+        ui.focusViewController.overlayManager = overlay;
+        ui.interchangeExportController = Root<InterchangeExportController>(roots, "InterchangeExportController");
+        ui.demoScenePresetController = Root<DemoScenePresetController>(roots, "DemoScenePresetController");
+        mode.uiManager = ui;
+        Root<WorkspaceHotkeyController>(roots, "WorkspaceHotkeyController").uiManager = ui;
+        Root<AccessibilityManager>(roots, "AccessibilityManager").themeManager = theme;
+        DebugOverlayController debugOverlay = Root<DebugOverlayController>(roots, "DebugOverlayController");
+        debugOverlay.modeManager = mode;
+        debugOverlay.geometryManager = geometry;
+        debugOverlay.objectRegistry = registry;
+        Root<KeybindLegendController>(roots, "KeybindLegendController");
+        Root<MinimalHUDBuilder>(roots, "MinimalHUDBuilder");
+        Root<FeedbackAudioController>(roots, "FeedbackAudioController").rotationInput = rotationInput;
+        Root<InputRemapController>(roots, "InputRemapController");
+        Root<CustomShapeUploadLab>(roots, "CustomShapeUploadLab");
+        Root<ShapeAutomationPlayer>(roots, "ShapeAutomationPlayer");
+        Root<CreatorExportController>(roots, "CreatorExportController");
+        Root<RuntimeAutomationBootstrap>(roots, "RuntimeAutomationBootstrap");
+        ChallengeReplayRecorder replay = Root<ChallengeReplayRecorder>(roots, "ChallengeReplayRecorder");
+        replay.rotationInput = rotationInput;
+        replay.playbackController = tesseractController;
+        replay.challengeManager = challenge;
+
+        // Math Lab: the workspace root holds the graphed surface; the scanner and upload lab sit beside the controller.
+        GraphWorkspaceController graphWorkspace = Root<GraphWorkspaceController>(roots, "GraphWorkspace");
+        graphWorkspace.gameObject.AddComponent<GraphEquationScanner>();
+        graphWorkspace.gameObject.AddComponent<GraphFunctionUploadLab>();
+        graphWorkspace.gameObject.AddComponent<GraphPhotoCaptureOverlay>();
+        graphWorkspace.workspaceRoot = Child<Transform>(graphWorkspace.transform, "GraphWorkspaceRoot").gameObject;
+        Child<FunctionSurfaceGrapher>(graphWorkspace.workspaceRoot.transform, "FunctionSurface");
+        ui.graphWorkspaceController = graphWorkspace;
+
+        // Screens on the canvas, each shown and hidden through its own canvas group.
+        SidebarVisibilityController sidebar = Child<SidebarVisibilityController>(canvas.transform, "Sidebar");
+        sidebar.targetGroup = sidebar.gameObject.AddComponent<CanvasGroup>();
+        foreach (FieldInfo field in typeof(UIManager).GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+        {
+            if ((field.IsPublic || field.IsDefined(typeof(SerializeField), false)) && Array.IndexOf(SidebarControls, field.FieldType) >= 0 && field.GetValue(ui) == null)
+            {
+                Transform row = Child<RectTransform>(sidebar.transform, field.Name + "_Row");
+                field.SetValue(ui, Child<RectTransform>(row, field.Name).gameObject.AddComponent(field.FieldType));
+            }
+        }
+        SettingsPanelController settings = Child<SettingsPanelController>(canvas.transform, "SettingsPanel");
+        settings.panelGroup = settings.gameObject.AddComponent<CanvasGroup>();
+        settings.rotationInput = rotationInput;
+        settings.orbitCamera = orbit;
+        settings.challengeManager = challenge;
+        FirstRunSetupController firstRun = Child<FirstRunSetupController>(canvas.transform, "FirstRunSetup");
+        firstRun.panelGroup = firstRun.gameObject.AddComponent<CanvasGroup>();
+        OnboardingOverlayController onboarding = Child<OnboardingOverlayController>(canvas.transform, "OnboardingOverlay");
+        onboarding.overlayGroup = onboarding.gameObject.AddComponent<CanvasGroup>();
+        CoursePresetMenuController courses = Child<CoursePresetMenuController>(canvas.transform, "CoursePresetMenu");
+        courses.panelGroup = courses.gameObject.AddComponent<CanvasGroup>();
+        courses.contentRoot = Child<RectTransform>(courses.transform, "Content");
+        ui.coursePresetMenuController = courses;
+        Child<ShapeSelectorOverlayController>(canvas.transform, "ShapeSelectorOverlay");
+        Child<ShapeAutomationPanelController>(canvas.transform, "ShapeAutomationPanel");
+
+        // VR: the rig, the hands and the quick menu; idle until an XR runtime is running.
+        QuestHandsAndControllersRig rig = Root<QuestHandsAndControllersRig>(roots, "QuestHandsAndControllersRig");
+        rig.primaryContentRoot = tesseract.transform;
+        Root<VrHapticsRouter>(roots, "VrHapticsRouter");
+        Root<QuestXriUiBridge>(roots, "QuestXriUiBridge");
+        Root<HandRotationController>(roots, "HandRotationController");
+        Root<ObjectManipulator>(roots, "ObjectManipulator");
+        Root<ActiveShapeManualRotationController>(roots, "ActiveShapeManualRotationController");
+        Root<GraphWorkspaceVrInteractor>(roots, "GraphWorkspaceVrInteractor");
+        Root<VrQuickMenuController>(roots, "VrQuickMenuController").runtimeDiagnosticsReporter = diagnostics;
+
+        Root<SelbeDexStartupIntro>(roots, "SelbeDexStartupIntro");
+        if (withLicenseGate)
+        {
+            Root<LicenseGateController>(roots, "LicenseGateController");
+        }
+
+        foreach (GameObject root in roots)
+        {
+            root.SetActive(true);
+        }
+    }
+
+    private static T Root<T>(List<GameObject> roots, string name) where T : Component
+    {
+        GameObject go = new GameObject(name);
+        go.SetActive(false);
+        roots.Add(go);
+        return go.AddComponent<T>();
+    }
+
+    private static T Child<T>(Transform parent, string name) where T : Component
+    {
+        GameObject go = parent is RectTransform ? new GameObject(name, typeof(RectTransform)) : new GameObject(name);
+        go.transform.SetParent(parent, false);
+        return go.AddComponent<T>();
+    }
+}

@@ -1,0 +1,81 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using TMPro;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+public class StartTests : IDisposable
+{
+    private readonly string dataDir = Path.Combine(Path.GetTempPath(), "minemex-start-" + Guid.NewGuid().ToString("N"));
+    private readonly List<string> errors = new List<string>();
+
+    public StartTests()
+    {
+        Environment.SetEnvironmentVariable("MINEMEX_DATA_DIR", dataDir);
+        Host.Reset();
+        Application.logMessageReceived += OnLog;
+    }
+
+    public void Dispose()
+    {
+        Application.logMessageReceived -= OnLog;
+        Host.Reset();
+        Environment.SetEnvironmentVariable("MINEMEX_DATA_DIR", null);
+        if (Directory.Exists(dataDir))
+        {
+            Directory.Delete(dataDir, true);
+        }
+    }
+
+    private void OnLog(string message, string stackTrace, LogType type)
+    {
+        if (type == LogType.Error || type == LogType.Exception || type == LogType.Assert)
+        {
+            errors.Add(message + "\n" + stackTrace);
+        }
+    }
+
+    [Fact]
+    public void TheStartShowsTheLockedLicenceScreenAndBlocksTheProgram()
+    {
+        Host.RunInitializeOnLoadMethods();
+        MainScene.Build();
+        Host.Frames(5);
+        Host.TapKey(KeyCode.F5);
+        Host.Frames(2);
+
+        GameObject gate = GameObject.Find("LicenseGateCanvas");
+        Assert.True(gate != null && gate.activeInHierarchy);
+        Assert.Contains(gate.GetComponentsInChildren<TMP_Text>(), text => text.text == "Activation Required");
+        GeometryManager geometry = UnityEngine.Object.FindAnyObjectByType<GeometryManager>(FindObjectsInactive.Include);
+        Assert.False(geometry.gameObject.activeInHierarchy);
+        Assert.Equal(0, geometry.GetLoadedShapeCount());
+        Assert.False(UnityEngine.Object.FindAnyObjectByType<ShapeAutomationPanelController>(FindObjectsInactive.Include).IsVisible);
+        Assert.False(UnityEngine.Object.FindAnyObjectByType<SelbeDexStartupIntro>(FindObjectsInactive.Include).IsVisible);
+    }
+
+    [Fact]
+    public void BehindTheGateTheDefaultShapeLoadsAndFramesRunWithoutErrors()
+    {
+        Host.RunInitializeOnLoadMethods();
+        MainScene.Build(withLicenseGate: false);
+        GeometryManager geometry = UnityEngine.Object.FindAnyObjectByType<GeometryManager>();
+        SelbeDexStartupIntro intro = UnityEngine.Object.FindAnyObjectByType<SelbeDexStartupIntro>();
+
+        // A first start: the safety note, then Space through the guide, which brings in the starter shape.
+        Host.Frames(300);
+        for (int step = 0; step < 10 && intro.IsVisible; step++)
+        {
+            Host.TapKey(KeyCode.Space);
+            Host.Frames(60);
+        }
+
+        Assert.False(intro.IsVisible);
+        Assert.Equal(Shape4D.Shape4DType.Tesseract, geometry.currentShape);
+        Assert.Equal(1, geometry.GetLoadedShapeCount());
+        Assert.Equal(16, geometry.GetCurrentShape().GetComponentInChildren<Rotatable4DObject>().VertexCount);
+        Assert.Empty(errors);
+    }
+}
