@@ -36,6 +36,7 @@ public static class MainScene
         Rotatable4DObject tesseract = Root<Rotatable4DObject>(roots, "Tesseract");
         Rotatable4DController tesseractController = tesseract.gameObject.AddComponent<Rotatable4DController>();
         RotationPlaneInput rotationInput = tesseract.gameObject.AddComponent<RotationPlaneInput>();
+        rotationInput.ApplyDefaultBindings();
         orbit.target = tesseract.transform;
 
         GeometryManager geometry = Root<GeometryManager>(roots, "GeometryManager");
@@ -46,6 +47,8 @@ public static class MainScene
         ObjectRegistry registry = Root<ObjectRegistry>(roots, "ObjectRegistry");
         TesseractChallengeManager challenge = Root<TesseractChallengeManager>(roots, "TesseractChallengeManager");
         RuntimeDiagnosticsReporter diagnostics = Root<RuntimeDiagnosticsReporter>(roots, "RuntimeDiagnosticsReporter");
+        challenge.playerInput = rotationInput;
+        xrBootstrap.rotationInput = rotationInput;
         geometry.labelManager = labels;
         geometry.primaryRotatable = tesseract;
         geometry.primaryRotationInput = rotationInput;
@@ -67,16 +70,17 @@ public static class MainScene
         ui.interchangeExportController = Root<InterchangeExportController>(roots, "InterchangeExportController");
         ui.demoScenePresetController = Root<DemoScenePresetController>(roots, "DemoScenePresetController");
         mode.uiManager = ui;
-        Root<WorkspaceHotkeyController>(roots, "WorkspaceHotkeyController").uiManager = ui;
+        WorkspaceHotkeyController hotkeys = Root<WorkspaceHotkeyController>(roots, "WorkspaceHotkeyController");
+        hotkeys.uiManager = ui;
         Root<AccessibilityManager>(roots, "AccessibilityManager").themeManager = theme;
         DebugOverlayController debugOverlay = Root<DebugOverlayController>(roots, "DebugOverlayController");
         debugOverlay.modeManager = mode;
         debugOverlay.geometryManager = geometry;
         debugOverlay.objectRegistry = registry;
-        Root<KeybindLegendController>(roots, "KeybindLegendController");
+        Root<KeybindLegendController>(roots, "KeybindLegendController").rotationInput = rotationInput;
         Root<MinimalHUDBuilder>(roots, "MinimalHUDBuilder");
         Root<FeedbackAudioController>(roots, "FeedbackAudioController").rotationInput = rotationInput;
-        Root<InputRemapController>(roots, "InputRemapController");
+        Root<InputRemapController>(roots, "InputRemapController").rotationInput = rotationInput;
         Root<CustomShapeUploadLab>(roots, "CustomShapeUploadLab");
         Root<ShapeAutomationPlayer>(roots, "ShapeAutomationPlayer");
         Root<CreatorExportController>(roots, "CreatorExportController");
@@ -106,6 +110,23 @@ public static class MainScene
                 field.SetValue(ui, Child<RectTransform>(row, field.Name).gameObject.AddComponent(field.FieldType));
             }
         }
+
+        // The hotkeys and the focus view work the sidebar's own controls.
+        hotkeys.vertexToggle = ui.vertexToggle;
+        hotkeys.edgeToggle = ui.edgeToggle;
+        hotkeys.faceToggle = ui.faceToggle;
+        hotkeys.numberingToggle = ui.numberingToggle;
+        hotkeys.shadingToggle = ui.shadingToggle;
+        hotkeys.highContrastToggle = ui.highContrastToggle;
+        hotkeys.psychedelicModeToggle = ui.psychedelicModeToggle;
+        hotkeys.resetButton = ui.resetButton;
+        hotkeys.selectPreviousShapeButton = ui.selectPreviousShapeButton;
+        hotkeys.selectNextShapeButton = ui.selectNextShapeButton;
+        hotkeys.demoPreviousButton = ui.demoCyclePreviousButton;
+        hotkeys.demoNextButton = ui.demoCycleNextButton;
+        hotkeys.demoApplyButton = ui.demoApplyCurrentButton;
+        ui.focusViewController.focusToggle = ui.focusViewToggle;
+
         SettingsPanelController settings = Child<SettingsPanelController>(canvas.transform, "SettingsPanel");
         settings.panelGroup = settings.gameObject.AddComponent<CanvasGroup>();
         settings.rotationInput = rotationInput;

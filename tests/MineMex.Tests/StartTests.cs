@@ -75,7 +75,13 @@ public class StartTests : IDisposable
         Assert.False(intro.IsVisible);
         Assert.Equal(Shape4D.Shape4DType.Tesseract, geometry.currentShape);
         Assert.Equal(1, geometry.GetLoadedShapeCount());
-        Assert.Equal(16, geometry.GetCurrentShape().GetComponentInChildren<Rotatable4DObject>().VertexCount);
+        Rotatable4DObject tesseract = geometry.GetCurrentShape().GetComponentInChildren<Rotatable4DObject>();
+        Assert.Equal(16, tesseract.VertexCount);
+
+        // D turns the shape in the XY plane.
+        Host.TapKey(KeyCode.D);
+        Host.Frames(2);
+        Assert.True(tesseract.CurrentRotation.m01 < -0.05f || tesseract.CurrentRotation.m01 > 0.05f);
         Assert.Empty(errors);
     }
 }

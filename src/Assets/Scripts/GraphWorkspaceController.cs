@@ -158,6 +158,7 @@ public class GraphWorkspaceController : MonoBehaviour
 
     private void SetWorkspaceActive(bool active, bool notify)
     {
+        bool wasActive = IsActive;
         IsActive = active;
 
         if (workspaceRoot != null)
@@ -167,7 +168,10 @@ public class GraphWorkspaceController : MonoBehaviour
 
         if (!active)
         {
-            RestoreGeometryVisibility();
+            if (wasActive)
+            {
+                RestoreGeometryVisibility();
+            }
             RestoreCameraTarget();
             ResumeChallengeIfNeeded();
 
