@@ -109,6 +109,7 @@ public class ActiveShapeManualRotationController : MonoBehaviour
     public bool CanManipulateCurrentShape()
     {
         return geometryManager != null &&
+               geometryManager.GetCurrentShape() != null &&
                !VrQuickMenuController.BlocksSceneInteraction &&
                geometryManager.IsShapeInteractable(geometryManager.GetCurrentShape());
     }
