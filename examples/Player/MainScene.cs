@@ -11,7 +11,10 @@ using UnityEngine.UI;
 public static class MainScene
 {
     // The sidebar holds a row with a control for each of UIManager's button, toggle, slider, input and colour picker fields.
-    private static readonly Type[] SidebarControls = { typeof(Button), typeof(Toggle), typeof(Slider), typeof(TMP_InputField), typeof(MenuColorPickerControl) };
+    private static readonly Type[] SidebarControls =
+    {
+        typeof(Button), typeof(Toggle), typeof(Slider), typeof(TMP_InputField), typeof(MenuColorPickerControl)
+    };
 
     // Objects are built inactive, wired, then woken in the order built (as a scene load wakes them).
     // Without the licence gate the scene is the one tests see behind it.
@@ -104,14 +107,15 @@ public static class MainScene
         sidebar.targetGroup = sidebar.gameObject.AddComponent<CanvasGroup>();
         foreach (FieldInfo field in typeof(UIManager).GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
         {
-            if ((field.IsPublic || field.IsDefined(typeof(SerializeField), false)) && Array.IndexOf(SidebarControls, field.FieldType) >= 0 && field.GetValue(ui) == null)
+            bool serialized = field.IsPublic || field.IsDefined(typeof(SerializeField), false);
+            if (serialized && Array.IndexOf(SidebarControls, field.FieldType) >= 0 && field.GetValue(ui) == null)
             {
                 Transform row = Child<RectTransform>(sidebar.transform, field.Name + "_Row");
                 field.SetValue(ui, Child<RectTransform>(row, field.Name).gameObject.AddComponent(field.FieldType));
             }
         }
 
-        // The hotkeys and the focus view work the sidebar's own controls.
+        // The hotkeys and the focus view work the sidebar's own controls; the trail dial starts at the default lifetime.
         hotkeys.vertexToggle = ui.vertexToggle;
         hotkeys.edgeToggle = ui.edgeToggle;
         hotkeys.faceToggle = ui.faceToggle;
@@ -126,6 +130,7 @@ public static class MainScene
         hotkeys.demoNextButton = ui.demoCycleNextButton;
         hotkeys.demoApplyButton = ui.demoApplyCurrentButton;
         ui.focusViewController.focusToggle = ui.focusViewToggle;
+        ui.vertexTrailLifetimeDial.value = GeometryManager.DefaultVertexTrailLifetimeSeconds;
 
         SettingsPanelController settings = Child<SettingsPanelController>(canvas.transform, "SettingsPanel");
         settings.panelGroup = settings.gameObject.AddComponent<CanvasGroup>();
