@@ -31,7 +31,7 @@ public static class MainScene
         XRRuntimeBootstrap xrBootstrap = Root<XRRuntimeBootstrap>(roots, "XRRuntimeBootstrap");
         xrBootstrap.targetCamera = camera;
         Root<EventSystem>(roots, "EventSystem").gameObject.AddComponent<StandaloneInputModule>();
-        Canvas canvas = Root<Canvas>(roots, "Canvas");
+        Canvas canvas = Root<Canvas>(roots, "FeatureMenu");
         canvas.renderMode = RenderMode.ScreenSpaceOverlay;
         canvas.gameObject.AddComponent<CanvasScaler>();
         canvas.gameObject.AddComponent<GraphicRaycaster>();
@@ -60,6 +60,33 @@ public static class MainScene
         mode.overlayManager = overlay;
         mode.labelManager = labels;
 
+        // The materials, prefabs (kept in an inactive holder) and overlay layer the visual managers are given in the inspector.
+        theme.highContrastTheme = new Material(Shader.Find("Unlit/Color")) { name = "HighContrast", color = Color.white };
+        theme.colorThemes = new[]
+        {
+            new Material(Shader.Find("Standard")) { name = "ThemeCool", color = new Color(0.3f, 0.75f, 1f, 1f) },
+            new Material(Shader.Find("Standard")) { name = "ThemeWarm", color = new Color(1f, 0.6f, 0.25f, 1f) },
+            new Material(Shader.Find("Standard")) { name = "ThemeMono", color = new Color(0.85f, 0.85f, 0.85f, 1f) }
+        };
+        GameObject prefabs = new GameObject("Prefabs");
+        prefabs.SetActive(false);
+        GameObject vertexLabel = Child<TextMeshPro>(prefabs.transform, "VertexLabel").gameObject;
+        labels.labelGroups.Add(new LabelGroup { labelType = LabelType.Vertex, labelPrefab = vertexLabel });
+        Slice4DVisualizer sliceMarkers = Root<Slice4DVisualizer>(roots, "WSliceMarkers");
+        sliceMarkers.sourceObject = tesseract;
+        sliceMarkers.sourceController = tesseractController;
+        overlay.RegisterOverlay(sliceMarkers.gameObject);
+
+        // The hyperbolic point cloud with its depth colours and geodesics; R draws a new one.
+        HyperbolicManager hyperbolic = Root<HyperbolicManager>(roots, "HyperbolicManager");
+        hyperbolic.pointPrefab = GameObject.CreatePrimitive(PrimitiveType.Sphere);
+        hyperbolic.pointPrefab.transform.SetParent(prefabs.transform, false);
+        hyperbolic.depthColor = new Gradient();
+        hyperbolic.depthColor.SetKeys(
+            new[] { new GradientColorKey(new Color(0.15f, 0.3f, 1f, 1f), 0f), new GradientColorKey(new Color(1f, 0.35f, 0.8f, 1f), 1f) },
+            new[] { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) });
+        hyperbolic.geodesicMaterial = new Material(Shader.Find("Sprites/Default")) { name = "Geodesic" };
+
         UIManager ui = canvas.gameObject.AddComponent<UIManager>();
         ui.geometryManager = geometry;
         ui.modeManager = mode;
@@ -67,6 +94,7 @@ public static class MainScene
         ui.themeManager = theme;
         ui.overlayManager = overlay;
         ui.shadingManager = Root<ShadingManager>(roots, "ShadingManager");
+        ui.shadingManager.smoothShadingMaterial = new Material(Shader.Find("Standard")) { name = "SmoothShading" };
         ui.focusViewController = Root<FocusViewController>(roots, "FocusViewController");
         ui.focusViewController.labelManager = labels;
         ui.focusViewController.overlayManager = overlay;
@@ -115,7 +143,8 @@ public static class MainScene
             }
         }
 
-        // The hotkeys and the focus view work the sidebar's own controls; the trail dial starts at the default lifetime.
+        // The hotkeys and the focus view work the sidebar's own controls; the trail dial starts at the default lifetime,
+        // the size, thickness and curvature dials span their multipliers' ranges at 1x.
         hotkeys.vertexToggle = ui.vertexToggle;
         hotkeys.edgeToggle = ui.edgeToggle;
         hotkeys.faceToggle = ui.faceToggle;
@@ -131,6 +160,9 @@ public static class MainScene
         hotkeys.demoApplyButton = ui.demoApplyCurrentButton;
         ui.focusViewController.focusToggle = ui.focusViewToggle;
         ui.vertexTrailLifetimeDial.value = GeometryManager.DefaultVertexTrailLifetimeSeconds;
+        Dial(ui.vertexSizeDial, GeometryManager.MinVertexSizeMultiplier, 1.5f);
+        Dial(ui.edgeThicknessDial, 0.02f, 2f);
+        Dial(ui.hyperbolicCurvatureDial, 0.1f, 3f);
 
         SettingsPanelController settings = Child<SettingsPanelController>(canvas.transform, "SettingsPanel");
         settings.panelGroup = settings.gameObject.AddComponent<CanvasGroup>();
@@ -169,6 +201,13 @@ public static class MainScene
         {
             root.SetActive(true);
         }
+    }
+
+    private static void Dial(Slider dial, float min, float max)
+    {
+        dial.minValue = min;
+        dial.maxValue = max;
+        dial.value = 1f;
     }
 
     private static T Root<T>(List<GameObject> roots, string name) where T : Component

@@ -295,7 +295,7 @@ public class SurfaceTextureLibrary : MonoBehaviour
 
     private string ResolveDownloadFileName(string url)
     {
-        string name = Uri.TryCreate(url.Trim(), UriKind.Absolute, out Uri uri) ? Path.GetFileName(uri.AbsolutePath) : string.Empty;
+        string name = Uri.TryCreate(url.Trim(), UriKind.Absolute, out Uri uri) ? Path.GetFileName(Uri.UnescapeDataString(uri.AbsolutePath)) : string.Empty;
         name = new string(name.Where(c => Array.IndexOf(Path.GetInvalidFileNameChars(), c) < 0).ToArray());
         if (string.IsNullOrWhiteSpace(Path.GetFileNameWithoutExtension(name)))
         {

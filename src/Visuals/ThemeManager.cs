@@ -63,11 +63,16 @@ public class ThemeManager : MonoBehaviour
 
     public void SetHighContrast(bool enabled)
     {
+        bool wasEnabled = highContrastEnabled;
         highContrastEnabled = enabled;
 
         if (!enabled)
         {
-            RestoreOriginalMaterials();
+            if (wasEnabled)
+            {
+                RestoreOriginalMaterials();
+                originalMaterials.Clear();
+            }
             return;
         }
 

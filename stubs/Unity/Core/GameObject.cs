@@ -358,6 +358,7 @@ namespace UnityEngine
                 }
             }
 
+            go.GetComponent<Renderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "Default-Material" };
             return go;
         }
     }
