@@ -38,6 +38,7 @@ public static class MainScene
 
         Rotatable4DObject tesseract = Root<Rotatable4DObject>(roots, "Tesseract");
         Rotatable4DController tesseractController = tesseract.gameObject.AddComponent<Rotatable4DController>();
+        tesseractController.rotatableTarget = tesseract;
         RotationPlaneInput rotationInput = tesseract.gameObject.AddComponent<RotationPlaneInput>();
         rotationInput.ApplyDefaultBindings();
         orbit.target = tesseract.transform;

@@ -106,7 +106,11 @@ public partial class GeometryManager : MonoBehaviour
             ChallengeReplayRecorder recorder = recorders[i];
             if (recorder != null && recorder.rotationInput == oldInput)
             {
+                // Re-enabling moves the recorder's rotation listener onto the new input.
+                bool recorderEnabled = recorder.enabled;
+                recorder.enabled = false;
                 recorder.rotationInput = newInput;
+                recorder.enabled = recorderEnabled;
             }
         }
 

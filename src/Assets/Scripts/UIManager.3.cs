@@ -586,7 +586,7 @@ public partial class UIManager : MonoBehaviour
             return;
         }
 
-        geometryManager.LoadShape(geometryManager.currentShape);
+        geometryManager.LoadShapeReplacingCurrent(geometryManager.currentShape);
         Debug.Log("UIManager: Reset triggered");
     }
 

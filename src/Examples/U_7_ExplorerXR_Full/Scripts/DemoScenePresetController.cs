@@ -127,7 +127,6 @@ public class DemoScenePresetController : MonoBehaviour {
         geometryManager.SetDuocylinderSurfaceContinuity(preset.duocylinderMeshContinuity);
         geometryManager.SetDuocylinderColorContinuity(preset.duocylinderColorContinuity);
         geometryManager.SetPsychedelicMode(preset.psychedelicMode);
-        geometryManager.SetSelectedShapeAutoRotation(preset.autoRotate);
 
         if (modeManager != null) {
             if (preset.modeOverride == DemoInteractionMode.Manipulate) {
@@ -136,6 +135,7 @@ public class DemoScenePresetController : MonoBehaviour {
                 modeManager.SetMode(InteractionMode.Explore);
             }
         }
+        geometryManager.SetSelectedShapeAutoRotation(preset.autoRotate);
 
         string title = string.IsNullOrWhiteSpace(preset.title) ? $"Demo {currentPresetIndex + 1}" : preset.title.Trim();
         string subtitle = string.IsNullOrWhiteSpace(preset.subtitle) ? string.Empty : $": {preset.subtitle.Trim()}";
