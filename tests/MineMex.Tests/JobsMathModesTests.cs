@@ -1,0 +1,313 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using MineMex.Servers;
+using UnityEngine;
+using UnityEngine.StandIn;
+using UnityEngine.UI;
+using Xunit;
+
+// Math Lab, course presets, modes and demo scenes, challenge and replay, through the main scene behind the licence gate
+// as a returning user sees it (intro and onboarding seen, the starter tesseract loaded).
+public class JobsMathModesTests : IDisposable
+{
+    private readonly string dataDir = Path.Combine(Path.GetTempPath(), "minemex-mathmodes-" + Guid.NewGuid().ToString("N"));
+    private readonly List<string> messages = new List<string>();
+    private readonly List<string> errors = new List<string>();
+    private readonly UIManager ui;
+    private readonly GeometryManager geometry;
+    private readonly GraphWorkspaceController lab;
+
+    public JobsMathModesTests()
+    {
+        Environment.SetEnvironmentVariable("MINEMEX_DATA_DIR", dataDir);
+        Environment.SetEnvironmentVariable("MINEMEX_LLM_VISION_ENDPOINT", null);
+        Host.Reset();
+        GameEventBus.ResetForTests();
+        GameEventBus.MessageRequested += messages.Add;
+        Application.logMessageReceived += OnLog;
+        PlayerPrefs.SetInt("SelbeDexStartupIntroSeen", 1);
+        PlayerPrefs.SetInt("OnboardingSeen", 1);
+        Host.RunInitializeOnLoadMethods();
+        MainScene.Build(withLicenseGate: false);
+        Host.Frames(5);
+        ui = Find<UIManager>();
+        geometry = Find<GeometryManager>();
+        lab = Find<GraphWorkspaceController>();
+    }
+
+    public void Dispose()
+    {
+        Application.logMessageReceived -= OnLog;
+        Host.Reset();
+        GameEventBus.ResetForTests();
+        Environment.SetEnvironmentVariable("MINEMEX_DATA_DIR", null);
+        if (Directory.Exists(dataDir))
+        {
+            Directory.Delete(dataDir, true);
+        }
+    }
+
+    private void OnLog(string message, string stackTrace, LogType type)
+    {
+        messages.Add(message);
+        if (type == LogType.Error || type == LogType.Exception || type == LogType.Assert)
+        {
+            errors.Add(message + "\n" + stackTrace);
+        }
+    }
+
+    private static T Find<T>() where T : UnityEngine.Object
+    {
+        return UnityEngine.Object.FindAnyObjectByType<T>(FindObjectsInactive.Include);
+    }
+
+    private static void Tap(KeyCode key, int frames = 2)
+    {
+        Host.TapKey(key);
+        Host.Frames(frames);
+    }
+
+    private void AssertSurfaceIs(Func<float, float, float> f)
+    {
+        Mesh mesh = lab.grapher.GetComponent<MeshFilter>().sharedMesh;
+        Assert.Equal(lab.grapher.resolution * lab.grapher.resolution, mesh.vertexCount);
+        Assert.All(mesh.vertices, v => Assert.Equal(f(v.x, v.z) * lab.grapher.verticalScale, v.y, 3));
+    }
+
+    private Rotatable4DController ShapeController()
+    {
+        return geometry.GetCurrentInputController();
+    }
+
+    private void WaitFor(Func<bool> done)
+    {
+        for (int i = 0; i < 400 && !done(); i++)
+        {
+            Host.Step();
+            Thread.Sleep(5);
+        }
+    }
+
+    [Fact]
+    public void MathLabGraphsPresetsTypedExpressionsAndFunctionFilesFromTheSidebar()
+    {
+        Assert.True(geometry.GetSelectedShapeFacesVisible());
+        ui.graphWorkspaceToggleButton.onClick.Invoke();
+        Host.Frames(2);
+        Assert.True(lab.IsActive && lab.workspaceRoot.activeInHierarchy);
+        Assert.False(geometry.GetSelectedShapeFacesVisible());
+
+        ui.graphFunctionSaddleButton.onClick.Invoke();
+        AssertSurfaceIs((x, y) => 0.15f * (x * x - y * y));
+
+        ui.graphCustomExpressionInput.text = "z = x*y - cos(y)";
+        ui.graphApplyCustomExpressionButton.onClick.Invoke();
+        Assert.Equal(GraphFunctionType.CustomEquation, lab.grapher.functionType);
+        AssertSurfaceIs((x, y) => x * y - Mathf.Cos(y));
+
+        ui.graphCustomExpressionInput.text = "z = x*(y";
+        ui.graphApplyCustomExpressionButton.onClick.Invoke();
+        Assert.Contains(messages, m => m.StartsWith("Function refused"));
+        AssertSurfaceIs((x, y) => x * y - Mathf.Cos(y));
+
+        File.WriteAllText(Path.Combine(lab.EnsureAndGetFunctionUploadFolderPath(), "bowl.txt"), "z = 0.1*(x^2 + y^2)");
+        ui.graphImportLatestFunctionButton.onClick.Invoke();
+        AssertSurfaceIs((x, y) => 0.1f * (x * x + y * y));
+
+        ui.graphWorkspaceToggleButton.onClick.Invoke();
+        Host.Frames(2);
+        Assert.False(lab.IsActive || lab.workspaceRoot.activeInHierarchy);
+        Assert.True(geometry.GetSelectedShapeFacesVisible());
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void PhotoFrameFromTheLabIsScannedByTheConfiguredVisionServiceAndOtherProviderModesQueueIt()
+    {
+        using StandInServer server = StandInServer.Start(0, new StandInServerOptions { VisionAnswer = "z = x^2 + y" });
+        ui.graphLlmEndpointInput.text = server.BaseUrl + "v1";
+        ui.graphApplyLlmConfigButton.onClick.Invoke();
+        ui.graphWorkspaceToggleButton.onClick.Invoke();
+
+        Tap(KeyCode.F9);
+        Assert.True(lab.photoCaptureOverlay.IsOverlayActive);
+        Tap(KeyCode.F10);
+        WaitFor(() => lab.grapher.functionType == GraphFunctionType.CustomEquation);
+        Assert.False(lab.photoCaptureOverlay.IsOverlayActive);
+        Assert.Single(Directory.GetFiles(lab.equationScanner.EnsureAndGetScanFolderPath(), "photo_*.png"));
+        AssertSurfaceIs((x, y) => x * x + y);
+        Assert.Contains(messages, m => m.StartsWith("Equation scanned from photo_") && m.EndsWith("z=x^2+y"));
+
+        // Auto -> LlmVision -> RemoteOcr: only the OCR service is asked, and it has no endpoint.
+        ui.graphCycleScanProviderButton.onClick.Invoke();
+        ui.graphCycleScanProviderButton.onClick.Invoke();
+        Assert.Equal(EquationScanProviderMode.RemoteOcr, lab.equationScanner.providerMode);
+        ui.graphScanLatestButton.onClick.Invoke();
+        Host.Frames(2);
+        Assert.Contains(messages, m => m.Contains("queued for retry (1 queued): RemoteOcr: no OCR endpoint configured"));
+        ui.graphClearFailedScansButton.onClick.Invoke();
+        Assert.Contains("Cleared 1 queued equation scan(s).", messages);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void F4CoursePresetsGraphTheChosenProblemAndSearchFiltersThem()
+    {
+        CoursePresetMenuController menu = Find<CoursePresetMenuController>();
+        Tap(KeyCode.F4);
+        Assert.True(menu.IsVisible && menu.panelGroup.interactable);
+
+        Transform calc3 = menu.contentRoot.Find("Section_calc3");
+        Button saddle = calc3.Find("Body/Preset_Saddle").GetComponent<Button>();
+        Assert.False(saddle.gameObject.activeInHierarchy);
+        calc3.Find("HeaderButton").GetComponent<Button>().onClick.Invoke();
+        Assert.True(saddle.gameObject.activeInHierarchy);
+        saddle.onClick.Invoke();
+        Assert.Equal("x^2-y^2", lab.grapher.customExpression);
+        AssertSurfaceIs((x, y) => x * x - y * y);
+        Assert.Contains("Preset applied: Calculus III / Saddle", messages);
+
+        // The search keeps the matching presets (and the recent one when it matches); nothing matching shows a card.
+        InputField search = menu.contentRoot.GetComponentInChildren<InputField>();
+        search.onEndEdit.Invoke("modulus");
+        Host.Frames(1);
+        string[] shown = menu.contentRoot.GetComponentsInChildren<Button>().Select(b => b.name).Where(n => n.StartsWith("Preset_")).ToArray();
+        Assert.Equal(new[] { "Preset_|z|Modulus" }, shown);
+        menu.contentRoot.GetComponentInChildren<InputField>().onEndEdit.Invoke("saddle");
+        Host.Frames(1);
+        Assert.NotNull(menu.contentRoot.Find("Section_Recent/Body/Preset_Saddle"));
+        menu.contentRoot.GetComponentInChildren<InputField>().onEndEdit.Invoke("no such problem");
+        Host.Frames(1);
+        Assert.NotNull(menu.contentRoot.Find("NoResultsCard"));
+
+        menu.contentRoot.Find("ResetDefaultCard/ResetDefaultButton").GetComponent<Button>().onClick.Invoke();
+        Assert.True(lab.IsActive);
+        Assert.Equal(GraphFunctionType.SineCosine, lab.grapher.functionType);
+        Tap(KeyCode.F4);
+        Assert.False(menu.IsVisible || menu.panelGroup.blocksRaycasts);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void NumberKeysSwitchModesDiceRollsSpaceReloadsAndCommaPeriodLoadDemoScenes()
+    {
+        ModeManager mode = Find<ModeManager>();
+        Tap(KeyCode.Alpha4);
+        Assert.Equal(InteractionMode.AutoRotate, mode.currentMode);
+        Assert.True(geometry.GetSelectedShapeAutoRotation());
+        Tap(KeyCode.Alpha2);
+        Assert.Equal(InteractionMode.Manipulate, mode.currentMode);
+        Assert.False(geometry.GetSelectedShapeAutoRotation());
+
+        // The dice rolls one of the tesseract's 8 cubes and nudges the shape in 4D.
+        Tap(KeyCode.Alpha3);
+        Assert.Equal(InteractionMode.Dice, mode.currentMode);
+        Assert.Contains(messages, m => System.Text.RegularExpressions.Regex.IsMatch(m, @"^Rolled cube: [0-7] \([XYZW][+-]\)$"));
+        Assert.NotEqual(Matrix4x4.identity, ShapeController().CurrentRotation);
+        Tap(KeyCode.Alpha5);
+        Assert.Equal(InteractionMode.Highlight, mode.currentMode);
+        Tap(KeyCode.Alpha1);
+        Assert.Equal(InteractionMode.Explore, mode.currentMode);
+
+        // Space reloads the current shape, which undoes its rotation.
+        Tap(KeyCode.Space);
+        Assert.Equal(1, geometry.GetLoadedShapeCount());
+        Assert.Equal(Matrix4x4.identity, ShapeController().CurrentRotation);
+
+        // Comma steps back to the last demo, period on to the first (wrapping), each in its space, mode and motion.
+        Tap(KeyCode.Comma);
+        Assert.Contains("Demo loaded [4/4] Tesseract Baseline: Reference scene for controls", messages);
+        Assert.Equal(InteractionMode.Manipulate, mode.currentMode);
+        Assert.False(geometry.GetSelectedShapeAutoRotation());
+        Tap(KeyCode.Period);
+        Assert.Contains("Demo loaded [1/4] Hyperbolic Flow Gallery: Twisted torus in curved space", messages);
+        Assert.Equal(Shape4D.Shape4DType.TwistedTorus4D, geometry.currentShape);
+        Assert.Equal(Shape4D.GeometrySpaceType.Hyperbolic3D_Poincare, geometry.currentSpace);
+        Assert.Equal(1, geometry.GetLoadedShapeCount());
+        Assert.Equal(InteractionMode.Explore, mode.currentMode);
+        Assert.True(geometry.GetSelectedShapeAutoRotation());
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void ChallengeRecordsTheRotationKeysAndSavesTheReplayWhenTimeRunsOut()
+    {
+        TesseractChallengeManager challenge = Find<TesseractChallengeManager>();
+        ChallengeReplayRecorder recorder = Find<ChallengeReplayRecorder>();
+        challenge.settingsConfig.normal.timeLimitSeconds = 1f;
+        Tap(KeyCode.Y);
+        Assert.Equal(ChallengeState.Playing, challenge.State);
+        Tap(KeyCode.D);
+        Tap(KeyCode.I);
+        Matrix4x4 played = ShapeController().CurrentRotation;
+        Host.Frames(70);
+        Assert.Equal(ChallengeState.Failed, challenge.State);
+
+        string folder = Path.Combine(dataDir, "replays");
+        string saved = Directory.GetFiles(folder, "replay_*.json").Single();
+        Assert.Equal(File.ReadAllText(saved), File.ReadAllText(Path.Combine(folder, "latest_replay.json")));
+        ChallengeReplayData replay = JsonUtility.FromJson<ChallengeReplayData>(File.ReadAllText(saved));
+        Assert.Equal(challenge.ActiveSeed, replay.seed);
+        Assert.False(replay.won);
+        Assert.Equal(new[] { RotationPlane4D.XY, RotationPlane4D.YW }, replay.steps.Select(s => s.plane));
+
+        // Played back, the replay turns its controller to the orientation the player reached.
+        Assert.True(recorder.LoadLatestReplay());
+        recorder.PlayLastReplay();
+        Host.Frames(10);
+        Assert.False(recorder.IsPlayingBack);
+        Assert.Equal(played, recorder.playbackController.CurrentRotation);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void ChallengePausesPracticesAndIsWonByMatchingTheTargetOrientation()
+    {
+        TesseractChallengeManager challenge = Find<TesseractChallengeManager>();
+        challenge.settingsConfig.normal.timeLimitSeconds = 1f;
+        challenge.settingsConfig.normal.targetSteps = 1;
+        challenge.settingsConfig.normal.targetStepAngleRadians = 0.6f;
+        Tap(KeyCode.Y);
+        int seed = challenge.ActiveSeed;
+
+        // Paused, the rotation keys do nothing; practice restarts the same target without a time limit.
+        Tap(KeyCode.B);
+        Assert.Equal(ChallengeState.Paused, challenge.State);
+        Tap(KeyCode.D);
+        Assert.Equal(Matrix4x4.identity, ShapeController().CurrentRotation);
+        Tap(KeyCode.B);
+        Tap(KeyCode.T);
+        Assert.Equal(ChallengeState.Playing, challenge.State);
+        Assert.Equal(seed, challenge.ActiveSeed);
+        Host.Frames(80);
+        Tap(KeyCode.T);
+
+        // The target is one 0.6 rad step in some plane: Y retries the same seed until taps of one key come near enough.
+        KeyCode[] keys = { KeyCode.A, KeyCode.D, KeyCode.S, KeyCode.W, KeyCode.J, KeyCode.L, KeyCode.Q, KeyCode.E, KeyCode.K, KeyCode.I, KeyCode.U, KeyCode.O };
+        foreach (KeyCode key in keys)
+        {
+            Tap(KeyCode.Y);
+            for (int i = 0; i < 5 && challenge.State == ChallengeState.Playing; i++)
+            {
+                Tap(key);
+            }
+
+            if (challenge.State == ChallengeState.Won)
+            {
+                break;
+            }
+        }
+
+        Assert.Equal(ChallengeState.Won, challenge.State);
+        Assert.Equal(seed, challenge.ActiveSeed);
+        Assert.True(PlayerPrefs.GetFloat("Challenge.BestScore.Normal", 0f) > 1000f);
+        Assert.Equal(1, ProgressionUnlockService.GetTotalWins());
+        ChallengeReplayData replay = JsonUtility.FromJson<ChallengeReplayData>(File.ReadAllText(Path.Combine(dataDir, "replays", "latest_replay.json")));
+        Assert.True(replay.won);
+        Assert.Equal(4, replay.steps.Count);
+        Assert.Empty(errors);
+    }
+}
