@@ -333,6 +333,11 @@ public sealed partial class ShapeAutomationPanelController : MonoBehaviour, IPoi
         loopPingPongButton = CreateRuntimeAiButton(transportRow, "BtnLoopPingPong", "Ping-Pong", 100f);
         loopHoldButton = CreateRuntimeAiButton(transportRow, "BtnLoopHold", "Hold", 80f);
 
+        RectTransform voiceRow = CreateParameterBrowserRow(core, "AutomationVoiceRow", 36f);
+        voiceCommandInput = CreateRuntimeAiInput(voiceRow, "InputVoiceCommand", "Voice command JSON", string.Empty, 1000f, false);
+        previewVoiceCommandButton = CreateRuntimeAiButton(voiceRow, "BtnPreviewVoiceCommand", "Preview", 100f);
+        applyVoiceCommandButton = CreateRuntimeAiButton(voiceRow, "BtnApplyVoiceCommand", "Apply", 90f);
+
         RectTransform curveRow = CreateParameterBrowserRow(core, "AutomationCurveRow", 36f);
         linearCurveButton = CreateRuntimeAiButton(curveRow, "BtnCurveLinear", "Linear", 76f);
         sineCurveButton = CreateRuntimeAiButton(curveRow, "BtnCurveSine", "Sine", 70f);

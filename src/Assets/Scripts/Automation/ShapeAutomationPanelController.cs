@@ -784,28 +784,28 @@ public sealed partial class ShapeAutomationPanelController : MonoBehaviour, IPoi
         }
 
         List<ShapeAutomationClip> oldClips = CloneClips(automationPlayer.clips);
-        if (string.Equals(command.action, "play", StringComparison.Ordinal))
+        if (string.Equals(command.action, "play", StringComparison.OrdinalIgnoreCase))
         {
             Play();
             reason = "Voice command applied: play.";
             return true;
         }
 
-        if (string.Equals(command.action, "pause", StringComparison.Ordinal))
+        if (string.Equals(command.action, "pause", StringComparison.OrdinalIgnoreCase))
         {
             Pause();
             reason = "Voice command applied: pause.";
             return true;
         }
 
-        if (string.Equals(command.action, "stop", StringComparison.Ordinal))
+        if (string.Equals(command.action, "stop", StringComparison.OrdinalIgnoreCase))
         {
             Stop();
             reason = "Voice command applied: stop.";
             return true;
         }
 
-        int targetRuntimeId = string.Equals(command.target, "object_runtime", StringComparison.Ordinal)
+        int targetRuntimeId = string.Equals(command.target, "object_runtime", StringComparison.OrdinalIgnoreCase)
             ? command.objectRuntimeId
             : ResolveAutomationEditTargetRuntimeId();
         if (!TryAddTrackForTarget(
