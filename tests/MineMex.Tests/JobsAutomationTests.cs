@@ -364,4 +364,21 @@ public class JobsAutomationTests : IDisposable
         Assert.True(player.IsPlaying);
         Assert.Equal(1f, player.GetPlaybackTimeSeconds(), 2);
     }
+
+    [Fact]
+    public void TrailerFlagWithoutAnAutomationFilePlaysNothingAndSaysSo()
+    {
+        string directory = ShapeAutomationExporter.ResolveDefaultExportDirectory();
+        Directory.CreateDirectory(directory);
+        File.WriteAllText(Path.Combine(directory, RuntimeAutomationBootstrap.WelsatecTrailerFlagFileName), string.Empty);
+
+        Host.RunInitializeOnLoadMethods();
+        MainScene.Build(withLicenseGate: false);
+        Host.Frames(30);
+
+        Assert.Contains("Warning: No automation .json or .csv files found in " + directory + ".", log);
+        ShapeAutomationPlayer player = UnityEngine.Object.FindAnyObjectByType<ShapeAutomationPlayer>();
+        Assert.False(player.IsPlaying);
+        Assert.All(player.clips, clip => Assert.Empty(clip.tracks));
+    }
 }
