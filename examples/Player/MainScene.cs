@@ -133,6 +133,19 @@ public static class MainScene
         ui.focusViewController.focusToggle = ui.focusViewToggle;
         ui.vertexTrailLifetimeDial.value = GeometryManager.DefaultVertexTrailLifetimeSeconds;
 
+        // The shape dials span the values GeometryManager takes for them.
+        Span(ui.shapeScaleDial, 0.35f, 2.5f, false);
+        Span(ui.duoprismSidesADial, 3f, 24f, true);
+        Span(ui.duoprismSidesBDial, 3f, 24f, true);
+        Span(ui.honeycombExtentDial, 1f, 3f, true);
+        Span(ui.honeycombSpacingDial, GeometryManager.MinHoneycombSpacing, 5f, false);
+        Span(ui.sdfSliceWDial, -1.5f, 1.5f, false);
+        Span(ui.sdfSliceThicknessDial, 0.035f, 0.36f, false);
+        Span(ui.sdfGridResolutionDial, 6f, 20f, true);
+        Span(ui.sdfFractalIterationsDial, SdfAuthoringSettings4D.MinFractalIterations, SdfAuthoringSettings4D.MaxFractalIterations, true);
+        Span(ui.sdfFractalBailoutDial, SdfAuthoringSettings4D.MinFractalBailout, SdfAuthoringSettings4D.MaxFractalBailout, false);
+        Span(ui.sdfCsgBlendDial, SdfAuthoringSettings4D.MinCsgBlend, SdfAuthoringSettings4D.MaxCsgBlend, false);
+
         SettingsPanelController settings = Child<SettingsPanelController>(canvas.transform, "SettingsPanel");
         settings.panelGroup = settings.gameObject.AddComponent<CanvasGroup>();
         settings.rotationInput = rotationInput;
@@ -170,6 +183,13 @@ public static class MainScene
         {
             root.SetActive(true);
         }
+    }
+
+    private static void Span(Slider dial, float min, float max, bool wholeNumbers)
+    {
+        dial.minValue = min;
+        dial.maxValue = max;
+        dial.wholeNumbers = wholeNumbers;
     }
 
     private static T Root<T>(List<GameObject> roots, string name) where T : Component
