@@ -38,6 +38,7 @@ public static class MainScene
 
         Rotatable4DObject tesseract = Root<Rotatable4DObject>(roots, "Tesseract");
         Rotatable4DController tesseractController = tesseract.gameObject.AddComponent<Rotatable4DController>();
+        tesseractController.rotatableTarget = tesseract;
         RotationPlaneInput rotationInput = tesseract.gameObject.AddComponent<RotationPlaneInput>();
         rotationInput.ApplyDefaultBindings();
         orbit.target = tesseract.transform;
@@ -143,8 +144,7 @@ public static class MainScene
             }
         }
 
-        // The hotkeys and the focus view work the sidebar's own controls; the trail dial starts at the default lifetime,
-        // the size, thickness and curvature dials span their multipliers' ranges at 1x.
+        // The hotkeys and the focus view work the sidebar's own controls; the trail dial starts at the default lifetime.
         hotkeys.vertexToggle = ui.vertexToggle;
         hotkeys.edgeToggle = ui.edgeToggle;
         hotkeys.faceToggle = ui.faceToggle;
@@ -160,9 +160,25 @@ public static class MainScene
         hotkeys.demoApplyButton = ui.demoApplyCurrentButton;
         ui.focusViewController.focusToggle = ui.focusViewToggle;
         ui.vertexTrailLifetimeDial.value = GeometryManager.DefaultVertexTrailLifetimeSeconds;
-        Dial(ui.vertexSizeDial, GeometryManager.MinVertexSizeMultiplier, 1.5f);
-        Dial(ui.edgeThicknessDial, 0.02f, 2f);
-        Dial(ui.hyperbolicCurvatureDial, 0.1f, 3f);
+
+        // The shape dials span the values GeometryManager takes for them.
+        Span(ui.shapeScaleDial, 0.35f, 2.5f, false);
+        Span(ui.duoprismSidesADial, 3f, 24f, true);
+        Span(ui.duoprismSidesBDial, 3f, 24f, true);
+        Span(ui.honeycombExtentDial, 1f, 3f, true);
+        Span(ui.honeycombSpacingDial, GeometryManager.MinHoneycombSpacing, 5f, false);
+        Span(ui.sdfSliceWDial, -1.5f, 1.5f, false);
+        Span(ui.sdfSliceThicknessDial, 0.035f, 0.36f, false);
+        Span(ui.sdfGridResolutionDial, 6f, 20f, true);
+        Span(ui.sdfFractalIterationsDial, SdfAuthoringSettings4D.MinFractalIterations, SdfAuthoringSettings4D.MaxFractalIterations, true);
+        Span(ui.sdfFractalBailoutDial, SdfAuthoringSettings4D.MinFractalBailout, SdfAuthoringSettings4D.MaxFractalBailout, false);
+        Span(ui.sdfCsgBlendDial, SdfAuthoringSettings4D.MinCsgBlend, SdfAuthoringSettings4D.MaxCsgBlend, false);
+
+        // The vertex size, edge thickness and curvature dials span their multipliers and start at 1x.
+        Span(ui.vertexSizeDial, GeometryManager.MinVertexSizeMultiplier, 1.5f, false);
+        Span(ui.edgeThicknessDial, 0.02f, 2f, false);
+        Span(ui.hyperbolicCurvatureDial, 0.1f, 3f, false);
+        ui.vertexSizeDial.value = ui.edgeThicknessDial.value = ui.hyperbolicCurvatureDial.value = 1f;
 
         SettingsPanelController settings = Child<SettingsPanelController>(canvas.transform, "SettingsPanel");
         settings.panelGroup = settings.gameObject.AddComponent<CanvasGroup>();
@@ -203,11 +219,11 @@ public static class MainScene
         }
     }
 
-    private static void Dial(Slider dial, float min, float max)
+    private static void Span(Slider dial, float min, float max, bool wholeNumbers)
     {
         dial.minValue = min;
         dial.maxValue = max;
-        dial.value = 1f;
+        dial.wholeNumbers = wholeNumbers;
     }
 
     private static T Root<T>(List<GameObject> roots, string name) where T : Component
