@@ -31,7 +31,7 @@ public static class MainScene
         XRRuntimeBootstrap xrBootstrap = Root<XRRuntimeBootstrap>(roots, "XRRuntimeBootstrap");
         xrBootstrap.targetCamera = camera;
         Root<EventSystem>(roots, "EventSystem").gameObject.AddComponent<StandaloneInputModule>();
-        Canvas canvas = Root<Canvas>(roots, "FeatureMenu");
+        Canvas canvas = Root<Canvas>(roots, "Canvas");
         canvas.renderMode = RenderMode.ScreenSpaceOverlay;
         canvas.gameObject.AddComponent<CanvasScaler>();
         canvas.gameObject.AddComponent<GraphicRaycaster>();
