@@ -102,8 +102,10 @@ public static class MainScene
         Child<FunctionSurfaceGrapher>(graphWorkspace.workspaceRoot.transform, "FunctionSurface");
         ui.graphWorkspaceController = graphWorkspace;
 
-        // Screens on the canvas, each shown and hidden through its own canvas group.
-        SidebarVisibilityController sidebar = Child<SidebarVisibilityController>(canvas.transform, "Sidebar");
+        // Screens on the canvas, each a canvas of its own (the VR menus place them in the world) shown and hidden
+        // through its own canvas group; the sidebar is the feature menu.
+        SidebarVisibilityController sidebar = Child<SidebarVisibilityController>(canvas.transform, "FeatureMenu");
+        sidebar.gameObject.AddComponent<Canvas>();
         sidebar.targetGroup = sidebar.gameObject.AddComponent<CanvasGroup>();
         foreach (FieldInfo field in typeof(UIManager).GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
         {
@@ -134,19 +136,23 @@ public static class MainScene
 
         SettingsPanelController settings = Child<SettingsPanelController>(canvas.transform, "SettingsPanel");
         settings.panelGroup = settings.gameObject.AddComponent<CanvasGroup>();
+        settings.gameObject.AddComponent<Canvas>();
         settings.rotationInput = rotationInput;
         settings.orbitCamera = orbit;
         settings.challengeManager = challenge;
         FirstRunSetupController firstRun = Child<FirstRunSetupController>(canvas.transform, "FirstRunSetup");
         firstRun.panelGroup = firstRun.gameObject.AddComponent<CanvasGroup>();
+        firstRun.gameObject.AddComponent<Canvas>();
         OnboardingOverlayController onboarding = Child<OnboardingOverlayController>(canvas.transform, "OnboardingOverlay");
         onboarding.overlayGroup = onboarding.gameObject.AddComponent<CanvasGroup>();
+        onboarding.gameObject.AddComponent<Canvas>();
         CoursePresetMenuController courses = Child<CoursePresetMenuController>(canvas.transform, "CoursePresetMenu");
         courses.panelGroup = courses.gameObject.AddComponent<CanvasGroup>();
+        courses.gameObject.AddComponent<Canvas>();
         courses.contentRoot = Child<RectTransform>(courses.transform, "Content");
         ui.coursePresetMenuController = courses;
-        Child<ShapeSelectorOverlayController>(canvas.transform, "ShapeSelectorOverlay");
-        Child<ShapeAutomationPanelController>(canvas.transform, "ShapeAutomationPanel");
+        Child<ShapeSelectorOverlayController>(canvas.transform, "ShapeSelectorOverlay").gameObject.AddComponent<Canvas>();
+        Child<ShapeAutomationPanelController>(canvas.transform, "ShapeAutomationPanel").gameObject.AddComponent<Canvas>();
 
         // VR: the rig, the hands and the quick menu; idle until an XR runtime is running.
         QuestHandsAndControllersRig rig = Root<QuestHandsAndControllersRig>(roots, "QuestHandsAndControllersRig");
@@ -157,7 +163,9 @@ public static class MainScene
         Root<ObjectManipulator>(roots, "ObjectManipulator");
         Root<ActiveShapeManualRotationController>(roots, "ActiveShapeManualRotationController");
         Root<GraphWorkspaceVrInteractor>(roots, "GraphWorkspaceVrInteractor");
-        Root<VrQuickMenuController>(roots, "VrQuickMenuController").runtimeDiagnosticsReporter = diagnostics;
+        VrQuickMenuController quickMenu = Root<VrQuickMenuController>(roots, "VrQuickMenuController");
+        quickMenu.runtimeDiagnosticsReporter = diagnostics;
+        quickMenu.enableRuntimeLogSendAction = true;
 
         Root<SelbeDexStartupIntro>(roots, "SelbeDexStartupIntro");
         if (withLicenseGate)

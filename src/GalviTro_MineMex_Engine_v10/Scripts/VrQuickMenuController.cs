@@ -421,7 +421,7 @@ public partial class VrQuickMenuController : MonoBehaviour
             StopCoroutine(runtimeLogSendCoroutine);
         }
 
-        runtimeLogSendCoroutine = StartCoroutine(SendRuntimeLogCoroutine(logPath, logText, false));
+        runtimeLogSendCoroutine = StartCoroutine(SendRuntimeLogCoroutine(logText, logPath, false));
         UpdateInspectorPanel();
     }
 

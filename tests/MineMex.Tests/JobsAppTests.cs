@@ -1,0 +1,214 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using MineMex.Servers;
+using TMPro;
+using UnityEngine;
+using UnityEngine.StandIn;
+using UnityEngine.UI;
+using UnityEngine.XR;
+using Xunit;
+using Xunit.Abstractions;
+
+public class JobsAppTests : IDisposable
+{
+    private readonly string dataDir = Path.Combine(Path.GetTempPath(), "minemex-app-" + Guid.NewGuid().ToString("N"));
+    private readonly List<string> errors = new List<string>();
+    private readonly List<string> logs = new List<string>();
+    private readonly ITestOutputHelper output;
+    private StandInServer server;
+
+    public JobsAppTests(ITestOutputHelper output)
+    {
+        this.output = output;
+        Environment.SetEnvironmentVariable("MINEMEX_DATA_DIR", dataDir);
+        Host.Reset();
+        Application.logMessageReceived += OnLog;
+    }
+
+    public void Dispose()
+    {
+        Application.logMessageReceived -= OnLog;
+        Host.Reset();
+        server?.Stop();
+        Environment.SetEnvironmentVariable(LicenseGateService.EnvVarActivationUrl, null);
+        Environment.SetEnvironmentVariable(RuntimeBreadcrumbUpload.EnvVarUploadUrl, null);
+        Environment.SetEnvironmentVariable("MINEMEX_DATA_DIR", null);
+        if (Directory.Exists(dataDir))
+        {
+            Directory.Delete(dataDir, true);
+        }
+    }
+
+    private void OnLog(string message, string stackTrace, LogType type)
+    {
+        output.WriteLine(type + ": " + message);
+        logs.Add(message);
+        if (type == LogType.Error || type == LogType.Exception || type == LogType.Assert)
+        {
+            errors.Add(message + "\n" + stackTrace);
+        }
+    }
+
+    private static T Find<T>() where T : UnityEngine.Object
+    {
+        return UnityEngine.Object.FindAnyObjectByType<T>(FindObjectsInactive.Include);
+    }
+
+    // The scene behind the licence gate; unless it is a first start, the intro and the onboarding were seen before.
+    private UIManager StartScene(bool firstStart = false)
+    {
+        if (!firstStart)
+        {
+            PlayerPrefs.SetInt("SelbeDexStartupIntroSeen", 1);
+            PlayerPrefs.SetInt("OnboardingSeen", 1);
+        }
+
+        Host.RunInitializeOnLoadMethods();
+        MainScene.Build(withLicenseGate: false);
+        Host.Frames(3);
+        return Find<UIManager>();
+    }
+
+    private void StartServer()
+    {
+        Directory.CreateDirectory(dataDir);
+        server = StandInServer.Start(0, new StandInServerOptions { ManifestPath = Path.Combine(dataDir, "release.json"), UploadDirectory = Path.Combine(dataDir, "uploads") });
+        Environment.SetEnvironmentVariable(LicenseGateService.EnvVarActivationUrl, server.BaseUrl + "api/4d-shapes/activate");
+    }
+
+    // A stand-in headset and both controllers; frames until the VR menus are in the world.
+    private static StandInXRDevice AttachHeadsetAndControllers()
+    {
+        StandInXRDevices.Attach(XRNode.Head, InputDeviceCharacteristics.HeadMounted, "Stand-in headset");
+        StandInXRDevices.Attach(XRNode.RightHand, InputDeviceCharacteristics.Controller | InputDeviceCharacteristics.HeldInHand | InputDeviceCharacteristics.Right);
+        StandInXRDevice left = StandInXRDevices.Attach(XRNode.LeftHand, InputDeviceCharacteristics.Controller | InputDeviceCharacteristics.HeldInHand | InputDeviceCharacteristics.Left);
+        Host.Frames(3);
+        return left;
+    }
+
+    private static Button VrButton(string name)
+    {
+        return Find<VrQuickMenuController>().GetComponentsInChildren<Button>(true).First(b => b.name == name);
+    }
+
+    private static void RunUntil(Func<bool> done)
+    {
+        DateTime deadline = DateTime.UtcNow.AddSeconds(20);
+        while (!done() && DateTime.UtcNow < deadline)
+        {
+            Host.Step();
+            Thread.Sleep(2);
+        }
+
+        Assert.True(done());
+    }
+
+    [Fact]
+    public void ExitButtonQuitsTheProgramAndEndsTheFrameLoop()
+    {
+        UIManager ui = StartScene();
+        ui.exitGameButton.onClick.Invoke();
+        Assert.True(Host.IsQuitRequested);
+        Assert.Contains("Exiting application.", logs);
+        int frame = Time.frameCount;
+        Host.Frames(5);
+        Assert.Equal(frame, Time.frameCount);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void LicenceGateRefusesActivationRetriesPastesAndQuitsButNeverOpens()
+    {
+        StartServer();
+        Host.RunInitializeOnLoadMethods();
+        MainScene.Build();
+        Host.Frames(3);
+        GameObject gate = GameObject.Find("LicenseGateCanvas");
+        Button Named(string name) => gate.GetComponentsInChildren<Button>(true).First(b => b.name == name);
+        TMP_Text status = gate.GetComponentsInChildren<TMP_Text>(true).First(t => t.name == "Status");
+        TMP_InputField key = gate.GetComponentInChildren<TMP_InputField>(true);
+        GeometryManager geometry = Find<GeometryManager>();
+        Assert.False(geometry.gameObject.activeInHierarchy);
+
+        Named("ActivateButton").onClick.Invoke();
+        Assert.Equal("License Key Required", status.text);
+
+        GUIUtility.systemCopyBuffer = "  ABCD-EFGH-1234 ";
+        Named("PasteButton").onClick.Invoke();
+        Assert.Equal("ABCD-EFGH-1234", key.text);
+        Named("ActivateButton").onClick.Invoke();
+        RunUntil(() => status.text != "Activating Device");
+        Assert.Equal("Activation Failed", status.text);
+        Assert.Contains("403", gate.GetComponentsInChildren<TMP_Text>(true).First(t => t.name == "Detail").text);
+        Assert.False(geometry.gameObject.activeInHierarchy);
+
+        Named("RetryButton").onClick.Invoke();
+        Host.Frames(2);
+        Assert.Equal("Activation Required", status.text);
+        Assert.False(geometry.gameObject.activeInHierarchy);
+
+        // The key field has the focus: Escape types into it rather than quitting; the Quit button quits.
+        Host.TapKey(KeyCode.Escape);
+        Host.Frames(2);
+        Assert.False(Host.IsQuitRequested);
+        Named("QuitButton").onClick.Invoke();
+        Assert.True(Host.IsQuitRequested);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void CheckUpdatesButtonReadsTheReleaseManifestAndDownloadOpensTheInstallerPage()
+    {
+        StartServer();
+        File.WriteAllText(Path.Combine(dataDir, "release.json"), "{\"success\":true,\"latestVersion\":\"" + Application.version + ".1\",\"platforms\":[{\"id\":\"" +
+            SelbeDexUpdateService.ResolveCurrentPlatformId() + "\",\"downloadUrl\":\"" + server.BaseUrl + "downloads/4DShapes.zip\"}]}");
+        UIManager ui = StartScene();
+
+        ui.updateCheckButton.onClick.Invoke();
+        Assert.False(ui.updateCheckButton.interactable);
+        RunUntil(() => ui.updateCheckButton.interactable);
+        Assert.Contains("Update available.", logs);
+        Assert.True(SelbeDexUpdateService.LastResult.updateAvailable, SelbeDexUpdateService.LastResult.message);
+        Assert.True(ui.updateDownloadButton.interactable);
+
+        ui.updateDownloadButton.onClick.Invoke();
+        Assert.Equal(server.BaseUrl + "downloads/4DShapes.zip", Host.OpenedUrls.Last());
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void BugReportFromTheSidebarAndSnapshotAndLogUploadFromTheVrMenu()
+    {
+        StartServer();
+        Environment.SetEnvironmentVariable(RuntimeBreadcrumbUpload.EnvVarUploadUrl, server.BaseUrl + "support/uploads");
+        UIManager ui = StartScene();
+        string uploads = Path.Combine(dataDir, "uploads");
+
+        ui.reportBugButton.onClick.Invoke();
+        Assert.Contains("Bug report saved locally. Sending to support...", logs);
+        RunUntil(() => ui.reportBugButton.interactable);
+        string report = Directory.GetFiles(RuntimeBugReport.ReportDirectory, "runtime_diagnostics_report_*.json").Single();
+        string stored = Directory.GetFiles(uploads).Single();
+        Assert.Equal(File.ReadAllText(report), File.ReadAllText(stored));
+        Assert.Contains("Bug report sent to support (receipt " + Path.GetFileName(stored) + ").", logs);
+        Assert.Contains("User-requested runtime bug report.", JsonUtility.FromJson<RuntimeDiagnosticsReport>(File.ReadAllText(report)).userNote);
+
+        ui.bugReportUploadRequestButton.onClick.Invoke();
+        Assert.Single(Directory.GetFiles(RuntimeBugReport.ReportDirectory, "runtime_diagnostics_upload_request_*.json"));
+
+        AttachHeadsetAndControllers();
+        VrButton("InspectorSystemSnapshotButton").onClick.Invoke();
+        string snapshot = File.ReadAllText(Path.Combine(RuntimeBugReport.ReportDirectory, "runtime_debug_snapshot.json"));
+        Assert.Contains("\"reason\": \"manual-snapshot\"", snapshot);
+        Assert.Contains("\"xrActive\": true", snapshot);
+
+        VrButton("InspectorSystemSendLogButton").onClick.Invoke();
+        RunUntil(() => Directory.GetFiles(uploads).Length == 2 && logs.Any(l => l.StartsWith("Runtime log sent")));
+        string log = Directory.GetFiles(uploads).Single(f => f != stored);
+        Assert.Contains("[snapshot] reason=manual-send", File.ReadAllText(log));
+        Assert.Empty(errors);
+    }
+}
