@@ -66,6 +66,8 @@ public class JobsAppTests : IDisposable
             PlayerPrefs.SetInt("OnboardingSeen", 1);
         }
 
+        Application.logMessageReceived -= OnLog;
+        Application.logMessageReceived += OnLog;
         Host.RunInitializeOnLoadMethods();
         MainScene.Build(withLicenseGate: false);
         Host.Frames(3);
@@ -79,13 +81,13 @@ public class JobsAppTests : IDisposable
         Environment.SetEnvironmentVariable(LicenseGateService.EnvVarActivationUrl, server.BaseUrl + "api/4d-shapes/activate");
     }
 
-    // A stand-in headset and both controllers; frames until the VR menus are in the world.
+    // A stand-in headset and both controllers; frames until the VR menus are in the world and the rig has placed them.
     private static StandInXRDevice AttachHeadsetAndControllers()
     {
         StandInXRDevices.Attach(XRNode.Head, InputDeviceCharacteristics.HeadMounted, "Stand-in headset");
         StandInXRDevices.Attach(XRNode.RightHand, InputDeviceCharacteristics.Controller | InputDeviceCharacteristics.HeldInHand | InputDeviceCharacteristics.Right);
         StandInXRDevice left = StandInXRDevices.Attach(XRNode.LeftHand, InputDeviceCharacteristics.Controller | InputDeviceCharacteristics.HeldInHand | InputDeviceCharacteristics.Left);
-        Host.Frames(3);
+        Host.Frames(60);
         return left;
     }
 
@@ -209,6 +211,210 @@ public class JobsAppTests : IDisposable
         RunUntil(() => Directory.GetFiles(uploads).Length == 2 && logs.Any(l => l.StartsWith("Runtime log sent")));
         string log = Directory.GetFiles(uploads).Single(f => f != stored);
         Assert.Contains("[snapshot] reason=manual-send", File.ReadAllText(log));
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void VrQuickMenuOpensOnTheMenuButtonInTheWorldAndItsButtonsActOnTheShape()
+    {
+        StartScene();
+        GeometryManager geometry = Find<GeometryManager>();
+        VrQuickMenuController menu = Find<VrQuickMenuController>();
+        Canvas featureMenu = GameObject.Find("FeatureMenu").GetComponent<Canvas>();
+        Assert.Equal(RenderMode.ScreenSpaceOverlay, featureMenu.renderMode);
+        StandInXRDevice left = AttachHeadsetAndControllers();
+        Assert.True(menu.IsVisible);
+        Assert.Equal(RenderMode.WorldSpace, featureMenu.renderMode);
+
+        for (int press = 0; press < 2; press++)
+        {
+            left.Set(CommonUsages.menuButton, true);
+            Host.Frames(2);
+            left.Set(CommonUsages.menuButton, false);
+            Host.Frames(30);
+            Assert.Equal(press == 1, menu.IsVisible);
+        }
+
+        Assert.Equal(1, geometry.GetLoadedShapeCount());
+        bool vertices = geometry.GetSelectedShapeVerticesVisible();
+        VrButton("InspectorVerticesButton").onClick.Invoke();
+        Assert.Equal(!vertices, geometry.GetSelectedShapeVerticesVisible());
+        VrButton("InspectorAddCopyButton").onClick.Invoke();
+        Assert.Equal(2, geometry.GetLoadedShapeCount());
+        VrButton("InspectorOpenShapeCatalogButton").onClick.Invoke();
+        ShapeSelectorOverlayController selector = Find<ShapeSelectorOverlayController>();
+        Assert.True(selector.IsOpen);
+        Assert.Equal(RenderMode.WorldSpace, selector.GetComponent<Canvas>().renderMode);
+
+        StandInXRDevices.DetachAll();
+        Host.Frames(70);
+        Assert.Equal(RenderMode.ScreenSpaceOverlay, featureMenu.renderMode);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void PassthroughTurnsOffAndOnFromTheSidebarAndTheVrMenu()
+    {
+        UIManager ui = StartScene();
+        Camera camera = Camera.main;
+        XRRuntimeBootstrap bootstrap = Find<XRRuntimeBootstrap>();
+        AttachHeadsetAndControllers();
+        UnityEngine.XR.ARFoundation.ARCameraManager arCamera = camera.GetComponent<UnityEngine.XR.ARFoundation.ARCameraManager>();
+        Assert.True(bootstrap.IsXrActive);
+        Assert.True(arCamera != null && arCamera.enabled);
+        Assert.Equal(new Color(0f, 0f, 0f, 0f), camera.backgroundColor);
+
+        ui.passthroughToggle.isOn = false;
+        Assert.False(bootstrap.IsPassthroughEnabled());
+        Assert.False(arCamera.enabled);
+        Assert.Equal(bootstrap.solidBackgroundColor, camera.backgroundColor);
+        Assert.NotEqual(new Color(0f, 0f, 0f, 0f), camera.backgroundColor);
+
+        ui.passthroughToggle.isOn = true;
+        Assert.True(arCamera.enabled);
+        Assert.Equal(new Color(0f, 0f, 0f, 0f), camera.backgroundColor);
+
+        VrButton("InspectorBackgroundModeButton").onClick.Invoke();
+        Assert.False(bootstrap.IsPassthroughEnabled());
+        Assert.False(arCamera.enabled);
+        VrButton("InspectorBackgroundModeButton").onClick.Invoke();
+        Assert.True(bootstrap.IsPassthroughEnabled());
+        Assert.True(arCamera.enabled);
+        Assert.Empty(errors);
+    }
+
+    private static float TurnXY(KeyCode key)
+    {
+        Rotatable4DObject shape = Find<GeometryManager>().GetCurrentShape().GetComponentInChildren<Rotatable4DObject>();
+        float before = shape.CurrentRotation.m01;
+        Host.TapKey(key);
+        Host.Frames(2);
+        return Mathf.Abs(shape.CurrentRotation.m01 - before);
+    }
+
+    [Fact]
+    public void ControlsPreferenceGamepadChoiceAndKeyRemapAreSavedAndDriveTheRotation()
+    {
+        UIManager ui = StartScene();
+        RotationPlaneInput input = Find<GeometryManager>().primaryRotationInput;
+        ui.inputControllerButton.onClick.Invoke();
+        Assert.Equal(InputPreference.Controller, FirstRunSetupController.GetEffectivePreference());
+        Assert.True(input.controllerEnabled);
+        ui.inputKeyboardMouseButton.onClick.Invoke();
+        Assert.False(input.controllerEnabled);
+        ui.inputNextGamepadButton.onClick.Invoke();
+        Assert.Contains("Controls: gamepad device set to Any connected gamepad.", logs);
+
+        // XY's positive key picked on the on-screen keyboard: M turns the shape, D no longer does, and a new start keeps it.
+        ui.inputRemapPlaneInput.text = "XY";
+        ui.inputRemapPlaneInput.onEndEdit.Invoke("XY");
+        ui.inputPickKeyboardPositiveButton.onClick.Invoke();
+        ui.HandleDesktopKeyboardKeyClicked(KeyCode.M);
+        Assert.True(TurnXY(KeyCode.M) > 0.01f);
+        Assert.Equal(0f, TurnXY(KeyCode.D));
+        Assert.Contains("Keyboard remap saved: XY A/M.", logs);
+
+        Host.Reset();
+        ui = StartScene();
+        Assert.Equal(InputPreference.KeyboardMouse, FirstRunSetupController.GetEffectivePreference());
+        Assert.True(TurnXY(KeyCode.M) > 0.01f);
+        ui.inputRestoreBindingsButton.onClick.Invoke();
+        Assert.Equal(0f, TurnXY(KeyCode.M));
+        Assert.True(TurnXY(KeyCode.D) > 0.01f);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void EscapeOpensAndClosesTheSettingsPanelAndAccessibilitySettingsAreKept()
+    {
+        StartScene();
+        SettingsPanelController settings = Find<SettingsPanelController>();
+        GeometryManager geometry = Find<GeometryManager>();
+        bool vertices = geometry.GetSelectedShapeVerticesVisible();
+        Host.TapKey(KeyCode.Escape);
+        Host.Frames(2);
+        Assert.True(settings.IsOpen);
+        Assert.Equal(1f, settings.panelGroup.alpha);
+        Host.TapKey(KeyCode.V);
+        Host.Frames(2);
+        Assert.Equal(vertices, geometry.GetSelectedShapeVerticesVisible());
+        Host.TapKey(KeyCode.Escape);
+        Host.Frames(2);
+        Assert.False(settings.IsOpen);
+        Assert.Equal(0f, settings.panelGroup.alpha);
+        Host.TapKey(KeyCode.V);
+        Host.Frames(2);
+        Assert.Equal(!vertices, geometry.GetSelectedShapeVerticesVisible());
+
+        AccessibilityManager accessibility = Find<AccessibilityManager>();
+        OrbitCameraController orbit = Find<OrbitCameraController>();
+        TMP_Text text = Find<SelbeDexStartupIntro>().GetComponentsInChildren<TMP_Text>(true).First();
+        float sensitivity = orbit.rotateSensitivity;
+        float size = text.fontSize;
+        accessibility.SetReducedMotion(true);
+        accessibility.SetFontScale(1.5f);
+        Assert.Equal(sensitivity * accessibility.reducedMotionMultiplier, orbit.rotateSensitivity, 3);
+        Assert.Equal(size * 1.5f, text.fontSize, 3);
+
+        Host.Reset();
+        StartScene();
+        Assert.Equal(sensitivity * Find<AccessibilityManager>().reducedMotionMultiplier, Find<OrbitCameraController>().rotateSensitivity, 3);
+        Assert.Equal(size * 1.5f, Find<SelbeDexStartupIntro>().GetComponentsInChildren<TMP_Text>(true).First().fontSize, 3);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void FirstStartShowsIntroAndOnboardingOnceAndTheGuideReplaysFromSettings()
+    {
+        StartScene(firstStart: true);
+        SelbeDexStartupIntro intro = Find<SelbeDexStartupIntro>();
+        OnboardingOverlayController onboarding = Find<OnboardingOverlayController>();
+        SettingsPanelController settings = Find<SettingsPanelController>();
+        Host.Frames(60);
+        Assert.True(intro.IsVisible);
+        Assert.True(onboarding.IsVisible);
+        Assert.False(Find<FirstRunSetupController>().IsVisible);
+        Assert.Equal(InputPreference.KeyboardMouse, FirstRunSetupController.GetEffectivePreference());
+        Assert.False(FirstRunSetupController.HasExplicitPreference());
+
+        Host.TapKey(KeyCode.Space);
+        Host.Frames(2);
+        Host.TapKey(KeyCode.Space);
+        Host.Frames(2);
+        Assert.Equal(2, onboarding.PageIndex);
+        Host.TapKey(KeyCode.Backspace);
+        Host.Frames(2);
+        Assert.Equal(1, onboarding.PageIndex);
+        Host.TapKey(KeyCode.Escape);
+        Host.Frames(2);
+        Assert.False(onboarding.IsVisible);
+        Assert.False(settings.IsOpen);
+
+        // The safety note stays for its time, then Space steps through the guide, which brings in the starter shape.
+        Host.Frames(300);
+        for (int step = 0; step < 8 && intro.IsVisible; step++)
+        {
+            Host.TapKey(KeyCode.Space);
+            Host.Frames(30);
+        }
+        Assert.False(intro.IsVisible);
+        Assert.Equal(1, Find<GeometryManager>().GetLoadedShapeCount());
+
+        Host.Reset();
+        StartScene(firstStart: true);
+        intro = Find<SelbeDexStartupIntro>();
+        Host.Frames(60);
+        Assert.False(intro.IsVisible);
+        Assert.False(Find<OnboardingOverlayController>().IsVisible);
+        Find<SettingsPanelController>().OpenGuide();
+        Host.Frames(30);
+        Assert.True(intro.IsVisible);
+        for (int step = 0; step < 8 && intro.IsVisible; step++)
+        {
+            Host.TapKey(KeyCode.Space);
+            Host.Frames(30);
+        }
+        Assert.False(intro.IsVisible);
         Assert.Empty(errors);
     }
 }
