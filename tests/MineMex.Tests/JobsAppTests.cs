@@ -10,19 +10,16 @@ using UnityEngine.StandIn;
 using UnityEngine.UI;
 using UnityEngine.XR;
 using Xunit;
-using Xunit.Abstractions;
 
 public class JobsAppTests : IDisposable
 {
     private readonly string dataDir = Path.Combine(Path.GetTempPath(), "minemex-app-" + Guid.NewGuid().ToString("N"));
     private readonly List<string> errors = new List<string>();
     private readonly List<string> logs = new List<string>();
-    private readonly ITestOutputHelper output;
     private StandInServer server;
 
-    public JobsAppTests(ITestOutputHelper output)
+    public JobsAppTests()
     {
-        this.output = output;
         Environment.SetEnvironmentVariable("MINEMEX_DATA_DIR", dataDir);
         Host.Reset();
         Application.logMessageReceived += OnLog;
@@ -44,7 +41,6 @@ public class JobsAppTests : IDisposable
 
     private void OnLog(string message, string stackTrace, LogType type)
     {
-        output.WriteLine(type + ": " + message);
         logs.Add(message);
         if (type == LogType.Error || type == LogType.Exception || type == LogType.Assert)
         {
@@ -415,6 +411,65 @@ public class JobsAppTests : IDisposable
             Host.Frames(30);
         }
         Assert.False(intro.IsVisible);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void KeyRemapTakesThePlaneByNameOrNumberKeepsKeyboardAndControllerApartAndRefusesUnknownKeys()
+    {
+        UIManager ui = StartScene();
+        ui.HandleDesktopKeyboardKeyClicked(KeyCode.M);
+        Assert.Contains("Keyboard remap: choose a direction before clicking a key.", logs);
+
+        ui.inputRemapPlaneInput.text = "2";
+        ui.inputKeyboardNegativeKeyInput.text = "Keypad4";
+        ui.inputKeyboardPositiveKeyInput.text = "Bogus";
+        ui.inputApplyKeyboardRemapButton.onClick.Invoke();
+        Assert.Contains("Invalid KeyCode: Bogus", logs);
+        Assert.True(ui.inputRemapController.TryGetBinding(2, out RotationPlaneBinding binding));
+        Assert.Equal(RotationPlane4D.XW, binding.plane);
+        Assert.Equal(KeyCode.J, binding.negativeKey);
+
+        ui.inputControllerNegativeKeyInput.text = "JoystickButton12";
+        ui.inputControllerPositiveKeyInput.text = "JoystickButton13";
+        ui.inputApplyControllerRemapButton.onClick.Invoke();
+        Assert.Contains("Controller remap saved: XW JoystickButton12/JoystickButton13.", logs);
+        Assert.Equal(KeyCode.JoystickButton13, binding.controllerPositiveKey);
+        Assert.Equal(KeyCode.L, binding.positiveKey);
+        Assert.Equal("XW", ui.inputRemapPlaneInput.text);
+        Assert.Equal("L", ui.inputKeyboardPositiveKeyInput.text);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void BugReportWithoutAnUploadEndpointStaysLocalAndItsFolderPathIsCopied()
+    {
+        UIManager ui = StartScene();
+        Assert.False(ui.bugReportUploadRequestButton.interactable);
+        ui.reportBugButton.onClick.Invoke();
+        Assert.Single(Directory.GetFiles(RuntimeBugReport.ReportDirectory, "runtime_diagnostics_report_*.json"));
+        Assert.Contains("Bug report saved locally; no public bug-report destination is configured for this build.", logs);
+        Assert.True(ui.reportBugButton.interactable);
+
+        ui.bugReportCopyPathButton.onClick.Invoke();
+        Assert.Equal(RuntimeBugReport.ReportDirectory, GUIUtility.systemCopyBuffer);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void LicenceGateWithoutAnActivationServerSaysSoAndStaysLocked()
+    {
+        Host.RunInitializeOnLoadMethods();
+        MainScene.Build();
+        Host.Frames(3);
+        GameObject gate = GameObject.Find("LicenseGateCanvas");
+        Assert.False(gate.GetComponentsInChildren<Button>(true).First(b => b.name == "ActivateButton").interactable);
+        GUIUtility.systemCopyBuffer = "ABCD-EFGH-1234";
+        gate.GetComponentsInChildren<Button>(true).First(b => b.name == "PasteButton").onClick.Invoke();
+        Host.TapKey(KeyCode.Return);
+        Host.Frames(2);
+        Assert.Equal("Activation Not Configured", gate.GetComponentsInChildren<TMP_Text>(true).First(t => t.name == "Status").text);
+        Assert.False(Find<GeometryManager>().gameObject.activeInHierarchy);
         Assert.Empty(errors);
     }
 }
