@@ -105,15 +105,17 @@ public class JobsAppTests : IDisposable
     }
 
     [Fact]
-    public void ExitButtonQuitsTheProgramAndEndsTheFrameLoop()
+    public void ExitButtonQuitsAndTheQuittingFrameKeepsTheAmbientLayout()
     {
         UIManager ui = StartScene();
+        Find<GeometryManager>().SetAmbientModeEnabled(true);
+        string layout = Path.Combine(Application.persistentDataPath, "minemex_ambient_layout.json");
+        File.Delete(layout);
         ui.exitGameButton.onClick.Invoke();
         Assert.True(Host.IsQuitRequested);
         Assert.Contains("Exiting application.", logs);
-        int frame = Time.frameCount;
-        Host.Frames(5);
-        Assert.Equal(frame, Time.frameCount);
+        Host.Step();
+        Assert.True(File.Exists(layout));
         Assert.Empty(errors);
     }
 
@@ -148,7 +150,7 @@ public class JobsAppTests : IDisposable
         Assert.Equal("Activation Required", status.text);
         Assert.False(geometry.gameObject.activeInHierarchy);
 
-        // The key field has the focus: Escape types into it rather than quitting; the Quit button quits.
+        // The key field has the focus, so Escape does not quit (Q neither); the Quit button does.
         Host.TapKey(KeyCode.Escape);
         Host.Frames(2);
         Assert.False(Host.IsQuitRequested);
