@@ -103,8 +103,8 @@ public static class MainScene
         Child<FunctionSurfaceGrapher>(graphWorkspace.workspaceRoot.transform, "FunctionSurface");
         ui.graphWorkspaceController = graphWorkspace;
 
-        // Screens on the canvas, each a canvas of its own (the VR menus place them in the world) shown and hidden
-        // through its own canvas group; the sidebar is the feature menu.
+        // Screens on the canvas, each shown and hidden through its own canvas group; the sidebar is the feature menu.
+        // The screens the VR menus place in the world are canvases of their own.
         SidebarVisibilityController sidebar = Child<SidebarVisibilityController>(canvas.transform, "FeatureMenu");
         sidebar.gameObject.AddComponent<Canvas>();
         sidebar.targetGroup = sidebar.gameObject.AddComponent<CanvasGroup>();
@@ -150,13 +150,11 @@ public static class MainScene
 
         SettingsPanelController settings = Child<SettingsPanelController>(canvas.transform, "SettingsPanel");
         settings.panelGroup = settings.gameObject.AddComponent<CanvasGroup>();
-        settings.gameObject.AddComponent<Canvas>();
         settings.rotationInput = rotationInput;
         settings.orbitCamera = orbit;
         settings.challengeManager = challenge;
         FirstRunSetupController firstRun = Child<FirstRunSetupController>(canvas.transform, "FirstRunSetup");
         firstRun.panelGroup = firstRun.gameObject.AddComponent<CanvasGroup>();
-        firstRun.gameObject.AddComponent<Canvas>();
         OnboardingOverlayController onboarding = Child<OnboardingOverlayController>(canvas.transform, "OnboardingOverlay");
         onboarding.overlayGroup = onboarding.gameObject.AddComponent<CanvasGroup>();
         onboarding.gameObject.AddComponent<Canvas>();
