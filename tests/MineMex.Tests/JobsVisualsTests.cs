@@ -313,7 +313,7 @@ public class JobsVisualsTests : IDisposable
 
         ui.menuBackgroundColorPicker.onColorChanged.Invoke(new Color(0f, 0f, 1f, 1f));
         ui.menuBackgroundOpacityDial.value = 0.6f;
-        Image tint = ui.transform.Find("MenuBackgroundTint").GetComponent<Image>();
+        Image tint = GameObject.Find("FeatureMenu").transform.Find("MenuBackgroundTint").GetComponent<Image>();
         Assert.Equal(new Color(0f, 0f, 1f, 0.6f), tint.color);
 
         ui.menuThemeResetButton.onClick.Invoke();
