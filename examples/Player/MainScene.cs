@@ -176,11 +176,10 @@ public static class MainScene
         Span(ui.sdfFractalBailoutDial, SdfAuthoringSettings4D.MinFractalBailout, SdfAuthoringSettings4D.MaxFractalBailout, false);
         Span(ui.sdfCsgBlendDial, SdfAuthoringSettings4D.MinCsgBlend, SdfAuthoringSettings4D.MaxCsgBlend, false);
 
-        // The vertex size, edge thickness and curvature dials span their multipliers and start at 1x.
+        // The vertex size, edge thickness and curvature dials span their multipliers.
         Span(ui.vertexSizeDial, GeometryManager.MinVertexSizeMultiplier, 1.5f, false);
         Span(ui.edgeThicknessDial, 0.02f, 2f, false);
         Span(ui.hyperbolicCurvatureDial, 0.1f, 3f, false);
-        ui.vertexSizeDial.value = ui.edgeThicknessDial.value = ui.hyperbolicCurvatureDial.value = 1f;
 
         SettingsPanelController settings = Child<SettingsPanelController>(canvas.transform, "SettingsPanel");
         settings.panelGroup = settings.gameObject.AddComponent<CanvasGroup>();
