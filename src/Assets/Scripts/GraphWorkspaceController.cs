@@ -16,7 +16,7 @@ public class GraphWorkspaceController : MonoBehaviour
 
     [Header("Hotkeys")]
     public bool keyboardShortcutsEnabled = true;
-    public KeyCode toggleKey = KeyCode.F6;
+    public KeyCode toggleKey = KeyCode.None;
     public KeyCode nextFunctionKey = KeyCode.RightBracket;
     public KeyCode previousFunctionKey = KeyCode.LeftBracket;
     public KeyCode regenerateKey = KeyCode.Backslash;
@@ -190,7 +190,7 @@ public class GraphWorkspaceController : MonoBehaviour
         if (notify)
         {
             string shortcutHint = keyboardShortcutsEnabled
-                ? " F6 toggle, [/] switch functions, F7 flow, F8 scan snapshot, F9 photo frame, F10 capture OCR, F11 import function file,"
+                ? " [/] switch functions, F7 flow, F8 scan snapshot, F9 photo frame, F10 capture OCR, F11 import function file,"
                 : string.Empty;
             GameEventBus.PublishMessage("3D Function Lab active." + shortcutHint + " drag rotate, Shift+drag move, scroll scale.");
         }

@@ -3,6 +3,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text;
@@ -126,7 +127,7 @@ namespace UnityEngine
 
             if (IsStand(t))
             {
-                return t.IsValueType;
+                return t.IsValueType || t == typeof(AnimationCurve);
             }
 
             return !t.IsAbstract && !t.IsInterface && t.Assembly != typeof(object).Assembly && t.IsDefined(typeof(SerializableAttribute), false);
@@ -152,10 +153,22 @@ namespace UnityEngine
 
         private static void WriteObject(StringBuilder b, object obj, bool pretty, int depth)
         {
-            FieldInfo[] fields = obj is Rect ? null : Fields(obj.GetType());
+            FieldInfo[] fields = obj is Rect || obj is AnimationCurve || obj is Keyframe ? null : Fields(obj.GetType());
             if (obj is Rect rect)
             {
                 WriteMembers(b, pretty, depth, new[] { "serializedVersion", "x", "y", "width", "height" }, new object[] { "2", rect.x, rect.y, rect.width, rect.height }, null);
+                return;
+            }
+
+            if (obj is AnimationCurve curve)
+            {
+                WriteMembers(b, pretty, depth, new[] { "serializedVersion", "m_Curve", "m_PreInfinity", "m_PostInfinity", "m_RotationOrder" }, new object[] { "2", curve.keys, Infinity(curve.preWrapMode), Infinity(curve.postWrapMode), 4 }, null);
+                return;
+            }
+
+            if (obj is Keyframe key)
+            {
+                WriteMembers(b, pretty, depth, new[] { "serializedVersion", "time", "value", "inSlope", "outSlope", "tangentMode", "weightedMode", "inWeight", "outWeight" }, new object[] { "3", key.time, key.value, key.inTangent, key.outTangent, 0, (int)key.weightedMode, key.inWeight, key.outWeight }, null);
                 return;
             }
 
@@ -417,6 +430,11 @@ namespace UnityEngine
                 return members == null ? Skip : new Rect(Float(members, "x"), Float(members, "y"), Float(members, "width"), Float(members, "height"));
             }
 
+            if (type == typeof(AnimationCurve))
+            {
+                return members == null ? Skip : ReadCurve(members);
+            }
+
             object obj = existing ?? Create(type);
             if (members != null && depth <= MaxDepth)
             {
@@ -424,6 +442,32 @@ namespace UnityEngine
             }
 
             return obj;
+        }
+
+        // Unity stores a curve's wrap modes as 0 ping-pong, 1 loop, 2 clamp.
+        private static int Infinity(WrapMode mode) => mode == WrapMode.PingPong ? 0 : mode == WrapMode.Loop ? 1 : 2;
+
+        private static AnimationCurve ReadCurve(Dictionary<string, object> members)
+        {
+            WrapMode[] modes = { WrapMode.PingPong, WrapMode.Loop, WrapMode.ClampForever };
+            List<Keyframe> keys = new List<Keyframe>();
+            if (members.TryGetValue("m_Curve", out object raw) && raw is List<object> items)
+            {
+                foreach (Dictionary<string, object> k in items.OfType<Dictionary<string, object>>())
+                {
+                    keys.Add(new Keyframe(Float(k, "time"), Float(k, "value"), Float(k, "inSlope"), Float(k, "outSlope"))
+                    {
+                        weightedMode = (WeightedMode)(int)Float(k, "weightedMode"),
+                        inWeight = Float(k, "inWeight"),
+                        outWeight = Float(k, "outWeight")
+                    });
+                }
+            }
+
+            AnimationCurve curve = new AnimationCurve(keys.ToArray());
+            curve.preWrapMode = modes[Mathf.Clamp((int)Float(members, "m_PreInfinity"), 0, 2)];
+            curve.postWrapMode = modes[Mathf.Clamp((int)Float(members, "m_PostInfinity"), 0, 2)];
+            return curve;
         }
 
         private static float Float(Dictionary<string, object> members, string key)

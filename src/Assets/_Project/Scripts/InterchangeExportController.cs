@@ -467,7 +467,7 @@ public sealed class InterchangeExportController : MonoBehaviour
 
     private static void WriteText(string directory, string fileName, string content, List<string> written)
     {
-        File.WriteAllText(Path.Combine(directory, fileName), content, Encoding.UTF8);
+        File.WriteAllText(Path.Combine(directory, fileName), content, new UTF8Encoding(false));
         written.Add(fileName);
     }
 
