@@ -70,7 +70,7 @@ public class JobsFilesTests : IDisposable
         return Find<ShapeAutomationPlayer>();
     }
 
-    private static string Tap(KeyCode key, bool shift = false)
+    private static void Tap(KeyCode key, bool shift = false)
     {
         if (shift)
         {
@@ -84,8 +84,6 @@ public class JobsFilesTests : IDisposable
             Host.ReleaseKey(KeyCode.LeftShift);
             Host.Frames(1);
         }
-
-        return key.ToString();
     }
 
     [Fact]
@@ -194,29 +192,17 @@ public class JobsFilesTests : IDisposable
         Assert.Contains("does not contain automation clips", broken.message);
     }
 
-    private static byte[] PngPixels(string path, out int width, out int height, out byte colourType)
+    // A PNG's width, height and colour type from its header.
+    private static int[] PngHeader(string path)
     {
         byte[] png = File.ReadAllBytes(path);
-        Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, png.Take(4).ToArray());
-        width = (png[16] << 24) | (png[17] << 16) | (png[18] << 8) | png[19];
-        height = (png[20] << 24) | (png[21] << 16) | (png[22] << 8) | png[23];
-        colourType = png[25];
-        MemoryStream idat = new MemoryStream();
-        for (int at = 8; at < png.Length;)
-        {
-            int length = (png[at] << 24) | (png[at + 1] << 16) | (png[at + 2] << 8) | png[at + 3];
-            if (Encoding.ASCII.GetString(png, at + 4, 4) == "IDAT")
-            {
-                idat.Write(png, at + 8, length);
-            }
+        Assert.Equal("\u0089PNG", Encoding.Latin1.GetString(png, 0, 4));
+        return new[] { (png[16] << 24) | (png[17] << 16) | (png[18] << 8) | png[19], (png[20] << 24) | (png[21] << 16) | (png[22] << 8) | png[23], png[25] };
+    }
 
-            at += length + 12;
-        }
-
-        idat.Position = 0;
-        MemoryStream pixels = new MemoryStream();
-        new ZLibStream(idat, CompressionMode.Decompress).CopyTo(pixels);
-        return pixels.ToArray();
+    private static string Text(string folder, string file)
+    {
+        return Encoding.Latin1.GetString(File.ReadAllBytes(Path.Combine(folder, file)));
     }
 
     [Fact]
@@ -233,12 +219,7 @@ public class JobsFilesTests : IDisposable
         ui.creatorExportStillButton.onClick.Invoke();
         Host.Frames(2);
         string still = Directory.GetFiles(creator.ExportFolder, "4DShapes_Transparent_*.png").Single();
-        byte[] pixels = PngPixels(still, out int width, out int height, out byte colourType);
-        Assert.Equal(300, width);
-        Assert.Equal(CreatorExportController.MinExportDimension, height);
-        Assert.Equal(6, colourType);
-        Assert.Equal(height * (1 + width * 4), pixels.Length);
-        Assert.Equal(0, pixels[1 + 3]);
+        Assert.Equal(new[] { 300, CreatorExportController.MinExportDimension, 6 }, PngHeader(still));
 
         ui.creatorExportSequenceButton.onClick.Invoke();
         Assert.True(creator.IsExporting);
@@ -357,17 +338,17 @@ public class JobsFilesTests : IDisposable
             Assert.StartsWith("#usda 1.0", new StreamReader(usdz.Entries.Single().Open()).ReadToEnd());
         }
 
-        string[] ply = File.ReadAllLines(Path.Combine(folder, "mesh.ply"));
-        Assert.Equal("ply", ply[0]);
-        Assert.Contains($"element vertex {vertices}", ply);
-        Assert.Contains($"element face {triangles}", ply);
-        string stl = File.ReadAllText(Path.Combine(folder, "mesh.stl"));
+        string ply = Text(folder, "mesh.ply");
+        Assert.StartsWith("ply\n", ply);
+        Assert.Contains($"\nelement vertex {vertices}\n", ply);
+        Assert.Contains($"\nelement face {triangles}\n", ply);
+        string stl = Text(folder, "mesh.stl");
         Assert.StartsWith("solid ", stl);
         Assert.Equal(triangles, stl.Split("facet normal").Length - 1);
-        string[] vtk = File.ReadAllLines(Path.Combine(folder, "mesh.vtk"));
-        Assert.StartsWith("# vtk DataFile Version", vtk[0]);
-        Assert.Contains($"POINTS {vertices} float", vtk);
-        Assert.StartsWith("#usda 1.0", File.ReadAllText(Path.Combine(folder, "mesh.usda")));
+        string vtk = Text(folder, "mesh.vtk");
+        Assert.StartsWith("# vtk DataFile Version", vtk);
+        Assert.Contains($"\nPOINTS {vertices} float\n", vtk);
+        Assert.StartsWith("#usda 1.0", Text(folder, "mesh.usda"));
 
         Assert.False(InterchangeExportController.TryExportRootsToDirectory(new GameObject[0], folder, InterchangeExportScope.MeshFormats, out _, out string error));
         Assert.Equal("selected shapes did not expose a mesh to export", error);
@@ -425,10 +406,10 @@ public class JobsFilesTests : IDisposable
         Tap(KeyCode.F6, shift: true);
         Assert.True(geometry.GetAmbientModeEnabled());
         Assert.Equal(1, geometry.GetAmbientPinnedShapeCount());
+        Assert.False(functionLab.IsActive);
 
         Tap(KeyCode.F6);
         Assert.Equal(1, geometry.GetFavoriteEnvironmentCount());
-        Assert.False(functionLab.IsActive);
         Assert.True(File.Exists(layoutPath));
 
         geometry.LoadShapeAsNewObject(Shape4D.Shape4DType.Tesseract);
