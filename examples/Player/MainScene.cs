@@ -103,8 +103,10 @@ public static class MainScene
         Child<FunctionSurfaceGrapher>(graphWorkspace.workspaceRoot.transform, "FunctionSurface");
         ui.graphWorkspaceController = graphWorkspace;
 
-        // Screens on the canvas, each shown and hidden through its own canvas group.
-        SidebarVisibilityController sidebar = Child<SidebarVisibilityController>(canvas.transform, "Sidebar");
+        // Screens on the canvas, each shown and hidden through its own canvas group; the sidebar is the feature menu.
+        // The screens the VR menus place in the world are canvases of their own.
+        SidebarVisibilityController sidebar = Child<SidebarVisibilityController>(canvas.transform, "FeatureMenu");
+        sidebar.gameObject.AddComponent<Canvas>();
         sidebar.targetGroup = sidebar.gameObject.AddComponent<CanvasGroup>();
         foreach (FieldInfo field in typeof(UIManager).GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
         {
@@ -155,12 +157,14 @@ public static class MainScene
         firstRun.panelGroup = firstRun.gameObject.AddComponent<CanvasGroup>();
         OnboardingOverlayController onboarding = Child<OnboardingOverlayController>(canvas.transform, "OnboardingOverlay");
         onboarding.overlayGroup = onboarding.gameObject.AddComponent<CanvasGroup>();
+        onboarding.gameObject.AddComponent<Canvas>();
         CoursePresetMenuController courses = Child<CoursePresetMenuController>(canvas.transform, "CoursePresetMenu");
         courses.panelGroup = courses.gameObject.AddComponent<CanvasGroup>();
+        courses.gameObject.AddComponent<Canvas>();
         courses.contentRoot = Child<RectTransform>(courses.transform, "Content");
         ui.coursePresetMenuController = courses;
-        Child<ShapeSelectorOverlayController>(canvas.transform, "ShapeSelectorOverlay");
-        Child<ShapeAutomationPanelController>(canvas.transform, "ShapeAutomationPanel");
+        Child<ShapeSelectorOverlayController>(canvas.transform, "ShapeSelectorOverlay").gameObject.AddComponent<Canvas>();
+        Child<ShapeAutomationPanelController>(canvas.transform, "ShapeAutomationPanel").gameObject.AddComponent<Canvas>();
 
         // VR: the rig, the hands and the quick menu; idle until an XR runtime is running.
         QuestHandsAndControllersRig rig = Root<QuestHandsAndControllersRig>(roots, "QuestHandsAndControllersRig");
@@ -171,7 +175,9 @@ public static class MainScene
         Root<ObjectManipulator>(roots, "ObjectManipulator");
         Root<ActiveShapeManualRotationController>(roots, "ActiveShapeManualRotationController");
         Root<GraphWorkspaceVrInteractor>(roots, "GraphWorkspaceVrInteractor");
-        Root<VrQuickMenuController>(roots, "VrQuickMenuController").runtimeDiagnosticsReporter = diagnostics;
+        VrQuickMenuController quickMenu = Root<VrQuickMenuController>(roots, "VrQuickMenuController");
+        quickMenu.runtimeDiagnosticsReporter = diagnostics;
+        quickMenu.enableRuntimeLogSendAction = true;
 
         Root<SelbeDexStartupIntro>(roots, "SelbeDexStartupIntro");
         if (withLicenseGate)
