@@ -1,26 +1,11 @@
 using System;
 using Xunit;
 
-public class AutomationTests : IDisposable
+public class AutomationTests : SceneFixture
 {
-    private static readonly string[] KeyVariables = { "SELBEDEX_AI_API_KEY", "OPENROUTER_API_KEY", "OPENAI_API_KEY" };
-    private readonly string[] savedKeys = new string[KeyVariables.Length];
-
     public AutomationTests()
     {
-        for (int i = 0; i < KeyVariables.Length; i++)
-        {
-            savedKeys[i] = Environment.GetEnvironmentVariable(KeyVariables[i]);
-            Environment.SetEnvironmentVariable(KeyVariables[i], null);
-        }
-    }
-
-    public void Dispose()
-    {
-        for (int i = 0; i < KeyVariables.Length; i++)
-        {
-            Environment.SetEnvironmentVariable(KeyVariables[i], savedKeys[i]);
-        }
+        ClearAiKeys();
     }
 
     [Fact]

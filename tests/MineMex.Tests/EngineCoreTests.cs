@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
 using MineMex;
@@ -6,26 +5,8 @@ using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
 
-public class EngineCoreTests : IDisposable
+public class EngineCoreTests : SceneFixture
 {
-    private readonly string dataDir = Path.Combine(Path.GetTempPath(), "minemex-core-" + Guid.NewGuid().ToString("N"));
-
-    public EngineCoreTests()
-    {
-        Environment.SetEnvironmentVariable("MINEMEX_DATA_DIR", dataDir);
-        Host.Reset();
-    }
-
-    public void Dispose()
-    {
-        Host.Reset();
-        Environment.SetEnvironmentVariable("MINEMEX_DATA_DIR", null);
-        if (Directory.Exists(dataDir))
-        {
-            Directory.Delete(dataDir, true);
-        }
-    }
-
     [Fact]
     public void OverlayLayersToggleAndSkipALayerDestroyedAtTheEndOfTheFrame()
     {

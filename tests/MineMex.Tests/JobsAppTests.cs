@@ -1,9 +1,6 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
-using MineMex.Servers;
 using TMPro;
 using UnityEngine;
 using UnityEngine.StandIn;
@@ -11,70 +8,21 @@ using UnityEngine.UI;
 using UnityEngine.XR;
 using Xunit;
 
-public class JobsAppTests : IDisposable
+public class JobsAppTests : SceneFixture
 {
-    private readonly string dataDir = Path.Combine(Path.GetTempPath(), "minemex-app-" + Guid.NewGuid().ToString("N"));
-    private readonly List<string> errors = new List<string>();
-    private readonly List<string> logs = new List<string>();
-    private StandInServer server;
-
-    public JobsAppTests()
+    public override void Dispose()
     {
-        Environment.SetEnvironmentVariable("MINEMEX_DATA_DIR", dataDir);
-        Host.Reset();
-        Application.logMessageReceived += OnLog;
-    }
-
-    public void Dispose()
-    {
-        Application.logMessageReceived -= OnLog;
-        Host.Reset();
-        server?.Stop();
-        Environment.SetEnvironmentVariable(LicenseGateService.EnvVarActivationUrl, null);
+        base.Dispose();
         Environment.SetEnvironmentVariable(RuntimeBreadcrumbUpload.EnvVarUploadUrl, null);
-        Environment.SetEnvironmentVariable("MINEMEX_DATA_DIR", null);
-        if (Directory.Exists(dataDir))
-        {
-            Directory.Delete(dataDir, true);
-        }
     }
 
-    private void OnLog(string message, string stackTrace, LogType type)
-    {
-        logs.Add(message);
-        if (type == LogType.Error || type == LogType.Exception || type == LogType.Assert)
-        {
-            errors.Add(message + "\n" + stackTrace);
-        }
-    }
-
-    private static T Find<T>() where T : UnityEngine.Object
-    {
-        return UnityEngine.Object.FindAnyObjectByType<T>(FindObjectsInactive.Include);
-    }
-
-    // The scene behind the licence gate; unless it is a first start, the intro and the onboarding were seen before.
+    // The scene behind the licence gate, the log heard again after a reset; unless it is a first start, a returning user's.
     private UIManager StartScene(bool firstStart = false)
     {
-        if (!firstStart)
-        {
-            PlayerPrefs.SetInt("SelbeDexStartupIntroSeen", 1);
-            PlayerPrefs.SetInt("OnboardingSeen", 1);
-        }
-
         Application.logMessageReceived -= OnLog;
         Application.logMessageReceived += OnLog;
-        Host.RunInitializeOnLoadMethods();
-        MainScene.Build(withLicenseGate: false);
-        Host.Frames(3);
+        BuildScene(3, !firstStart);
         return Find<UIManager>();
-    }
-
-    private void StartServer()
-    {
-        Directory.CreateDirectory(dataDir);
-        server = StandInServer.Start(0, new StandInServerOptions { ManifestPath = Path.Combine(dataDir, "release.json"), UploadDirectory = Path.Combine(dataDir, "uploads") });
-        Environment.SetEnvironmentVariable(LicenseGateService.EnvVarActivationUrl, server.BaseUrl + "api/4d-shapes/activate");
     }
 
     // A stand-in headset and both controllers; frames until the VR menus are in the world and the rig has placed them.
@@ -92,18 +40,6 @@ public class JobsAppTests : IDisposable
         return Find<VrQuickMenuController>().GetComponentsInChildren<Button>(true).First(b => b.name == name);
     }
 
-    private static void RunUntil(Func<bool> done)
-    {
-        DateTime deadline = DateTime.UtcNow.AddSeconds(20);
-        while (!done() && DateTime.UtcNow < deadline)
-        {
-            Host.Step();
-            Thread.Sleep(2);
-        }
-
-        Assert.True(done());
-    }
-
     [Fact]
     public void ExitButtonQuitsAndTheQuittingFrameKeepsTheAmbientLayout()
     {
@@ -113,7 +49,7 @@ public class JobsAppTests : IDisposable
         File.Delete(layout);
         ui.exitGameButton.onClick.Invoke();
         Assert.True(Host.IsQuitRequested);
-        Assert.Contains("Exiting application.", logs);
+        Assert.Contains("Exiting application.", messages);
         Host.Step();
         Assert.True(File.Exists(layout));
         Assert.Empty(errors);
@@ -170,7 +106,7 @@ public class JobsAppTests : IDisposable
         ui.updateCheckButton.onClick.Invoke();
         Assert.False(ui.updateCheckButton.interactable);
         RunUntil(() => ui.updateCheckButton.interactable);
-        Assert.Contains("Update available.", logs);
+        Assert.Contains("Update available.", messages);
         Assert.True(SelbeDexUpdateService.LastResult.updateAvailable, SelbeDexUpdateService.LastResult.message);
         Assert.True(ui.updateDownloadButton.interactable);
 
@@ -188,12 +124,12 @@ public class JobsAppTests : IDisposable
         string uploads = Path.Combine(dataDir, "uploads");
 
         ui.reportBugButton.onClick.Invoke();
-        Assert.Contains("Bug report saved locally. Sending to support...", logs);
+        Assert.Contains("Bug report saved locally. Sending to support...", messages);
         RunUntil(() => ui.reportBugButton.interactable);
         string report = Directory.GetFiles(RuntimeBugReport.ReportDirectory, "runtime_diagnostics_report_*.json").Single();
         string stored = Directory.GetFiles(uploads).Single();
         Assert.Equal(File.ReadAllText(report), File.ReadAllText(stored));
-        Assert.Contains("Bug report sent to support (receipt " + Path.GetFileName(stored) + ").", logs);
+        Assert.Contains("Bug report sent to support (receipt " + Path.GetFileName(stored) + ").", messages);
         Assert.Contains("User-requested runtime bug report.", JsonUtility.FromJson<RuntimeDiagnosticsReport>(File.ReadAllText(report)).userNote);
 
         ui.bugReportUploadRequestButton.onClick.Invoke();
@@ -206,7 +142,7 @@ public class JobsAppTests : IDisposable
         Assert.Contains("\"xrActive\": true", snapshot);
 
         VrButton("InspectorSystemSendLogButton").onClick.Invoke();
-        RunUntil(() => Directory.GetFiles(uploads).Length == 2 && logs.Any(l => l.StartsWith("Runtime log sent")));
+        RunUntil(() => Directory.GetFiles(uploads).Length == 2 && messages.Any(l => l.StartsWith("Runtime log sent")));
         string log = Directory.GetFiles(uploads).Single(f => f != stored);
         Assert.Contains("[snapshot] reason=manual-send", File.ReadAllText(log));
         Assert.Empty(errors);
@@ -301,7 +237,7 @@ public class JobsAppTests : IDisposable
         ui.inputKeyboardMouseButton.onClick.Invoke();
         Assert.False(input.controllerEnabled);
         ui.inputNextGamepadButton.onClick.Invoke();
-        Assert.Contains("Controls: gamepad device set to Any connected gamepad.", logs);
+        Assert.Contains("Controls: gamepad device set to Any connected gamepad.", messages);
 
         // XY's positive key picked on the on-screen keyboard: M turns the shape, D no longer does, and a new start keeps it.
         ui.inputRemapPlaneInput.text = "XY";
@@ -310,7 +246,7 @@ public class JobsAppTests : IDisposable
         ui.HandleDesktopKeyboardKeyClicked(KeyCode.M);
         Assert.True(TurnXY(KeyCode.M) > 0.01f);
         Assert.Equal(0f, TurnXY(KeyCode.D));
-        Assert.Contains("Keyboard remap saved: XY A/M.", logs);
+        Assert.Contains("Keyboard remap saved: XY A/M.", messages);
 
         Host.Reset();
         ui = StartScene();
@@ -421,13 +357,13 @@ public class JobsAppTests : IDisposable
     {
         UIManager ui = StartScene();
         ui.HandleDesktopKeyboardKeyClicked(KeyCode.M);
-        Assert.Contains("Keyboard remap: choose a direction before clicking a key.", logs);
+        Assert.Contains("Keyboard remap: choose a direction before clicking a key.", messages);
 
         ui.inputRemapPlaneInput.text = "2";
         ui.inputKeyboardNegativeKeyInput.text = "Keypad4";
         ui.inputKeyboardPositiveKeyInput.text = "Bogus";
         ui.inputApplyKeyboardRemapButton.onClick.Invoke();
-        Assert.Contains("Invalid KeyCode: Bogus", logs);
+        Assert.Contains("Invalid KeyCode: Bogus", messages);
         Assert.True(ui.inputRemapController.TryGetBinding(2, out RotationPlaneBinding binding));
         Assert.Equal(RotationPlane4D.XW, binding.plane);
         Assert.Equal(KeyCode.J, binding.negativeKey);
@@ -435,7 +371,7 @@ public class JobsAppTests : IDisposable
         ui.inputControllerNegativeKeyInput.text = "JoystickButton12";
         ui.inputControllerPositiveKeyInput.text = "JoystickButton13";
         ui.inputApplyControllerRemapButton.onClick.Invoke();
-        Assert.Contains("Controller remap saved: XW JoystickButton12/JoystickButton13.", logs);
+        Assert.Contains("Controller remap saved: XW JoystickButton12/JoystickButton13.", messages);
         Assert.Equal(KeyCode.JoystickButton13, binding.controllerPositiveKey);
         Assert.Equal(KeyCode.L, binding.positiveKey);
         Assert.Equal("XW", ui.inputRemapPlaneInput.text);
@@ -450,7 +386,7 @@ public class JobsAppTests : IDisposable
         Assert.False(ui.bugReportUploadRequestButton.interactable);
         ui.reportBugButton.onClick.Invoke();
         Assert.Single(Directory.GetFiles(RuntimeBugReport.ReportDirectory, "runtime_diagnostics_report_*.json"));
-        Assert.Contains("Bug report saved locally; no public bug-report destination is configured for this build.", logs);
+        Assert.Contains("Bug report saved locally; no public bug-report destination is configured for this build.", messages);
         Assert.True(ui.reportBugButton.interactable);
 
         ui.bugReportCopyPathButton.onClick.Invoke();

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Threading;
 using MineMex.Servers;
 using TMPro;
 using UnityEngine;
@@ -9,38 +8,16 @@ using UnityEngine.StandIn;
 using UnityEngine.UI;
 using Xunit;
 
-public class JobsAutomationTests : IDisposable
+public class JobsAutomationTests : SceneFixture
 {
-    private readonly string dataDir = Path.Combine(Path.GetTempPath(), "minemex-jobsautomation-" + Guid.NewGuid().ToString("N"));
-    private static readonly string[] AiKeyVariables = { "SELBEDEX_AI_API_KEY", "OPENROUTER_API_KEY", "OPENAI_API_KEY" };
-    private readonly string[] savedAiKeys = Array.ConvertAll(AiKeyVariables, Environment.GetEnvironmentVariable);
     private readonly List<string> log = new List<string>();
 
     public JobsAutomationTests()
     {
-        Array.ForEach(AiKeyVariables, name => Environment.SetEnvironmentVariable(name, null));
-        Environment.SetEnvironmentVariable("MINEMEX_DATA_DIR", dataDir);
-        Host.Reset();
-        Application.logMessageReceived += OnLog;
+        ClearAiKeys();
     }
 
-    public void Dispose()
-    {
-        Application.logMessageReceived -= OnLog;
-        Host.Reset();
-        Environment.SetEnvironmentVariable("MINEMEX_DATA_DIR", null);
-        for (int i = 0; i < AiKeyVariables.Length; i++)
-        {
-            Environment.SetEnvironmentVariable(AiKeyVariables[i], savedAiKeys[i]);
-        }
-
-        if (Directory.Exists(dataDir))
-        {
-            Directory.Delete(dataDir, true);
-        }
-    }
-
-    private void OnLog(string message, string stackTrace, LogType type)
+    protected override void OnLog(string message, string stackTrace, LogType type)
     {
         log.Add(type + ": " + message);
     }
@@ -48,11 +25,7 @@ public class JobsAutomationTests : IDisposable
     // The main scene behind the licence gate for a returning user (intro and onboarding seen), the Tesseract loaded.
     private static GeometryManager StartScene()
     {
-        PlayerPrefs.SetInt("SelbeDexStartupIntroSeen", 1);
-        PlayerPrefs.SetInt("OnboardingSeen", 1);
-        Host.RunInitializeOnLoadMethods();
-        MainScene.Build(withLicenseGate: false);
-        Host.Frames(5);
+        BuildScene();
         return UnityEngine.Object.FindAnyObjectByType<GeometryManager>();
     }
 
@@ -74,17 +47,6 @@ public class JobsAutomationTests : IDisposable
     private static string Status()
     {
         return Find<TMP_Text>("AutomationStatus").text;
-    }
-
-    private static void RunUntil(Func<bool> done)
-    {
-        for (int i = 0; i < 2000 && !done(); i++)
-        {
-            Host.Step();
-            Thread.Sleep(5);
-        }
-
-        Assert.True(done());
     }
 
     private static ShapeAutomationPanelController OpenAiAssistant()
@@ -185,7 +147,7 @@ public class JobsAutomationTests : IDisposable
             Type("AIApiKeyInput", "sk-test-key-1234");
             Type("AIPromptInput", "add fivecell then randomize");
             Click("AIGeneratePlanButton");
-            RunUntil(() => Status().StartsWith("AI plan ready from openrouter/free."));
+            Assert.True(StepUntil(() => Status().StartsWith("AI plan ready from openrouter/free."), 2000));
             Assert.EndsWith("Commands: create_shape | random_automation", Find<TMP_Text>("AIPlanPreview").text);
             Assert.Contains(log, line => line.Contains("apiKey: " + new string('*', 12)));
             Click("AIApplyPlanButton");
@@ -225,11 +187,11 @@ public class JobsAutomationTests : IDisposable
             Type("AIEndpointInput", server.BaseUrl + "v1");
             Type("AIPromptInput", "animate wobble");
             Click("AIGeneratePlanButton");
-            RunUntil(() => Status().StartsWith("AI plan blocked"));
+            Assert.True(StepUntil(() => Status().StartsWith("AI plan blocked"), 2000));
             Assert.Equal("AI plan blocked: Command 1: Unknown parameterId: wobble", Status());
             server.Stop();
             Click("AIGeneratePlanButton");
-            RunUntil(() => Status().StartsWith("AI request failed"));
+            Assert.True(StepUntil(() => Status().StartsWith("AI request failed"), 2000));
         }
     }
 

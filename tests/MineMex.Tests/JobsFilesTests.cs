@@ -9,56 +9,13 @@ using UnityEngine.StandIn;
 using Xunit;
 
 // Jobs 11, 13, 16-19: custom shape files, automation files, creator and interchange exports, favorites, environment recall.
-public class JobsFilesTests : IDisposable
+public class JobsFilesTests : SceneFixture
 {
-    private readonly string dataDir = Path.Combine(Path.GetTempPath(), "minemex-files-" + Guid.NewGuid().ToString("N"));
-    private readonly List<string> errors = new List<string>();
-
-    public JobsFilesTests()
-    {
-        Environment.SetEnvironmentVariable("MINEMEX_DATA_DIR", dataDir);
-        Host.Reset();
-        Application.logMessageReceived += OnLog;
-    }
-
-    public void Dispose()
-    {
-        Application.logMessageReceived -= OnLog;
-        Host.Reset();
-        Environment.SetEnvironmentVariable("MINEMEX_DATA_DIR", null);
-        if (Directory.Exists(dataDir))
-        {
-            Directory.Delete(dataDir, true);
-        }
-    }
-
-    private void OnLog(string message, string stackTrace, LogType type)
-    {
-        if (type == LogType.Error || type == LogType.Exception || type == LogType.Assert)
-        {
-            errors.Add(message + "\n" + stackTrace);
-        }
-    }
-
     // The main scene behind the licence gate, on a start after the intro and onboarding were seen.
     private static UIManager Scene()
     {
-        PlayerPrefs.SetInt("SelbeDexStartupIntroSeen", 1);
-        PlayerPrefs.SetInt("OnboardingSeen", 1);
-        Host.RunInitializeOnLoadMethods();
-        MainScene.Build(withLicenseGate: false);
-        Host.Frames(5);
+        BuildScene();
         return Find<UIManager>();
-    }
-
-    private static T Find<T>() where T : UnityEngine.Object
-    {
-        return UnityEngine.Object.FindAnyObjectByType<T>(FindObjectsInactive.Include);
-    }
-
-    private static Rotatable4DObject CurrentRotatable(GeometryManager geometry)
-    {
-        return geometry.GetCurrentShape().GetComponentInChildren<Rotatable4DObject>();
     }
 
     private static ShapeAutomationPlayer RandomClip()
@@ -70,20 +27,12 @@ public class JobsFilesTests : IDisposable
         return Find<ShapeAutomationPlayer>();
     }
 
-    private static void Tap(KeyCode key, bool shift = false)
+    private static void ShiftTap(KeyCode key)
     {
-        if (shift)
-        {
-            Host.PressKey(KeyCode.LeftShift);
-        }
-
-        Host.TapKey(key);
-        Host.Frames(2);
-        if (shift)
-        {
-            Host.ReleaseKey(KeyCode.LeftShift);
-            Host.Frames(1);
-        }
+        Host.PressKey(KeyCode.LeftShift);
+        Tap(key);
+        Host.ReleaseKey(KeyCode.LeftShift);
+        Host.Frames(1);
     }
 
     [Fact]
@@ -403,7 +352,7 @@ public class JobsFilesTests : IDisposable
         GraphWorkspaceController functionLab = Find<GraphWorkspaceController>();
         string layoutPath = Path.Combine(dataDir, "minemex_ambient_layout.json");
 
-        Tap(KeyCode.F6, shift: true);
+        ShiftTap(KeyCode.F6);
         Assert.True(geometry.GetAmbientModeEnabled());
         Assert.Equal(1, geometry.GetAmbientPinnedShapeCount());
         Assert.False(functionLab.IsActive);

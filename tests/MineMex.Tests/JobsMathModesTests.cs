@@ -1,8 +1,6 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using MineMex.Servers;
 using UnityEngine;
 using UnityEngine.StandIn;
@@ -11,63 +9,20 @@ using Xunit;
 
 // Math Lab, course presets, modes and demo scenes, challenge and replay, through the main scene behind the licence gate
 // as a returning user sees it (intro and onboarding seen, the starter tesseract loaded).
-public class JobsMathModesTests : IDisposable
+public class JobsMathModesTests : SceneFixture
 {
-    private readonly string dataDir = Path.Combine(Path.GetTempPath(), "minemex-mathmodes-" + Guid.NewGuid().ToString("N"));
-    private readonly List<string> messages = new List<string>();
-    private readonly List<string> errors = new List<string>();
     private readonly UIManager ui;
     private readonly GeometryManager geometry;
     private readonly GraphWorkspaceController lab;
 
     public JobsMathModesTests()
     {
-        Environment.SetEnvironmentVariable("MINEMEX_DATA_DIR", dataDir);
         Environment.SetEnvironmentVariable("MINEMEX_LLM_VISION_ENDPOINT", null);
-        Host.Reset();
-        GameEventBus.ResetForTests();
-        GameEventBus.MessageRequested += messages.Add;
-        Application.logMessageReceived += OnLog;
-        PlayerPrefs.SetInt("SelbeDexStartupIntroSeen", 1);
-        PlayerPrefs.SetInt("OnboardingSeen", 1);
-        Host.RunInitializeOnLoadMethods();
-        MainScene.Build(withLicenseGate: false);
-        Host.Frames(5);
+        ListenToEventBus();
+        BuildScene();
         ui = Find<UIManager>();
         geometry = Find<GeometryManager>();
         lab = Find<GraphWorkspaceController>();
-    }
-
-    public void Dispose()
-    {
-        Application.logMessageReceived -= OnLog;
-        Host.Reset();
-        GameEventBus.ResetForTests();
-        Environment.SetEnvironmentVariable("MINEMEX_DATA_DIR", null);
-        if (Directory.Exists(dataDir))
-        {
-            Directory.Delete(dataDir, true);
-        }
-    }
-
-    private void OnLog(string message, string stackTrace, LogType type)
-    {
-        messages.Add(message);
-        if (type == LogType.Error || type == LogType.Exception || type == LogType.Assert)
-        {
-            errors.Add(message + "\n" + stackTrace);
-        }
-    }
-
-    private static T Find<T>() where T : UnityEngine.Object
-    {
-        return UnityEngine.Object.FindAnyObjectByType<T>(FindObjectsInactive.Include);
-    }
-
-    private static void Tap(KeyCode key, int frames = 2)
-    {
-        Host.TapKey(key);
-        Host.Frames(frames);
     }
 
     private void AssertSurfaceIs(Func<float, float, float> f)
@@ -80,15 +35,6 @@ public class JobsMathModesTests : IDisposable
     private Rotatable4DController ShapeController()
     {
         return geometry.GetCurrentInputController();
-    }
-
-    private void WaitFor(Func<bool> done)
-    {
-        for (int i = 0; i < 400 && !done(); i++)
-        {
-            Host.Step();
-            Thread.Sleep(5);
-        }
     }
 
     [Fact]
@@ -135,7 +81,7 @@ public class JobsMathModesTests : IDisposable
         Tap(KeyCode.F9);
         Assert.True(lab.photoCaptureOverlay.IsOverlayActive);
         Tap(KeyCode.F10);
-        WaitFor(() => lab.grapher.functionType == GraphFunctionType.CustomEquation);
+        StepUntil(() => lab.grapher.functionType == GraphFunctionType.CustomEquation, 400);
         Assert.False(lab.photoCaptureOverlay.IsOverlayActive);
         Assert.Single(Directory.GetFiles(lab.equationScanner.EnsureAndGetScanFolderPath(), "photo_*.png"));
         AssertSurfaceIs((x, y) => x * x + y);

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using UnityEngine;
 using UnityEngine.StandIn;
 using UnityEngine.UI;
@@ -8,64 +7,26 @@ using Xunit;
 
 // Loading, tuning, turning, moving and juggling shapes through the main scene behind the licence gate,
 // as a returning user sees it (intro and onboarding seen, the starter tesseract loaded).
-public class JobsShapesTests : IDisposable
+public class JobsShapesTests : SceneFixture
 {
-    private readonly string dataDir = Path.Combine(Path.GetTempPath(), "minemex-shapes-" + Guid.NewGuid().ToString("N"));
-    private readonly List<string> messages = new List<string>();
-    private readonly List<string> errors = new List<string>();
     private readonly UIManager ui;
     private readonly GeometryManager geometry;
 
     public JobsShapesTests()
     {
-        Environment.SetEnvironmentVariable("MINEMEX_DATA_DIR", dataDir);
-        Host.Reset();
-        GameEventBus.ResetForTests();
-        GameEventBus.MessageRequested += messages.Add;
-        Application.logMessageReceived += OnLog;
-        PlayerPrefs.SetInt("SelbeDexStartupIntroSeen", 1);
-        PlayerPrefs.SetInt("OnboardingSeen", 1);
-        Host.RunInitializeOnLoadMethods();
-        MainScene.Build(withLicenseGate: false);
-        Host.Frames(5);
+        ListenToEventBus();
+        BuildScene();
         ui = UnityEngine.Object.FindAnyObjectByType<UIManager>();
         geometry = UnityEngine.Object.FindAnyObjectByType<GeometryManager>();
     }
 
-    public void Dispose()
-    {
-        Application.logMessageReceived -= OnLog;
-        Host.Reset();
-        GameEventBus.ResetForTests();
-        Environment.SetEnvironmentVariable("MINEMEX_DATA_DIR", null);
-        if (Directory.Exists(dataDir))
-        {
-            Directory.Delete(dataDir, true);
-        }
-    }
-
-    private void OnLog(string message, string stackTrace, LogType type)
-    {
-        messages.Add(message);
-        if (type == LogType.Error || type == LogType.Exception || type == LogType.Assert)
-        {
-            errors.Add(message + "\n" + stackTrace);
-        }
-    }
-
-    private Rotatable4DObject Current => geometry.GetCurrentShape().GetComponentInChildren<Rotatable4DObject>();
+    private Rotatable4DObject Current => CurrentRotatable(geometry);
 
     // Loads spaced past the catalog's repeat-click guard.
     private void Load(Shape4D.Shape4DType shape)
     {
         ui.LoadShapeFromCatalog(shape);
         Host.Frames(15);
-    }
-
-    private static void Tap(KeyCode key, int frames = 2)
-    {
-        Host.TapKey(key);
-        Host.Frames(frames);
     }
 
     private static void Click(Button button)

@@ -3,43 +3,13 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading;
 using UnityEngine;
 using UnityEngine.StandIn;
 using UnityEngine.UI;
 using Xunit;
 
-public class JobsVisualsTests : IDisposable
+public class JobsVisualsTests : SceneFixture
 {
-    private readonly string dataDir = Path.Combine(Path.GetTempPath(), "minemex-visuals-" + Guid.NewGuid().ToString("N"));
-    private readonly List<string> errors = new List<string>();
-
-    public JobsVisualsTests()
-    {
-        Environment.SetEnvironmentVariable("MINEMEX_DATA_DIR", dataDir);
-        Host.Reset();
-        Application.logMessageReceived += OnLog;
-    }
-
-    public void Dispose()
-    {
-        Application.logMessageReceived -= OnLog;
-        Host.Reset();
-        Environment.SetEnvironmentVariable("MINEMEX_DATA_DIR", null);
-        if (Directory.Exists(dataDir))
-        {
-            Directory.Delete(dataDir, true);
-        }
-    }
-
-    private void OnLog(string message, string stackTrace, LogType type)
-    {
-        if (type == LogType.Error || type == LogType.Exception || type == LogType.Assert)
-        {
-            errors.Add(message + "\n" + stackTrace);
-        }
-    }
-
     private static GeometryManager StartScene(bool onboardingSeen = true)
     {
         PlayerPrefs.SetInt("OnboardingSeen", onboardingSeen ? 1 : 0);
@@ -49,21 +19,6 @@ public class JobsVisualsTests : IDisposable
         UnityEngine.Object.FindAnyObjectByType<SelbeDexStartupIntro>().ForceDismiss();
         Host.Frames(2);
         return UnityEngine.Object.FindAnyObjectByType<GeometryManager>();
-    }
-
-    private static void Tap(KeyCode key)
-    {
-        Host.TapKey(key);
-        Host.Frames(2);
-    }
-
-    private static void RunUntil(Func<bool> done)
-    {
-        for (int i = 0; i < 300 && !done(); i++)
-        {
-            Host.Step();
-            Thread.Sleep(5);
-        }
     }
 
     // Answers one request on a free 127.0.0.1 port with the given status and body.
@@ -220,7 +175,7 @@ public class JobsVisualsTests : IDisposable
         {
             ui.surfaceTextureUrlInput.text = baseUrl + "sets/Slate%20Tile.png";
             ui.surfaceTextureImportUrlButton.onClick.Invoke();
-            RunUntil(() => face.mainTexture.name == "Slate Tile");
+            StepUntil(() => face.mainTexture.name == "Slate Tile", 300);
         }
 
         Assert.Equal("Slate Tile", face.mainTexture.name);
@@ -368,13 +323,13 @@ public class JobsVisualsTests : IDisposable
         using (ServeOnce(404, new byte[0], out string missing))
         {
             library.StartCoroutine(library.ImportTextureSetFromUrl(missing + "gone.png", (ok, name, error) => failures.Add(ok ? "imported" : "download failed")));
-            RunUntil(() => failures.Count == 2);
+            StepUntil(() => failures.Count == 2, 300);
         }
 
         using (ServeOnce(200, new byte[] { 60, 104, 116, 109, 108, 62 }, out string page))
         {
             library.StartCoroutine(library.ImportTextureSetFromUrl(page + "index.html", (ok, name, error) => failures.Add(error)));
-            RunUntil(() => failures.Count == 3);
+            StepUntil(() => failures.Count == 3, 300);
         }
 
         Assert.Equal(new[] { "no URL given", "download failed", "the download is not a PNG or JPEG image" }, failures);

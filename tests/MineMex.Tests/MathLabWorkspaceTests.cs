@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using MineMex.Servers;
@@ -7,32 +6,16 @@ using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
 
-public class MathLabWorkspaceTests : IDisposable
+public class MathLabWorkspaceTests : SceneFixture
 {
-    private readonly string dataDir = Path.Combine(Path.GetTempPath(), "minemex-mathlab-" + Guid.NewGuid().ToString("N"));
-    private readonly List<string> messages = new List<string>();
     private readonly FunctionSurfaceGrapher grapher;
 
     public MathLabWorkspaceTests()
     {
-        Environment.SetEnvironmentVariable("MINEMEX_DATA_DIR", dataDir);
         Environment.SetEnvironmentVariable("MINEMEX_LLM_VISION_ENDPOINT", null);
-        Host.Reset();
-        GameEventBus.ResetForTests();
-        GameEventBus.MessageRequested += messages.Add;
+        ListenToEventBus();
         grapher = new GameObject("FunctionSurface").AddComponent<FunctionSurfaceGrapher>();
         grapher.resolution = 12;
-    }
-
-    public void Dispose()
-    {
-        Host.Reset();
-        GameEventBus.ResetForTests();
-        Environment.SetEnvironmentVariable("MINEMEX_DATA_DIR", null);
-        if (Directory.Exists(dataDir))
-        {
-            Directory.Delete(dataDir, true);
-        }
     }
 
     private void AssertSurfaceIs(Func<float, float, float> f)

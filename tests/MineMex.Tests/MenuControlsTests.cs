@@ -1,34 +1,20 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.StandIn;
 using UnityEngine.UI;
 using Xunit;
 
-public class MenuControlsTests : IDisposable
+public class MenuControlsTests : SceneFixture
 {
-    private readonly string dataDir = Path.Combine(Path.GetTempPath(), "minemex-menu-" + Guid.NewGuid().ToString("N"));
     private readonly GameObject canvas;
     private readonly EventSystem eventSystem;
 
     public MenuControlsTests()
     {
-        Environment.SetEnvironmentVariable("MINEMEX_DATA_DIR", dataDir);
-        Host.Reset();
         canvas = new GameObject("Canvas", typeof(RectTransform), typeof(Canvas), typeof(GraphicRaycaster));
         eventSystem = new GameObject("EventSystem", typeof(EventSystem), typeof(StandaloneInputModule)).GetComponent<EventSystem>();
-    }
-
-    public void Dispose()
-    {
-        Host.Reset();
-        Environment.SetEnvironmentVariable("MINEMEX_DATA_DIR", null);
-        if (Directory.Exists(dataDir))
-        {
-            Directory.Delete(dataDir, true);
-        }
     }
 
     // A rect anchored at its parent's top-left corner, placed by its centre.

@@ -1,22 +1,11 @@
-using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
 
-public class RotatableObjectTests : IDisposable
+public class RotatableObjectTests : SceneFixture
 {
     private static readonly Color Red = new Color(1f, 0f, 0f, 1f);
-
-    public RotatableObjectTests()
-    {
-        Host.Reset();
-    }
-
-    public void Dispose()
-    {
-        Host.Reset();
-    }
 
     // Built as GeometryManager.CreateProceduralRotatableShape builds a shape.
     private static Rotatable4DObject CreateTesseract()

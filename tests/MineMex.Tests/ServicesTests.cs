@@ -10,47 +10,27 @@ using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
 
-public class ServicesTests : IDisposable
+public class ServicesTests : SceneFixture
 {
-    private readonly string dataDir = Path.Combine(Path.GetTempPath(), "minemex-services-" + Guid.NewGuid().ToString("N"));
-    private readonly StandInServer server;
-
     private sealed class CoroutineRunner : MonoBehaviour
     {
     }
 
     public ServicesTests()
     {
-        Environment.SetEnvironmentVariable("MINEMEX_DATA_DIR", dataDir);
-        Host.Reset();
-        Directory.CreateDirectory(dataDir);
-        server = StandInServer.Start(0, new StandInServerOptions { ManifestPath = Path.Combine(dataDir, "release.json"), UploadDirectory = Path.Combine(dataDir, "uploads") });
-        Environment.SetEnvironmentVariable(LicenseGateService.EnvVarActivationUrl, server.BaseUrl + "api/4d-shapes/activate");
+        StartServer();
     }
 
-    public void Dispose()
+    public override void Dispose()
     {
-        server.Stop();
-        Host.Reset();
-        Environment.SetEnvironmentVariable(LicenseGateService.EnvVarActivationUrl, null);
+        base.Dispose();
         Environment.SetEnvironmentVariable(SelbeDexUpdateService.EnvVarUpdateManifestUrl, null);
-        Environment.SetEnvironmentVariable("MINEMEX_DATA_DIR", null);
-        if (Directory.Exists(dataDir))
-        {
-            Directory.Delete(dataDir, true);
-        }
     }
 
     private static void RunUntil(IEnumerator routine, Func<bool> done)
     {
         new GameObject("Runner").AddComponent<CoroutineRunner>().StartCoroutine(routine);
-        DateTime deadline = DateTime.UtcNow.AddSeconds(20);
-        while (!done() && DateTime.UtcNow < deadline)
-        {
-            Host.Step();
-            Thread.Sleep(2);
-        }
-        Assert.True(done());
+        RunUntil(done);
     }
 
     private static SelbeDexUpdateCheckResult CheckForUpdates()

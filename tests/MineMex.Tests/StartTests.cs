@@ -1,42 +1,10 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
 using TMPro;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
 
-public class StartTests : IDisposable
+public class StartTests : SceneFixture
 {
-    private readonly string dataDir = Path.Combine(Path.GetTempPath(), "minemex-start-" + Guid.NewGuid().ToString("N"));
-    private readonly List<string> errors = new List<string>();
-
-    public StartTests()
-    {
-        Environment.SetEnvironmentVariable("MINEMEX_DATA_DIR", dataDir);
-        Host.Reset();
-        Application.logMessageReceived += OnLog;
-    }
-
-    public void Dispose()
-    {
-        Application.logMessageReceived -= OnLog;
-        Host.Reset();
-        Environment.SetEnvironmentVariable("MINEMEX_DATA_DIR", null);
-        if (Directory.Exists(dataDir))
-        {
-            Directory.Delete(dataDir, true);
-        }
-    }
-
-    private void OnLog(string message, string stackTrace, LogType type)
-    {
-        if (type == LogType.Error || type == LogType.Exception || type == LogType.Assert)
-        {
-            errors.Add(message + "\n" + stackTrace);
-        }
-    }
-
     [Fact]
     public void TheStartShowsTheLockedLicenceScreenAndBlocksTheProgram()
     {
@@ -59,8 +27,7 @@ public class StartTests : IDisposable
     [Fact]
     public void BehindTheGateTheDefaultShapeLoadsAndFramesRunWithoutErrors()
     {
-        Host.RunInitializeOnLoadMethods();
-        MainScene.Build(withLicenseGate: false);
+        BuildScene(frames: 0, returningUser: false);
         GeometryManager geometry = UnityEngine.Object.FindAnyObjectByType<GeometryManager>();
         SelbeDexStartupIntro intro = UnityEngine.Object.FindAnyObjectByType<SelbeDexStartupIntro>();
 

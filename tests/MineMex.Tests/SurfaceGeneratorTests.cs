@@ -1,20 +1,9 @@
-using System;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
 
-public class SurfaceGeneratorTests : IDisposable
+public class SurfaceGeneratorTests : SceneFixture
 {
-    public SurfaceGeneratorTests()
-    {
-        Host.Reset();
-    }
-
-    public void Dispose()
-    {
-        Host.Reset();
-    }
-
     [Fact]
     public void KleinBottleBuildsItsRingsAndSurfaceOnItsFirstFrameAndKeepsThem()
     {

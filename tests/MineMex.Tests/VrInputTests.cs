@@ -1,21 +1,10 @@
-using System;
 using UnityEngine;
 using UnityEngine.StandIn;
 using UnityEngine.XR;
 using Xunit;
 
-public class VrInputTests : IDisposable
+public class VrInputTests : SceneFixture
 {
-    public VrInputTests()
-    {
-        Host.Reset();
-    }
-
-    public void Dispose()
-    {
-        Host.Reset();
-    }
-
     [Fact]
     public void HapticPulseReachesTheRightControllerOnlyWhileXrRuns()
     {
