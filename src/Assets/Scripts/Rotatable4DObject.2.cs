@@ -656,23 +656,7 @@ public partial class Rotatable4DObject : MonoBehaviour, IRotatable4D
         modelCells.Clear();
     }
 
-    private static void ApplyFaceMaterialTint(Material material, Color color)
-    {
-        if (material == null)
-        {
-            return;
-        }
-
-        if (material.HasProperty("_Color"))
-        {
-            material.color = color;
-        }
-
-        if (material.HasProperty("_BaseColor"))
-        {
-            material.SetColor("_BaseColor", color);
-        }
-    }
+    private static void ApplyFaceMaterialTint(Material material, Color color) => CliffordTorusGenerator.ApplyMaterialColor(material, color);
 
     private static float Angle01(float x, float y)
     {
