@@ -410,7 +410,7 @@ public sealed class CreatorExportController : MonoBehaviour
         }
     }
 
-    private static void DestroyForCurrentMode(UnityEngine.Object target)
+    internal static void DestroyForCurrentMode(UnityEngine.Object target)
     {
         if (target == null)
             return;

@@ -269,22 +269,7 @@ public partial class GeometryManager : MonoBehaviour
         return color;
     }
 
-    private static void DestroyRuntimeObject(Object target)
-    {
-        if (target == null)
-        {
-            return;
-        }
-
-        if (Application.isPlaying)
-        {
-            Destroy(target);
-        }
-        else
-        {
-            DestroyImmediate(target);
-        }
-    }
+    private static void DestroyRuntimeObject(Object target) => CreatorExportController.DestroyForCurrentMode(target);
 
     private void CleanupLineCaches()
     {
