@@ -375,7 +375,7 @@ public static partial class ShapeModelFactory4D
         }
     }
 
-    private readonly struct DualFaceSortEntry
+    internal readonly struct DualFaceSortEntry
     {
         public readonly int cellIndex;
         public readonly float angle;
@@ -387,7 +387,7 @@ public static partial class ShapeModelFactory4D
         }
     }
 
-    private readonly struct TriangleKey : IEquatable<TriangleKey>
+    internal readonly struct TriangleKey : IEquatable<TriangleKey>
     {
         private readonly int a;
         private readonly int b;

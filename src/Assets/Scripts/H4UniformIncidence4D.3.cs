@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using TriangleKey = ShapeModelFactory4D.TriangleKey;
+using DualFaceSortEntry = ShapeModelFactory4D.DualFaceSortEntry;
 
 public static partial class H4UniformIncidence4D
 {

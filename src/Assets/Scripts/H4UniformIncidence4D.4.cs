@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using TriangleKey = ShapeModelFactory4D.TriangleKey;
 
 public static partial class H4UniformIncidence4D
 {
@@ -215,36 +216,6 @@ public static partial class H4UniformIncidence4D
             cell == other.cell && face == other.face && from == other.from && to == other.to;
         public override bool Equals(object obj) => obj is CellFaceDirectedEdgeKey other && Equals(other);
         public override int GetHashCode() => HashCode.Combine(cell, face, from, to);
-    }
-
-    private readonly struct TriangleKey : IEquatable<TriangleKey>
-    {
-        private readonly int a;
-        private readonly int b;
-        private readonly int c;
-
-        public TriangleKey(int x, int y, int z)
-        {
-            a = Mathf.Min(x, Mathf.Min(y, z));
-            c = Mathf.Max(x, Mathf.Max(y, z));
-            b = x + y + z - a - c;
-        }
-
-        public bool Equals(TriangleKey other) => a == other.a && b == other.b && c == other.c;
-        public override bool Equals(object obj) => obj is TriangleKey other && Equals(other);
-        public override int GetHashCode() => HashCode.Combine(a, b, c);
-    }
-
-    private readonly struct DualFaceSortEntry
-    {
-        public readonly int cellIndex;
-        public readonly float angle;
-
-        public DualFaceSortEntry(int cellIndex, float angle)
-        {
-            this.cellIndex = cellIndex;
-            this.angle = angle;
-        }
     }
 
     private static Vector2Int Ordered(int a, int b) => ShapeModelFactory4D.Ordered(a, b);

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
+using TriangleKey = ShapeModelFactory4D.TriangleKey;
 
 public static partial class H4UniformIncidence4D
 {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using TriangleKey = ShapeModelFactory4D.TriangleKey;
 
 public static partial class H4UniformIncidence4D
 {

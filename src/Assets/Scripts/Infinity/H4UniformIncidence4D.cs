@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
+using TriangleKey = ShapeModelFactory4D.TriangleKey;
 
 /// <summary>
 /// Builds a queryable incidence manifold for the regular and uniform 4D polytopes that share the

@@ -462,7 +462,7 @@ public static partial class ShapeModelFactory4D
         return adjacency;
     }
 
-    internal static void AddTriangleCellMembership<TKey>(Dictionary<TKey, List<int>> map, TKey triangle, int cellIndex)
+    internal static void AddTriangleCellMembership(Dictionary<TriangleKey, List<int>> map, TriangleKey triangle, int cellIndex)
     {
         if (!map.TryGetValue(triangle, out List<int> cells))
         {
