@@ -366,7 +366,7 @@ public partial class UIManager : MonoBehaviour
         SyncShapeDialValuesFromGeometry();
     }
 
-    private static void SetButtonLabel(Button button, string text)
+    internal static void SetButtonLabel(Button button, string text)
     {
         if (button == null)
         {

@@ -399,26 +399,7 @@ public sealed partial class ShapeAutomationPanelController : MonoBehaviour, IPoi
         button.onClick.AddListener(action);
     }
 
-    private static void SetButtonLabel(Button button, string label)
-    {
-        if (button == null)
-        {
-            return;
-        }
-
-        TMP_Text text = button.GetComponentInChildren<TMP_Text>(true);
-        if (text != null)
-        {
-            text.text = label;
-            return;
-        }
-
-        Text legacyText = button.GetComponentInChildren<Text>(true);
-        if (legacyText != null)
-        {
-            legacyText.text = label;
-        }
-    }
+    private static void SetButtonLabel(Button button, string label) => UIManager.SetButtonLabel(button, label);
 
     private static void SetButtonInteractable(Button button, bool interactable)
     {
