@@ -6,7 +6,7 @@ using Shape4D;
 
 /// <summary>
 /// Finite windows of the regular 4D honeycombs, in lattice units scaled by the spacing:
-/// {4,3,3,4} unit tesseracts centred on Z^4 + 1/2; {3,3,4,3} 16-cells with vertices on the D4 lattice
+/// {4,3,3,4} unit tesseracts centred on Z^4; {3,3,4,3} 16-cells with vertices on the D4 lattice
 /// (its Delaunay cells, centred on odd integer points and on (Z + 1/2)^4); {3,4,3,3} 24-cells around
 /// the D4 points (its Voronoi cells). Cells share their vertices, edges and faces inside a chunk.
 /// </summary>
@@ -16,6 +16,7 @@ public static class HoneycombSolver4D
     {
         public HoneycombLattice4D lattice;
         public float spacing;
+        public Vector4Int origin;
     }
 
     private static readonly ConditionalWeakTable<HoneycombChunk4D, ChunkLattice> chunkLattices =
@@ -65,7 +66,7 @@ public static class HoneycombSolver4D
             }
         }
 
-        return Build(info.lattice, kept, info.spacing);
+        return Build(info.lattice, kept, info.spacing, origin);
     }
 
     public static bool TryCreateLocalWindow(
@@ -112,35 +113,19 @@ public static class HoneycombSolver4D
     }
 
     /// <summary>
-    /// Gives every cell its own copy of its vertices and pushes the cells apart from the window centre so
-    /// that face-adjacent cells open a gap of the given spacing; the result is centred on the origin.
+    /// Gives every cell its own copy of its vertices and sets the cell centres out from the window origin at
+    /// the given spacing per lattice unit, the cells keeping the size they have at the chunk's tight spacing
+    /// (a smaller spacing leaves them touching); the window origin lands on the model origin.
     /// </summary>
     public static HoneycombChunk4D CreateSeparatedCellPreview(HoneycombChunk4D chunk, float spacing)
     {
-        if (chunk?.Model == null || chunk.CellCount == 0)
+        if (chunk?.Model == null || chunk.CellCount == 0 || !chunkLattices.TryGetValue(chunk, out ChunkLattice info))
         {
             return chunk;
         }
 
-        Vector4 centroid = Vector4.zero;
-        foreach (Vector4 center in chunk.CellCenters)
-        {
-            centroid += center;
-        }
-
-        centroid /= chunk.CellCount;
-        float neighbourDistance = float.MaxValue;
-        for (int cell = 0; cell < chunk.CellCount; cell++)
-        {
-            foreach (int neighbour in chunk.FaceAdjacentCellIndices[cell])
-            {
-                neighbourDistance = Mathf.Min(neighbourDistance, (chunk.CellCenters[cell] - chunk.CellCenters[neighbour]).magnitude);
-            }
-        }
-
-        float push = neighbourDistance < float.MaxValue && neighbourDistance > 1e-6f
-            ? Mathf.Max(0f, spacing) / neighbourDistance
-            : 0f;
+        Vector4 focus = new Vector4(info.origin.x, info.origin.y, info.origin.z, info.origin.w) * info.spacing;
+        float push = Mathf.Max(0f, spacing / info.spacing - 1f);
         ShapeModel4D model = chunk.Model;
         List<Vector4> vertices = new List<Vector4>();
         List<int[]> faces = new List<int[]>();
@@ -150,7 +135,7 @@ public static class HoneycombSolver4D
         Dictionary<int, int> local = new Dictionary<int, int>();
         for (int cell = 0; cell < chunk.CellCount; cell++)
         {
-            Vector4 shift = (chunk.CellCenters[cell] - centroid) * push - centroid;
+            Vector4 shift = (chunk.CellCenters[cell] - focus) * push - focus;
             local.Clear();
             int[] sourceVertices = chunk.CellVertexIndices[cell];
             int[] copies = new int[sourceVertices.Length];
@@ -229,10 +214,10 @@ public static class HoneycombSolver4D
             centers.Add(center);
         }
 
-        return Build(lattice, centers, spacing);
+        return Build(lattice, centers, spacing, origin);
     }
 
-    private static HoneycombChunk4D Build(HoneycombLattice4D lattice, List<Vector4Int> centers, float spacing)
+    private static HoneycombChunk4D Build(HoneycombLattice4D lattice, List<Vector4Int> centers, float spacing, Vector4Int origin)
     {
         float half = Mathf.Max(HoneycombLocalWindowRequest4D.MinSpacing, spacing) * 0.5f;
         Dictionary<Vector4Int, int> vertexLookup = new Dictionary<Vector4Int, int>();
@@ -296,7 +281,7 @@ public static class HoneycombSolver4D
             cellVertices,
             cellFaces,
             cellCenters);
-        chunkLattices.Add(chunk, new ChunkLattice { lattice = lattice, spacing = half * 2f });
+        chunkLattices.Add(chunk, new ChunkLattice { lattice = lattice, spacing = half * 2f, origin = origin });
         return chunk;
     }
 
@@ -358,7 +343,7 @@ public static class HoneycombSolver4D
         switch (lattice)
         {
             case HoneycombLattice4D.Tesseractic:
-                return IsAllOdd(doubled);
+                return IsAllEven(doubled);
             case HoneycombLattice4D.SixteenCell:
                 return IsAllOdd(doubled) || (IsAllEven(doubled) && !IsD4Point(doubled));
             case HoneycombLattice4D.TwentyFourCell:
@@ -373,7 +358,7 @@ public static class HoneycombSolver4D
         switch (lattice)
         {
             case HoneycombLattice4D.Tesseractic:
-                return IsAllEven(doubled);
+                return IsAllOdd(doubled);
             case HoneycombLattice4D.SixteenCell:
                 return IsD4Point(doubled);
             default:
@@ -381,6 +366,8 @@ public static class HoneycombSolver4D
         }
     }
 
+    // Tesseractic: that many cells per axis around the origin cell (the odd one over on the positive side);
+    // the other lattices: centres at most that many lattice units from the origin along each axis.
     private static bool InsideAxisExtents(HoneycombLattice4D lattice, Vector4Int doubled, Vector4Int origin, Vector4Int axisExtents)
     {
         for (int axis = 0; axis < 4; axis++)
@@ -388,7 +375,7 @@ public static class HoneycombSolver4D
             int offset = Component(doubled, axis) - 2 * Component(origin, axis);
             int extent = 2 * Component(axisExtents, axis);
             bool inside = lattice == HoneycombLattice4D.Tesseractic
-                ? offset > 0 && offset < extent
+                ? 2 * offset > -extent && 2 * offset <= extent
                 : Math.Abs(offset) <= extent;
             if (!inside)
             {

@@ -99,19 +99,23 @@ public class JobsShapesTests : SceneFixture
 
         Load(Shape4D.Shape4DType.SdfSphereSlice);
         Assert.True(Current.VertexCount > 0 && Current.FaceCount > 0);
+        // The honeycomb slice at its default preset cuts the focus cell of its window.
+        Load(Shape4D.Shape4DType.HoneycombLocalWindowSlice4D);
+        Assert.Equal("Tesseractic Center Slice", geometry.GetSelectedHoneycombSlicePresetLabel());
+        Assert.True(Current.VertexCount > 0 && Current.EdgeCount > 0);
         Load(Shape4D.Shape4DType.CliffordTorus);
         Assert.Equal(Shape4D.Shape4DType.CliffordTorus, geometry.currentShape);
-        Assert.Equal(8, geometry.GetLoadedShapeCount());
+        Assert.Equal(9, geometry.GetLoadedShapeCount());
 
         // A repeated click is one load; a shape outside the catalog and a custom import without a file load nothing.
         ui.LoadShapeFromCatalog(Shape4D.Shape4DType.FiveCell);
         ui.LoadShapeFromCatalog(Shape4D.Shape4DType.FiveCell);
         Host.Frames(15);
-        Assert.Equal(9, geometry.GetLoadedShapeCount());
+        Assert.Equal(10, geometry.GetLoadedShapeCount());
         Shape4D.Shape4DType outside = Array.Find((Shape4D.Shape4DType[])Enum.GetValues(typeof(Shape4D.Shape4DType)), s => !Shape4D.ShapeCatalog.ContainsShape(s));
         Load(outside);
         Load(Shape4D.Shape4DType.Custom);
-        Assert.Equal(9, geometry.GetLoadedShapeCount());
+        Assert.Equal(10, geometry.GetLoadedShapeCount());
         Assert.Equal(Shape4D.Shape4DType.FiveCell, geometry.currentShape);
         Assert.Contains(messages, m => m.Contains("is not in the released 4D Shapes catalog"));
         Assert.Empty(errors);
