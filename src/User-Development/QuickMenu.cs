@@ -588,12 +588,13 @@ public partial class VrQuickMenuController : MonoBehaviour
 
     private void ClearFocus(PointerState pointer)
     {
+        Selectable focused = pointer.focusedSelectable;
         pointer.focusedTarget = null;
         pointer.focusedSelectable = null;
         pointer.focusedScrollRect = null;
         pointer.focusedCanvas = null;
 
-        if (eventSystem != null && eventSystem.currentSelectedGameObject != null)
+        if (eventSystem != null && focused != null && eventSystem.currentSelectedGameObject == focused.gameObject)
         {
             eventSystem.SetSelectedGameObject(null);
         }

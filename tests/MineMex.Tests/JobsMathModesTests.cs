@@ -71,6 +71,24 @@ public class JobsMathModesTests : SceneFixture
     }
 
     [Fact]
+    public void KeysTypedIntoTheClickedExpressionFieldGraphTheFunctionOnReturn()
+    {
+        ui.graphWorkspaceToggleButton.onClick.Invoke();
+        Host.Frames(2);
+        UnityEngine.EventSystems.EventSystem.current.SetSelectedGameObject(ui.graphCustomExpressionInput.gameObject);
+        Host.Frames(2);
+        foreach (KeyCode key in new[] { KeyCode.X, KeyCode.Plus, KeyCode.Y, KeyCode.Return })
+        {
+            Tap(key);
+        }
+
+        Assert.Equal("x+y", lab.grapher.customExpression);
+        AssertSurfaceIs((x, y) => x + y);
+        Assert.Equal(ChallengeState.Idle, Find<TesseractChallengeManager>().State);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
     public void PhotoFrameFromTheLabIsScannedByTheConfiguredVisionServiceAndOtherProviderModesQueueIt()
     {
         using StandInServer server = StandInServer.Start(0, new StandInServerOptions { VisionAnswer = "z = x^2 + y" });

@@ -205,6 +205,7 @@ namespace TMPro
         private int m_Caret;
         private int m_Anchor;
         private int m_Focus;
+        private int m_ActivatedFrame = -1;
 
         public TMP_Text textComponent;
         public Graphic placeholder;
@@ -312,6 +313,7 @@ namespace TMPro
                 return;
             }
             isFocused = true;
+            m_ActivatedFrame = Time.frameCount;
             if (EventSystem.current != null && EventSystem.current.currentSelectedGameObject != gameObject)
             {
                 EventSystem.current.SetSelectedGameObject(gameObject);
@@ -334,10 +336,11 @@ namespace TMPro
             onEndEdit.Invoke(m_Text);
         }
 
-        // Keys typed this frame (Input.inputString) edit the focused field at its selection, as Unity's key events do.
+        // Keys typed this frame (Input.inputString) edit the focused field at its selection, as Unity's key events do;
+        // a field activated this frame takes keys from its next update.
         private void LateUpdate()
         {
-            if (!isFocused || readOnly)
+            if (!isFocused || readOnly || m_ActivatedFrame == Time.frameCount)
             {
                 return;
             }
