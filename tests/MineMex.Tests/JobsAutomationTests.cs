@@ -145,15 +145,15 @@ public class JobsAutomationTests : SceneFixture
             Click("AISettingsToggleButton");
             Type("AIEndpointInput", server.BaseUrl + "v1");
             Type("AIApiKeyInput", "sk-test-key-1234");
-            Type("AIPromptInput", "add fivecell then randomize");
+            Type("AIPromptInput", "add fivecell, animate faces.alpha then randomize");
             Click("AIGeneratePlanButton");
             Assert.True(StepUntil(() => Status().StartsWith("AI plan ready from openrouter/free."), 2000));
-            Assert.EndsWith("Commands: create_shape | random_automation", Find<TMP_Text>("AIPlanPreview").text);
+            Assert.EndsWith("Commands: create_shape | create_track:faces.alpha | random_automation", Find<TMP_Text>("AIPlanPreview").text);
             Assert.Contains(log, line => line.Contains("apiKey: " + new string('*', 12)));
             Click("AIApplyPlanButton");
         }
 
-        Assert.StartsWith("AI plan applied: 2 commands.", Status());
+        Assert.StartsWith("AI plan applied: 3 commands.", Status());
         Assert.Equal(2, geometry.GetLoadedShapeCount());
         Assert.Equal(Shape4D.Shape4DType.FiveCell, geometry.currentShape);
         Assert.Contains(player.clips, clip => clip.objectRuntimeId == geometry.GetSelectedAutomationObjectRuntimeId() && clip.tracks.Count > 0);

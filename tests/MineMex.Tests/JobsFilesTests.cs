@@ -89,8 +89,8 @@ public class JobsFilesTests : SceneFixture
         Assert.Equal(32, CurrentRotatable(geometry).EdgeCount);
         Assert.False(lab.ImportLatestShapeFile(true, false));
 
-        string[] broken = { "v,1,2\nv,0,0,0,0\n", "o flat\nv 0 0 0\nv 1 0 0\nv 0 1 0\n", "{\"vertices\":[{\"x\":1,\"y\":0,\"z\":0,\"w\":0}]}" };
-        string[] names = { "short_row.csv", "no_face.obj", "one_vertex.json" };
+        string[] broken = { "v,1,2\nv,0,0,0,0\n", "o flat\nv 0 0 0\nv 1 0 0\nv 0 1 0\n", "{\"vertices\":[{\"x\":1,\"y\":0,\"z\":0,\"w\":0}]}", "v 0 0 0\nv 1 0 0\nv 0 1 0\nf 1 2 7\n" };
+        string[] names = { "short_row.csv", "no_face.obj", "one_vertex.json", "missing_vertex.obj" };
         for (int i = 0; i < broken.Length; i++)
         {
             File.WriteAllText(Path.Combine(folder, names[i]), broken[i]);

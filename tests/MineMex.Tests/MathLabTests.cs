@@ -9,6 +9,10 @@ public class MathLabTests
         Assert.Equal(9f - 4f + 2.4494898f, surface.Evaluate(3f, 2f, 0f), 4);
         Assert.Equal(1f + 2f + 1f + 1f, surface.Evaluate(-1f, -1f, 0.5f), 4);
 
+        // Unary minus binds below ^: -x^2 is -(x^2), and a power may have a negative exponent.
+        Assert.True(MathExpressionCompiler.TryCompile("-x^2/4 + y * 2^-x", out surface, out error), error);
+        Assert.Equal(-1f + 3f * 0.25f, surface.Evaluate(2f, 3f, 0f), 4);
+
         Assert.False(MathExpressionCompiler.TryCompile("sin(x + 1", out _, out error));
         Assert.Contains("parenthesis", error);
         Assert.False(MathExpressionCompiler.TryCompile("foo(x) + y", out _, out error));

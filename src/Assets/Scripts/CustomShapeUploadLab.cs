@@ -373,6 +373,11 @@ public class CustomShapeUploadLab : MonoBehaviour
                     }
 
                     face[i] = index > 0 ? index - 1 : vertices.Count + index;
+                    if (face[i] < 0 || face[i] >= vertices.Count)
+                    {
+                        error = $"line {lineIndex + 1} names vertex {index}, which the file does not have";
+                        return false;
+                    }
                 }
 
                 if (face.Length >= 3)

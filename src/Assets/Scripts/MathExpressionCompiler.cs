@@ -378,7 +378,7 @@ public static class MathExpressionCompiler
                         currentOp = "neg";
                     }
 
-                    while (operators.Count > 0 && operators.Peek().Type == TokenType.Operator)
+                    while (currentOp != "neg" && operators.Count > 0 && operators.Peek().Type == TokenType.Operator)
                     {
                         string stackOp = operators.Peek().Text;
                         bool shouldPop = IsRightAssociative(currentOp)
@@ -457,8 +457,8 @@ public static class MathExpressionCompiler
     {
         return op switch
         {
-            "neg" => 5,
-            "^" => 4,
+            "^" => 5,
+            "neg" => 4,
             "*" or "/" => 3,
             "+" or "-" => 2,
             _ => 1
