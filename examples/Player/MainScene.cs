@@ -40,6 +40,7 @@ public static class MainScene
         Rotatable4DController tesseractController = tesseract.gameObject.AddComponent<Rotatable4DController>();
         tesseractController.rotatableTarget = tesseract;
         RotationPlaneInput rotationInput = tesseract.gameObject.AddComponent<RotationPlaneInput>();
+        rotationInput.targetController = tesseractController;
         rotationInput.ApplyDefaultBindings();
         orbit.target = tesseract.transform;
 
@@ -162,6 +163,10 @@ public static class MainScene
         hotkeys.demoApplyButton = ui.demoApplyCurrentButton;
         ui.focusViewController.focusToggle = ui.focusViewToggle;
         ui.vertexTrailLifetimeDial.value = GeometryManager.DefaultVertexTrailLifetimeSeconds;
+
+        // The sidebar's replay button plays the last challenge replay.
+        Transform replayRow = Child<RectTransform>(sidebar.transform, "playLastReplayButton_Row");
+        Child<Button>(replayRow, "playLastReplayButton").onClick.AddListener(replay.PlayLastReplay);
 
         // The shape dials span the values GeometryManager takes for them.
         Span(ui.shapeScaleDial, 0.35f, 2.5f, false);

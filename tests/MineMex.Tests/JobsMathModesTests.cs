@@ -218,12 +218,13 @@ public class JobsMathModesTests : SceneFixture
         Assert.False(replay.won);
         Assert.Equal(new[] { RotationPlane4D.XY, RotationPlane4D.YW }, replay.steps.Select(s => s.plane));
 
-        // Played back, the replay turns its controller to the orientation the player reached.
-        Assert.True(recorder.LoadLatestReplay());
-        recorder.PlayLastReplay();
+        // The sidebar's replay button turns the shape on screen back to the orientation the player reached.
+        Tap(KeyCode.J);
+        Assert.NotEqual(played, ShapeController().CurrentRotation);
+        GameObject.Find("playLastReplayButton").GetComponent<Button>().onClick.Invoke();
         Host.Frames(10);
         Assert.False(recorder.IsPlayingBack);
-        Assert.Equal(played, recorder.playbackController.CurrentRotation);
+        Assert.Equal(played, ShapeController().CurrentRotation);
         Assert.Empty(errors);
     }
 

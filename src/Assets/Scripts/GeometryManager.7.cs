@@ -16,6 +16,7 @@ public partial class GeometryManager : MonoBehaviour
         inputHost.transform.SetParent(transform, false);
         RotationPlaneInput runtimeInput = inputHost.AddComponent<RotationPlaneInput>();
         CopyRotationPlaneInput(originalInput, runtimeInput);
+        runtimeInput.targetController = GetCurrentInputController();
         primaryRotationInput = runtimeInput;
         RewireRotationPlaneInputReferences(originalInput, runtimeInput);
 
@@ -111,6 +112,10 @@ public partial class GeometryManager : MonoBehaviour
                 recorder.enabled = false;
                 recorder.rotationInput = newInput;
                 recorder.enabled = recorderEnabled;
+                if (recorder.playbackController == oldInput.targetController)
+                {
+                    recorder.playbackController = newInput.targetController;
+                }
             }
         }
 
