@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
 using UnityEngine.StandIn;
@@ -8,9 +9,14 @@ public class StartTests : SceneFixture
     [Fact]
     public void TheStartShowsTheLockedLicenceScreenAndBlocksTheProgram()
     {
+        StartServer();
         Host.RunInitializeOnLoadMethods();
         MainScene.Build();
         Host.Frames(5);
+        Dictionary<string, string> shown = new Dictionary<string, string>();
+        List<string> printed = Program.GateScreenChanges(shown);
+        Assert.Contains("[Licence gate] Title: Activation Required", printed);
+        Assert.Contains("[Licence gate] Status: Activation Required", printed);
         Host.TapKey(KeyCode.F5);
         Host.Frames(2);
 
@@ -22,6 +28,23 @@ public class StartTests : SceneFixture
         Assert.Equal(0, geometry.GetLoadedShapeCount());
         Assert.False(UnityEngine.Object.FindAnyObjectByType<ShapeAutomationPanelController>(FindObjectsInactive.Include).IsVisible);
         Assert.False(UnityEngine.Object.FindAnyObjectByType<SelbeDexStartupIntro>(FindObjectsInactive.Include).IsVisible);
+
+        // Keys typed at the locked screen fill its key field once each, also when a click elsewhere took the selection
+        // away; Return asks the licence server, which refuses.
+        UnityEngine.EventSystems.EventSystem.current.SetSelectedGameObject(null);
+        foreach (KeyCode key in new[] { KeyCode.A, KeyCode.Alpha7, KeyCode.Return })
+        {
+            Host.TapKey(key);
+            Host.Frames(2);
+        }
+
+        Assert.Equal("a7", gate.GetComponentInChildren<TMP_InputField>().text);
+        RunUntil(() =>
+        {
+            printed.AddRange(Program.GateScreenChanges(shown));
+            return printed.Contains("[Licence gate] Status: Activation Failed");
+        });
+        Assert.False(geometry.gameObject.activeInHierarchy);
     }
 
     [Fact]
