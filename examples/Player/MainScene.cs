@@ -10,10 +10,10 @@ using UnityEngine.UI;
 
 public static class MainScene
 {
-    // The sidebar holds a row with a control for each of UIManager's button, toggle, slider, input and colour picker fields.
+    // The sidebar holds a row with a control for each of UIManager's button, toggle, slider, input, colour picker and text label fields.
     private static readonly Type[] SidebarControls =
     {
-        typeof(Button), typeof(Toggle), typeof(Slider), typeof(TMP_InputField), typeof(MenuColorPickerControl)
+        typeof(Button), typeof(Toggle), typeof(Slider), typeof(TMP_InputField), typeof(MenuColorPickerControl), typeof(Text), typeof(TMP_Text)
     };
 
     // Objects are built inactive, wired, then woken in the order built (as a scene load wakes them).
@@ -142,7 +142,8 @@ public static class MainScene
             if (serialized && Array.IndexOf(SidebarControls, field.FieldType) >= 0 && field.GetValue(ui) == null)
             {
                 Transform row = Child<RectTransform>(sidebar.transform, field.Name + "_Row");
-                field.SetValue(ui, Child<RectTransform>(row, field.Name).gameObject.AddComponent(field.FieldType));
+                Type control = field.FieldType == typeof(TMP_Text) ? typeof(TextMeshProUGUI) : field.FieldType;
+                field.SetValue(ui, Child<RectTransform>(row, field.Name).gameObject.AddComponent(control));
             }
         }
 
@@ -186,11 +187,30 @@ public static class MainScene
         settings.rotationInput = rotationInput;
         settings.orbitCamera = orbit;
         settings.challengeManager = challenge;
+        // Its quick buttons, and a button for each handler the scene's listeners call.
+        SettingsQuickButtonBinder quickButtons = settings.gameObject.AddComponent<SettingsQuickButtonBinder>();
+        quickButtons.settings = settings;
+        foreach (FieldInfo field in typeof(SettingsQuickButtonBinder).GetFields())
+        {
+            if (field.FieldType == typeof(Button))
+            {
+                field.SetValue(quickButtons, Child<Button>(settings.transform, field.Name));
+            }
+        }
+        Child<Button>(settings.transform, "KeyboardMouseControlsButton").onClick.AddListener(settings.SelectKeyboardMouseControls);
+        Child<Button>(settings.transform, "ControllerControlsButton").onClick.AddListener(settings.SelectControllerControls);
+        Child<Button>(settings.transform, "GuideButton").onClick.AddListener(settings.OpenGuide);
         FirstRunSetupController firstRun = Child<FirstRunSetupController>(canvas.transform, "FirstRunSetup");
         firstRun.panelGroup = firstRun.gameObject.AddComponent<CanvasGroup>();
         OnboardingOverlayController onboarding = Child<OnboardingOverlayController>(canvas.transform, "OnboardingOverlay");
         onboarding.overlayGroup = onboarding.gameObject.AddComponent<CanvasGroup>();
         onboarding.gameObject.AddComponent<Canvas>();
+        onboarding.bodyText = Child<TextMeshProUGUI>(onboarding.transform, "Body");
+        onboarding.progressText = Child<TextMeshProUGUI>(onboarding.transform, "Progress");
+        onboarding.previousButton = Child<Button>(onboarding.transform, "PreviousButton");
+        onboarding.nextButton = Child<Button>(onboarding.transform, "NextButton");
+        onboarding.closeButton = Child<Button>(onboarding.transform, "CloseButton");
+        onboarding.nextButtonLabel = Child<Text>(onboarding.nextButton.transform, "Label");
         CoursePresetMenuController courses = Child<CoursePresetMenuController>(canvas.transform, "CoursePresetMenu");
         courses.panelGroup = courses.gameObject.AddComponent<CanvasGroup>();
         courses.gameObject.AddComponent<Canvas>();

@@ -109,6 +109,7 @@ public class JobsAppTests : SceneFixture
         Assert.Contains("Update available.", messages);
         Assert.True(SelbeDexUpdateService.LastResult.updateAvailable, SelbeDexUpdateService.LastResult.message);
         Assert.True(ui.updateDownloadButton.interactable);
+        Assert.Equal(SelbeDexUpdateService.LastResult.message, ui.updateStatusText.text);
 
         ui.updateDownloadButton.onClick.Invoke();
         Assert.Equal(server.BaseUrl + "downloads/4DShapes.zip", Host.OpenedUrls.Last());
@@ -269,6 +270,7 @@ public class JobsAppTests : SceneFixture
         Host.Frames(2);
         Assert.True(settings.IsOpen);
         Assert.Equal(1f, settings.panelGroup.alpha);
+        settings.GetComponent<SettingsQuickButtonBinder>().rotationFastButton.onClick.Invoke();
         Host.TapKey(KeyCode.V);
         Host.Frames(2);
         Assert.Equal(vertices, geometry.GetSelectedShapeVerticesVisible());
@@ -276,6 +278,13 @@ public class JobsAppTests : SceneFixture
         Host.Frames(2);
         Assert.False(settings.IsOpen);
         Assert.Equal(0f, settings.panelGroup.alpha);
+        Rotatable4DObject shape = CurrentRotatable(geometry);
+        Host.PressKey(KeyCode.D);
+        Host.Frames(1);
+        float angle = Mathf.Atan2(shape.CurrentRotation.m01, shape.CurrentRotation.m00);
+        Host.Frames(30);
+        Host.ReleaseKey(KeyCode.D);
+        Assert.Equal(2.4f * 30 * Host.FrameSeconds, Mathf.Abs(Mathf.Atan2(shape.CurrentRotation.m01, shape.CurrentRotation.m00) - angle), 3);
         Host.TapKey(KeyCode.V);
         Host.Frames(2);
         Assert.Equal(!vertices, geometry.GetSelectedShapeVerticesVisible());
@@ -310,9 +319,11 @@ public class JobsAppTests : SceneFixture
         Assert.False(Find<FirstRunSetupController>().IsVisible);
         Assert.Equal(InputPreference.KeyboardMouse, FirstRunSetupController.GetEffectivePreference());
         Assert.False(FirstRunSetupController.HasExplicitPreference());
+        Assert.Equal(onboarding.pages[0], onboarding.bodyText.text);
 
-        Host.TapKey(KeyCode.Space);
-        Host.Frames(2);
+        onboarding.nextButton.onClick.Invoke();
+        Assert.Equal(onboarding.pages[1], onboarding.bodyText.text);
+        Assert.StartsWith("2/5", onboarding.progressText.text);
         Host.TapKey(KeyCode.Space);
         Host.Frames(2);
         Assert.Equal(2, onboarding.PageIndex);
