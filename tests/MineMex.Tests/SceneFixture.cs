@@ -22,6 +22,7 @@ public abstract class SceneFixture : IDisposable
     {
         Environment.SetEnvironmentVariable("MINEMEX_DATA_DIR", dataDir);
         Host.Reset();
+        UiInputGate.ConsumeCurrentFrame(); // frame 0, never run: no frame of an earlier test stays consumed
         Application.logMessageReceived += OnLog;
     }
 
