@@ -467,6 +467,6 @@ public static class MathExpressionCompiler
 
     private static bool IsRightAssociative(string op)
     {
-        return op == "^" || op == "neg";
+        return op == "^";
     }
 }
