@@ -503,6 +503,7 @@ public class HyperbolicTransformManager : MonoBehaviour
             return;
         }
 
+        RestoreRawGeometry();
         targetShape = shape;
         rawLocalPositions.Clear();
         appliedLocalPositions.Clear();
@@ -517,6 +518,41 @@ public class HyperbolicTransformManager : MonoBehaviour
         SyncTrackedLineRenderers();
         SyncTrackedLineMeshes();
         SyncTrackedSurfaceMeshes();
+    }
+
+    private void RestoreRawGeometry()
+    {
+        foreach (KeyValuePair<Transform, Vector3> entry in rawLocalPositions)
+        {
+            if (entry.Key != null)
+                entry.Key.localPosition = entry.Value;
+        }
+
+        foreach (KeyValuePair<LineRenderer, Vector3[]> entry in rawLinePositions)
+        {
+            if (entry.Key != null && entry.Value != null && entry.Value.Length == entry.Key.positionCount)
+                entry.Key.SetPositions(entry.Value);
+        }
+
+        RestoreRawMeshes(rawMeshVertices, false);
+        RestoreRawMeshes(rawSurfaceMeshVertices, true);
+    }
+
+    private static void RestoreRawMeshes(Dictionary<MeshFilter, Vector3[]> source, bool recalculateNormals)
+    {
+        foreach (KeyValuePair<MeshFilter, Vector3[]> entry in source)
+        {
+            if (entry.Key == null || entry.Value == null)
+                continue;
+            Mesh mesh = entry.Key.sharedMesh;
+            if (mesh == null || mesh.vertexCount != entry.Value.Length)
+                continue;
+
+            mesh.vertices = entry.Value;
+            mesh.RecalculateBounds();
+            if (recalculateNormals)
+                mesh.RecalculateNormals();
+        }
     }
 
     private void OnValidate()
