@@ -179,11 +179,12 @@ public sealed class DesktopSliderInputSurface : MonoBehaviour,
         }
 
         Rect rect = valueRect.rect;
-        float normalized = rect.width > 0.001f
-            ? Mathf.InverseLerp(rect.xMin, rect.xMax, localPoint.x)
-            : 0f;
-
         Slider.Direction direction = targetSlider.direction;
+        bool vertical = direction == Slider.Direction.BottomToTop || direction == Slider.Direction.TopToBottom;
+        float normalized = vertical
+            ? (rect.height > 0.001f ? Mathf.InverseLerp(rect.yMin, rect.yMax, localPoint.y) : 0f)
+            : (rect.width > 0.001f ? Mathf.InverseLerp(rect.xMin, rect.xMax, localPoint.x) : 0f);
+
         if (direction == Slider.Direction.RightToLeft || direction == Slider.Direction.TopToBottom)
         {
             normalized = 1f - normalized;
