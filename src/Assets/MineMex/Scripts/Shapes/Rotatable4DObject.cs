@@ -544,6 +544,7 @@ public partial class Rotatable4DObject : MonoBehaviour, IRotatable4D
         }
 
         combinedMesh.vertices = combinedVertices;
+        combinedMesh.RecalculateNormals();
         combinedMesh.RecalculateBounds();
 
         if (faceObjects.Count > 0 && faceObjects[0] != null)
