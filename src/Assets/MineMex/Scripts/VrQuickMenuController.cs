@@ -27,18 +27,18 @@ public partial class VrQuickMenuController : MonoBehaviour
             target = ResolvePanelGrabBridgeChildTarget(raycastHit.point);
         }
         Selectable selectable = target != null ? target.GetComponent<Selectable>() : null;
-        ScrollRect scrollRect = collider.GetComponent<ScrollRect>() ?? collider.GetComponentInParent<ScrollRect>();
-        Slider slider = collider.GetComponent<Slider>() ?? collider.GetComponentInParent<Slider>();
+        ScrollRect scrollRect = collider.GetComponentInParent<ScrollRect>();
+        Slider slider = collider.GetComponentInParent<Slider>();
         if (slider == null && target != null)
         {
             slider = target.GetComponent<Slider>();
         }
-        VrSliderHitProxy sliderHitProxy = collider.GetComponent<VrSliderHitProxy>() ?? collider.GetComponentInParent<VrSliderHitProxy>();
+        VrSliderHitProxy sliderHitProxy = collider.GetComponentInParent<VrSliderHitProxy>();
         if (slider == null && sliderHitProxy != null)
         {
             slider = sliderHitProxy.target;
         }
-        Scrollbar scrollbar = collider.GetComponent<Scrollbar>() ?? collider.GetComponentInParent<Scrollbar>();
+        Scrollbar scrollbar = collider.GetComponentInParent<Scrollbar>();
         if (scrollbar == null && target != null)
         {
             scrollbar = target.GetComponent<Scrollbar>();
@@ -51,12 +51,12 @@ public partial class VrQuickMenuController : MonoBehaviour
         {
             scrollbar = null;
         }
-        VrColorWheelControl colorWheel = collider.GetComponent<VrColorWheelControl>() ?? collider.GetComponentInParent<VrColorWheelControl>();
+        VrColorWheelControl colorWheel = collider.GetComponentInParent<VrColorWheelControl>();
         if (colorWheel == null && target != null)
         {
             colorWheel = target.GetComponent<VrColorWheelControl>();
         }
-        VrColorWheelHitProxy colorWheelHitProxy = collider.GetComponent<VrColorWheelHitProxy>() ?? collider.GetComponentInParent<VrColorWheelHitProxy>();
+        VrColorWheelHitProxy colorWheelHitProxy = collider.GetComponentInParent<VrColorWheelHitProxy>();
         if (colorWheel == null && colorWheelHitProxy != null)
         {
             colorWheel = colorWheelHitProxy.target;
@@ -69,12 +69,9 @@ public partial class VrQuickMenuController : MonoBehaviour
         {
             colorWheel = null;
         }
-        ShapeAutomationPanelResizeHandle automationResizeHandle = collider.GetComponent<ShapeAutomationPanelResizeHandle>() ??
-                                                                  collider.GetComponentInParent<ShapeAutomationPanelResizeHandle>();
-        ShapeAutomationCurveEditorView automationCurveEditor = collider.GetComponent<ShapeAutomationCurveEditorView>() ??
-                                                               collider.GetComponentInParent<ShapeAutomationCurveEditorView>();
-        ShapeAutomationPanelController automationPanel = collider.GetComponent<ShapeAutomationPanelController>() ??
-                                                         collider.GetComponentInParent<ShapeAutomationPanelController>();
+        ShapeAutomationPanelResizeHandle automationResizeHandle = collider.GetComponentInParent<ShapeAutomationPanelResizeHandle>();
+        ShapeAutomationCurveEditorView automationCurveEditor = collider.GetComponentInParent<ShapeAutomationCurveEditorView>();
+        ShapeAutomationPanelController automationPanel = collider.GetComponentInParent<ShapeAutomationPanelController>();
         if (automationResizeHandle != null)
         {
             automationCurveEditor = null;
@@ -141,19 +138,19 @@ public partial class VrQuickMenuController : MonoBehaviour
             return null;
         }
 
-        Selectable selectable = hitObject.GetComponent<Selectable>() ?? hitObject.GetComponentInParent<Selectable>();
+        Selectable selectable = hitObject.GetComponentInParent<Selectable>();
         if (IsSelectableHitEligible(selectable))
         {
             return selectable.gameObject;
         }
 
-        TMP_InputField tmpInputField = hitObject.GetComponent<TMP_InputField>() ?? hitObject.GetComponentInParent<TMP_InputField>();
+        TMP_InputField tmpInputField = hitObject.GetComponentInParent<TMP_InputField>();
         if (tmpInputField != null && IsSelectableHitEligible(tmpInputField))
         {
             return tmpInputField.gameObject;
         }
 
-        InputField legacyInputField = hitObject.GetComponent<InputField>() ?? hitObject.GetComponentInParent<InputField>();
+        InputField legacyInputField = hitObject.GetComponentInParent<InputField>();
         if (legacyInputField != null && IsSelectableHitEligible(legacyInputField))
         {
             return legacyInputField.gameObject;
