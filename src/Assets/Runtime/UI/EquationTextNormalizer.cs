@@ -177,10 +177,7 @@ public static class EquationTextNormalizer
         if (close == '\0')
         {
             int wordStart = cursor;
-            while (wordStart < input.Length &&
-                   !char.IsWhiteSpace(input[wordStart]) &&
-                   input[wordStart] != '{' &&
-                   input[wordStart] != '}')
+            if (input[wordStart] != '}')
             {
                 wordStart++;
             }
