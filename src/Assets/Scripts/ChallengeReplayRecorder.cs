@@ -38,6 +38,8 @@ public class ChallengeReplayRecorder : MonoBehaviour
     public string latestReplayFilename = "latest_replay.json";
 
     private float recordStartedAt;
+    private bool playbackInputDisabled;
+    private bool playbackPreviousInputState;
 
     public ChallengeReplayData LastReplay { get; private set; }
     public bool IsRecording { get; private set; }
@@ -71,6 +73,11 @@ public class ChallengeReplayRecorder : MonoBehaviour
             challengeManager.ChallengeWon -= OnChallengeWon;
             challengeManager.ChallengeFailed -= OnChallengeFailed;
         }
+    }
+
+    private void OnDestroy()
+    {
+        RestorePlaybackInput();
     }
 
     public void BeginRecording()
@@ -166,7 +173,18 @@ public class ChallengeReplayRecorder : MonoBehaviour
         }
 
         StopAllCoroutines();
+        RestorePlaybackInput();
         StartCoroutine(PlaybackRoutine(LastReplay));
+    }
+
+    private void RestorePlaybackInput()
+    {
+        if (playbackInputDisabled && rotationInput != null)
+        {
+            rotationInput.SetInputEnabled(playbackPreviousInputState);
+        }
+
+        playbackInputDisabled = false;
     }
 
     private IEnumerator PlaybackRoutine(ChallengeReplayData replay)
@@ -178,6 +196,8 @@ public class ChallengeReplayRecorder : MonoBehaviour
         {
             previousInputState = rotationInput.inputEnabled;
             rotationInput.SetInputEnabled(false);
+            playbackPreviousInputState = previousInputState;
+            playbackInputDisabled = true;
         }
 
         playbackController.ResetRotation();
@@ -200,6 +220,7 @@ public class ChallengeReplayRecorder : MonoBehaviour
         if (disableInputDuringPlayback && rotationInput != null)
         {
             rotationInput.SetInputEnabled(previousInputState);
+            playbackInputDisabled = false;
         }
 
         IsPlayingBack = false;
