@@ -191,6 +191,14 @@ public class CliffordTorusGenerator : MonoBehaviour
 
         if (surfaceObject != null)
         {
+            MeshFilter surfaceFilter = surfaceObject.GetComponent<MeshFilter>();
+            if (surfaceFilter != null && surfaceFilter.sharedMesh != null)
+            {
+                if (Application.isPlaying)
+                    Destroy(surfaceFilter.sharedMesh);
+                else
+                    DestroyImmediate(surfaceFilter.sharedMesh);
+            }
             if (Application.isPlaying)
                 Destroy(surfaceObject);
             else
