@@ -276,9 +276,20 @@ public class GraphEquationScanner : MonoBehaviour
             ? "Transcribe all text in this image exactly, one line per line."
             : "Read the math equation in this image and answer with it only, as z = f(x,y) in plain calculator syntax (use ^, *, sqrt, sin, exp, pi).";
         string imageType = imagePath.EndsWith(".png", StringComparison.OrdinalIgnoreCase) ? "png" : "jpeg";
+        string imageData;
+        try
+        {
+            imageData = Convert.ToBase64String(File.ReadAllBytes(imagePath));
+        }
+        catch (Exception exception)
+        {
+            attempt.error = "unreadable image: " + exception.Message;
+            yield break;
+        }
+
         string json = "{\"model\":\"" + JsonEscape(llmVisionModel) + "\",\"temperature\":0,\"max_tokens\":300,\"messages\":[{\"role\":\"user\",\"content\":["
             + "{\"type\":\"text\",\"text\":\"" + JsonEscape(prompt) + "\"},"
-            + "{\"type\":\"image_url\",\"image_url\":{\"url\":\"data:image/" + imageType + ";base64," + Convert.ToBase64String(File.ReadAllBytes(imagePath)) + "\"}}]}]}";
+            + "{\"type\":\"image_url\",\"image_url\":{\"url\":\"data:image/" + imageType + ";base64," + imageData + "\"}}]}]}";
 
         using (UnityWebRequest request = new UnityWebRequest(endpoint, UnityWebRequest.kHttpVerbPOST))
         {
