@@ -183,9 +183,12 @@ public class GraphWorkspaceController : MonoBehaviour
             return;
         }
 
-        SaveAndHideGeometry();
+        if (!wasActive)
+        {
+            SaveAndHideGeometry();
+            PauseChallengeIfNeeded();
+        }
         FocusCameraOnWorkspace();
-        PauseChallengeIfNeeded();
 
         if (notify)
         {
