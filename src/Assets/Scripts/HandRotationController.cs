@@ -232,6 +232,7 @@ public class HandRotationController : MonoBehaviour
             if (vertexIndex == state.anchorIndex)
             {
                 ClearSelection(state);
+                state.previousSelectHeld = selectHeld;
                 return;
             }
 
@@ -252,6 +253,7 @@ public class HandRotationController : MonoBehaviour
         if (vertexIndex == state.anchorIndex || vertexIndex == state.partnerIndex)
         {
             ClearSelection(state);
+            state.previousSelectHeld = selectHeld;
             return;
         }
 
