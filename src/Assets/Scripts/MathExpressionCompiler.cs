@@ -152,7 +152,7 @@ public static class MathExpressionCompiler
                 "cosh" => (Mathf.Exp(value) + Mathf.Exp(-value)) * 0.5f,
                 "tanh" => Mathf.Abs(Mathf.Exp(2f * value) + 1f) < 1e-6f
                     ? 0f
-                    : (Mathf.Exp(2f * value) - 1f) / (Mathf.Exp(2f * value) + 1f),
+                    : Mathf.Sign(value) * (1f - Mathf.Exp(-2f * Mathf.Abs(value))) / (Mathf.Exp(-2f * Mathf.Abs(value)) + 1f),
                 "sqrt" => value < 0f ? 0f : Mathf.Sqrt(value),
                 "abs" => Mathf.Abs(value),
                 "exp" => Mathf.Exp(value),
@@ -196,6 +196,12 @@ public static class MathExpressionCompiler
 
         if (!TryBuildRpn(tokens, out var postfix, out error))
         {
+            return false;
+        }
+
+        if (!HasValidOperandCount(postfix))
+        {
+            error = "Equation has missing or extra operands.";
             return false;
         }
 
@@ -468,5 +474,35 @@ public static class MathExpressionCompiler
     private static bool IsRightAssociative(string op)
     {
         return op == "^";
+    }
+
+    private static bool HasValidOperandCount(List<RpnToken> rpn)
+    {
+        int depth = 0;
+        foreach (RpnToken token in rpn)
+        {
+            if (token.Type == TokenType.Number || token.Type == TokenType.Variable)
+            {
+                depth++;
+            }
+            else if (token.Type == TokenType.Function || (token.Type == TokenType.Operator && token.Text == "neg"))
+            {
+                if (depth < 1)
+                {
+                    return false;
+                }
+            }
+            else if (token.Type == TokenType.Operator)
+            {
+                if (depth < 2)
+                {
+                    return false;
+                }
+
+                depth--;
+            }
+        }
+
+        return depth == 1;
     }
 }
