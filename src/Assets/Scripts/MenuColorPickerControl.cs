@@ -239,7 +239,7 @@ public sealed class MenuColorPickerControl : MonoBehaviour
             return sharedWheelTexture;
         }
 
-        Texture2D texture = new Texture2D(TextureSize, TextureSize, TextureFormat.RGBA32, false, true);
+        Texture2D texture = new Texture2D(TextureSize, TextureSize, TextureFormat.RGBA32, false, false);
         texture.name = "MenuColorWheelTexture";
         texture.wrapMode = TextureWrapMode.Clamp;
         texture.filterMode = FilterMode.Bilinear;
