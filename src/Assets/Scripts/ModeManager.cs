@@ -38,6 +38,8 @@ public class ModeManager : MonoBehaviour
 
     private Coroutine modeEffectRoutine;
     private bool overlayEnabledByModeEffect;
+    private List<Transform> pulseTargets;
+    private List<Vector3> pulseBaseScales;
     
     /// <summary>
     /// Event fired when the interaction mode changes.
@@ -246,6 +248,20 @@ public class ModeManager : MonoBehaviour
         {
             StopCoroutine(modeEffectRoutine);
             modeEffectRoutine = null;
+        }
+
+        if (pulseTargets != null && pulseBaseScales != null)
+        {
+            for (int i = 0; i < pulseTargets.Count; i++)
+            {
+                if (pulseTargets[i] != null)
+                {
+                    pulseTargets[i].localScale = pulseBaseScales[i];
+                }
+            }
+
+            pulseTargets = null;
+            pulseBaseScales = null;
         }
 
         if (overlayEnabledByModeEffect && overlayManager != null)
@@ -499,6 +515,9 @@ public class ModeManager : MonoBehaviour
             yield break;
         }
 
+        pulseTargets = validTargets;
+        pulseBaseScales = baseScales;
+
         float elapsed = 0f;
         float duration = Mathf.Max(0.05f, durationSeconds);
         float peak = Mathf.Max(1f, peakMultiplier);
@@ -530,5 +549,8 @@ public class ModeManager : MonoBehaviour
                 target.localScale = baseScales[i];
             }
         }
+
+        pulseTargets = null;
+        pulseBaseScales = null;
     }
 }
