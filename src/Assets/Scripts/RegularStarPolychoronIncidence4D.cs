@@ -554,6 +554,7 @@ public static class RegularStarPolychoronIncidence4D
             dualEdges.Add(Ordered(incidentCells[0], incidentCells[1]));
         }
 
+        HashSet<Vector2Int> dualEdgeSet = BuildEdgeSet(dualEdges);
         List<int[]> dualFaces = new List<int[]>(primal.Model.EdgeCount);
         for (int edgeIndex = 0; edgeIndex < primal.Model.EdgePairs.Count; edgeIndex++)
         {
@@ -565,11 +566,13 @@ public static class RegularStarPolychoronIncidence4D
             }
 
             dualFaceIndexByPrimalEdge[primalEdge] = dualFaces.Count;
-            dualFaces.Add(OrderDualFaceAroundPrimalEdge(
-                primalEdge,
-                incidentCells,
-                primal.Model.Vertices,
-                dualVertices));
+            dualFaces.Add(OrderAlongDualEdges(
+                OrderDualFaceAroundPrimalEdge(
+                    primalEdge,
+                    incidentCells,
+                    primal.Model.Vertices,
+                    dualVertices),
+                dualEdgeSet));
         }
 
         HashSet<int>[] primalVertexAdjacency = BuildAdjacency(primal.Model.VertexCount, primal.Model.EdgePairs);
@@ -593,6 +596,25 @@ public static class RegularStarPolychoronIncidence4D
             new ShapeModel4D(dualVertices, dualEdges, dualFaces, null),
             dualCellVertices,
             dualCellFaces);
+    }
+
+    private static int[] OrderAlongDualEdges(int[] ring, HashSet<Vector2Int> edgeSet)
+    {
+        List<int> remaining = new List<int>(ring);
+        int[] result = new int[ring.Length];
+        for (int i = 0; i < ring.Length; i++)
+        {
+            int next = i == 0 ? 0 : remaining.FindIndex(v => edgeSet.Contains(Ordered(result[i - 1], v)));
+            if (next < 0)
+            {
+                return ring;
+            }
+
+            result[i] = remaining[next];
+            remaining.RemoveAt(next);
+        }
+
+        return result;
     }
 
     private static Vector4[] CreateDualVertices(RegularStarPolychoronShape4D primal, float scale)
