@@ -209,7 +209,6 @@ public partial class VrQuickMenuController : MonoBehaviour
             inspectorMeshContinuityCard = ResolveSliderCard(inspectorMeshContinuitySlider);
             inspectorColorContinuitySlider = CreateTopLeftSliderCard(inspectorObjectSectionRoot, "InspectorColorContinuitySlider", "Color Gradient", new Vector2(innerLeftX, 544f), 0f, 1f, 0.2f, sectionInnerWidth);
             inspectorColorContinuityCard = ResolveSliderCard(inspectorColorContinuitySlider);
-            inspectorAmbientPinButton = CreateTopLeftTextButton(inspectorObjectSectionRoot, "InspectorAmbientPinButton", "Ambient Pin", new Vector2(innerLeftX, 612f), new Vector2(sectionInnerWidth, 28f), 13.5f);
             inspectorUndoLabel = inspectorUndoButton.GetComponentInChildren<TextMeshProUGUI>(true);
             inspectorAddCopyLabel = inspectorAddCopyButton.GetComponentInChildren<TextMeshProUGUI>(true);
             inspectorSelectAllLabel = inspectorSelectAllButton.GetComponentInChildren<TextMeshProUGUI>(true);
