@@ -229,10 +229,12 @@ public class SidebarCategoryTabController : MonoBehaviour
                 colors.fadeDuration = 0.055f;
                 tab.button.colors = colors;
 
-                // Keep direct target graphic color aligned when hover highlight is tint-based.
+                // Keep direct target graphic color neutral when hover highlight is tint-based so the tint shows the intended colors.
                 if (tab.button.targetGraphic != null)
                 {
-                    tab.button.targetGraphic.color = backgroundColor;
+                    tab.button.targetGraphic.color = tab.button.transition == Selectable.Transition.ColorTint
+                        ? Color.white
+                        : backgroundColor;
                 }
             }
         }
