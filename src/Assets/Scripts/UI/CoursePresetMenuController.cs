@@ -688,10 +688,7 @@ public class CoursePresetMenuController : MonoBehaviour
         workspaceController.ApplyCustomFunctionExpression(preset.Expression);
         GameEventBus.PublishMessage($"Preset applied: {preset.CourseName} / {preset.Title}");
 
-        if (HasSearchQuery())
-        {
-            RebuildMenuContent();
-        }
+        RebuildMenuContent();
 
         if (closeAfterApplyingPreset)
         {
