@@ -151,6 +151,12 @@ public partial class VrQuickMenuController : MonoBehaviour
             polytopeSliceControlsVisible,
             colorCycleControlsVisible,
             edgeColorRotationControlsVisible);
+        if (geometryManager != null)
+        {
+            layoutHash = unchecked((layoutHash * 31) + (int)geometryManager.GetSelectedShapeFaceColorEffectMode());
+            layoutHash = unchecked((layoutHash * 31) + (geometryManager.GetSelectedShapeVertexEffectUsesTrails() ? 1 : 0));
+        }
+
         if (layoutHash == lastInspectorConditionalLayoutHash)
         {
             return false;
