@@ -554,12 +554,12 @@ public partial class GeometryManager : MonoBehaviour
     private int GetNextFiniteCoxeterEdgeValue(int current)
     {
         int sanitized = ShapeModelFactory4D.SanitizeFiniteCoxeterEdgeOrder(current);
-        if (sanitized < MaxPrimaryDynamicFaceColliderFaces)
+        if (sanitized < ShapeModelFactory4D.MaxGeneralCoxeterChainEdgeOrder)
         {
             return sanitized + 1;
         }
 
-        return 2;
+        return ShapeModelFactory4D.MinGeneralCoxeterChainEdgeOrder;
     }
 
     private CoxeterDiagram4D GetFinitePresetDiagramFallback(int presetIndex)
