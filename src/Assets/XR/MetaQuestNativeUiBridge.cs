@@ -107,10 +107,10 @@ public class MetaQuestNativeUiBridge : MonoBehaviour
         }
 
         hit.hitObject = state.lastHitObject;
-        hit.selectable = state.lastHitObject.GetComponent<Selectable>() ?? state.lastHitObject.GetComponentInParent<Selectable>();
-        hit.scrollRect = state.lastHitObject.GetComponent<ScrollRect>() ?? state.lastHitObject.GetComponentInParent<ScrollRect>();
-        hit.slider = state.lastHitObject.GetComponent<Slider>() ?? state.lastHitObject.GetComponentInParent<Slider>();
-        hit.scrollbar = state.lastHitObject.GetComponent<Scrollbar>() ?? state.lastHitObject.GetComponentInParent<Scrollbar>();
+        hit.selectable = state.lastHitObject.GetComponentInParent<Selectable>();
+        hit.scrollRect = state.lastHitObject.GetComponentInParent<ScrollRect>();
+        hit.slider = state.lastHitObject.GetComponentInParent<Slider>();
+        hit.scrollbar = state.lastHitObject.GetComponentInParent<Scrollbar>();
         hit.canvas = state.lastCanvas;
         hit.distance = state.lastDistance;
         hit.point = state.lastWorldPoint;
