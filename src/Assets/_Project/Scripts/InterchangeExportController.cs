@@ -594,10 +594,10 @@ public sealed class InterchangeExportController : MonoBehaviour
         var sb = new StringBuilder();
         sb.AppendLine("#usda 1.0");
         sb.AppendLine("(");
-        sb.AppendLine("    defaultPrim = \"4D_Shapes\"");
+        sb.AppendLine("    defaultPrim = \"Shapes4D\"");
         sb.AppendLine(")");
         sb.AppendLine();
-        sb.AppendLine("def Xform \"4D_Shapes\"");
+        sb.AppendLine("def Xform \"Shapes4D\"");
         sb.AppendLine("{");
         sb.AppendLine("    def Mesh \"ProjectedMesh\"");
         sb.AppendLine("    {");
