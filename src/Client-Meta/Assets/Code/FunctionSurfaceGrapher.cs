@@ -155,6 +155,7 @@ public class FunctionSurfaceGrapher : MonoBehaviour
         }
 
         mesh = new Mesh { name = "FunctionSurfaceMesh" };
+        mesh.indexFormat = vertexCount > 65535 ? UnityEngine.Rendering.IndexFormat.UInt32 : UnityEngine.Rendering.IndexFormat.UInt16;
         mesh.vertices = vertices;
         mesh.normals = normals;
         mesh.uv = uvs;
