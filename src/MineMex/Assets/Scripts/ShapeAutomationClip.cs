@@ -111,7 +111,11 @@ public sealed class ShapeAutomationTrack
                     new Keyframe(0.5f, high),
                     new Keyframe(1f, low));
             case ShapeAutomationCurvePreset.Step:
-                return AnimationCurve.Constant(0f, 0.5f, low);
+                return new AnimationCurve(
+                    new Keyframe(0f, low),
+                    new Keyframe(0.499f, low),
+                    new Keyframe(0.5f, high),
+                    new Keyframe(1f, high));
             case ShapeAutomationCurvePreset.RandomHold:
                 return new AnimationCurve(
                     new Keyframe(0f, low),
