@@ -267,11 +267,16 @@ public partial class GeometryManager : MonoBehaviour
             }
             else
             {
-                if (primaryRotatable != null)
+                if (primaryRotatable != null && !IsPrimaryShapeLoaded())
                 {
                     ShowPrimary(false);
                 }
                 selectedShapeRoots.Clear();
+                if (IsPrimaryShapeLoaded())
+                {
+                    TrySetCurrentShapeRoot(primaryRotatable.gameObject);
+                    SetExclusiveSelectedShape(primaryRotatable.gameObject);
+                }
                 UpdateInputRouting();
             }
 
@@ -351,6 +356,7 @@ public partial class GeometryManager : MonoBehaviour
             RemoveRuntimeShapeId(root);
             DestroyRuntimeObject(root);
             deletedCount++;
+            selectedShapeRoots.Remove(root);
         }
 
         PruneShapeWrappers();
