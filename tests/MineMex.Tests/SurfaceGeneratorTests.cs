@@ -15,13 +15,13 @@ public class SurfaceGeneratorTests : SceneFixture
         Transform surface = klein.transform.Find("Klein_Surface");
         Mesh mesh = surface.GetComponent<MeshFilter>().sharedMesh;
         Assert.Equal(8, klein.vSegments);
-        Assert.Equal(10 * 8, mesh.vertexCount);
+        Assert.Equal(11 * 8, mesh.vertexCount);
         Assert.Equal(10 * 8 * 6, mesh.triangles.Length);
         Assert.Equal(new Vector3(4f * klein.scale, 0f, 0f), mesh.vertices[0]);
         Assert.All(mesh.normals, n => Assert.Equal(1f, n.magnitude, 3));
         Assert.Equal(10 + 8 + 1, klein.transform.childCount);
         Assert.Equal(8, klein.transform.Find("Klein_U_3").GetComponent<LineRenderer>().positionCount);
-        Assert.Equal(10, klein.transform.Find("Klein_V_7").GetComponent<LineRenderer>().positionCount);
+        Assert.Equal(11, klein.transform.Find("Klein_V_7").GetComponent<LineRenderer>().positionCount);
 
         Material material = surface.GetComponent<MeshRenderer>().sharedMaterial;
         Assert.Equal(klein.surfaceColor, material.GetColor("_BaseColor"));

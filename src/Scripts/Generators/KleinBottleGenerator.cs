@@ -91,11 +91,12 @@ public class KleinBottleGenerator : MonoBehaviour
             for (int j = 0; j < vCount; j++)
             {
                 float v0 = (j / (float)vCount) * Mathf.PI * 2f;
-                AddRing($"Klein_V_{j}", uCount, u =>
+                AddRing($"Klein_V_{j}", uCount + 1, u =>
                 {
                     float u0 = (u / (float)uCount) * Mathf.PI * 2f;
                     return SampleKlein(u0, v0);
                 });
+                rings[rings.Count - 1].GetComponent<LineRenderer>().loop = false;
             }
         }
 
@@ -176,13 +177,13 @@ public class KleinBottleGenerator : MonoBehaviour
         MeshRenderer meshRenderer = surfaceObject.AddComponent<MeshRenderer>();
         surfaceObject.AddComponent<VisualOverrideExempt>().reason = "Klein surface coloring";
 
-        int vertexCount = uCount * vCount;
+        int vertexCount = (uCount + 1) * vCount;
         Vector3[] vertices = new Vector3[vertexCount];
         Vector2[] uvs = new Vector2[vertexCount];
         int indexCount = uCount * vCount * 6;
         int[] triangles = new int[indexCount];
 
-        for (int i = 0; i < uCount; i++)
+        for (int i = 0; i <= uCount; i++)
         {
             float u01 = i / (float)uCount;
             float u0 = u01 * Mathf.PI * 2f;
@@ -200,7 +201,7 @@ public class KleinBottleGenerator : MonoBehaviour
         int tri = 0;
         for (int i = 0; i < uCount; i++)
         {
-            int i1 = (i + 1) % uCount;
+            int i1 = i + 1;
             for (int j = 0; j < vCount; j++)
             {
                 int j1 = (j + 1) % vCount;
