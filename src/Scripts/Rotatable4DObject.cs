@@ -461,15 +461,15 @@ public partial class Rotatable4DObject : MonoBehaviour, IRotatable4D
     {
         List<int> triangleIndices = new List<int>(uSegments * vSegments * 6);
         int stride = vSegments + 1;
-        int quadUMax = wrapU ? uSegments : uSegments - 1;
-        int quadVMax = wrapV ? vSegments : vSegments - 1;
+        int quadUMax = uSegments;
+        int quadVMax = vSegments;
 
         for (int uIndex = 0; uIndex < quadUMax; uIndex++)
         {
-            int nextU = (uIndex + 1) % uSegments;
+            int nextU = wrapU ? (uIndex + 1) % uSegments : uIndex + 1;
             for (int vIndex = 0; vIndex < quadVMax; vIndex++)
             {
-                int nextV = (vIndex + 1) % vSegments;
+                int nextV = wrapV ? (vIndex + 1) % vSegments : vIndex + 1;
 
                 int i00 = uIndex * stride + vIndex;
                 int i10 = nextU * stride + vIndex;
