@@ -47,27 +47,27 @@ public sealed class RuntimeAutomationBootstrap : MonoBehaviour
             yield break;
         }
 
-        if (geometryManager is null)
+        if (geometryManager == null)
         {
             geometryManager = FindAnyObjectByType<GeometryManager>();
         }
-        if (automationPlayer is null)
+        if (automationPlayer == null)
         {
             automationPlayer = FindAnyObjectByType<ShapeAutomationPlayer>();
         }
-        if (automationPanel is null)
+        if (automationPanel == null)
         {
             automationPanel = FindAnyObjectByType<ShapeAutomationPanelController>(FindObjectsInactive.Include);
         }
-        if (uiManager is null)
+        if (uiManager == null)
         {
             uiManager = FindAnyObjectByType<UIManager>(FindObjectsInactive.Include);
         }
-        if (startupIntro is null)
+        if (startupIntro == null)
         {
             startupIntro = uiManager != null ? uiManager.startupIntro : null;
         }
-        if (startupIntro is null)
+        if (startupIntro == null)
         {
             startupIntro = FindAnyObjectByType<SelbeDexStartupIntro>(FindObjectsInactive.Include);
         }
@@ -224,7 +224,7 @@ public sealed class RuntimeAutomationBootstrap : MonoBehaviour
         for (int i = 0; i < transforms.Length; i++)
         {
             Transform transformValue = transforms[i];
-            if (transformValue == null || transformValue.gameObject == null)
+            if (transformValue == null || transformValue.gameObject == null || !transformValue.gameObject.scene.IsValid())
             {
                 continue;
             }
