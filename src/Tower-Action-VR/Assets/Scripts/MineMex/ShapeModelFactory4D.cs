@@ -96,7 +96,7 @@ public static partial class ShapeModelFactory4D
                 float v = Mathf.PI * 2f * j / minorCount;
                 float cosV = Mathf.Cos(v), sinV = Mathf.Sin(v);
                 float ring = safeMajor + safeMinor * cosV;
-                float phase = twist * u + 0.5f * v;
+                float phase = Mathf.Round(twist) * u + 0.5f * v;
                 vertices[Index(i, j)] = new Vector4(ring * cosU, ring * sinU, safeMinor * sinV * Mathf.Cos(phase), safeMinor * sinV * Mathf.Sin(phase));
             }
         }
