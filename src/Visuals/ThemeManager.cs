@@ -13,6 +13,7 @@ public class ThemeManager : MonoBehaviour
     public List<Renderer> managedRenderers = new List<Renderer>();
 
     private Dictionary<Renderer, Material> originalMaterials = new Dictionary<Renderer, Material>();
+    private int currentThemeIndex = -1;
 
     public void ApplyTheme(int index)
     {
@@ -28,6 +29,8 @@ public class ThemeManager : MonoBehaviour
             Debug.LogWarning("ThemeManager: Theme material is null.");
             return;
         }
+
+        currentThemeIndex = index;
 
         int changedCount = 0;
 
@@ -72,6 +75,8 @@ public class ThemeManager : MonoBehaviour
             {
                 RestoreOriginalMaterials();
                 originalMaterials.Clear();
+                if (currentThemeIndex >= 0)
+                    ApplyTheme(currentThemeIndex);
             }
             return;
         }
