@@ -445,6 +445,9 @@ public static class ShapeAutomationExporter
                     value = key.value,
                     inTangent = key.inTangent,
                     outTangent = key.outTangent,
+                    inWeight = key.inWeight,
+                    outWeight = key.outWeight,
+                    weightedMode = key.weightedMode.ToString(),
                 });
             }
         }
