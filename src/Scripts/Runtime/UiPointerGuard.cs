@@ -125,8 +125,7 @@ public static class UiPointerGuard
             return false;
         }
 
-        TMP_InputField tmpInput = selected.GetComponent<TMP_InputField>() ??
-                                  selected.GetComponentInParent<TMP_InputField>(true);
+        TMP_InputField tmpInput = selected.GetComponentInParent<TMP_InputField>(true);
         if (tmpInput != null)
         {
             return tmpInput.gameObject.activeInHierarchy &&
@@ -134,8 +133,7 @@ public static class UiPointerGuard
                    !tmpInput.readOnly;
         }
 
-        InputField legacyInput = selected.GetComponent<InputField>() ??
-                                 selected.GetComponentInParent<InputField>(true);
+        InputField legacyInput = selected.GetComponentInParent<InputField>(true);
         return legacyInput != null &&
                legacyInput.gameObject.activeInHierarchy &&
                legacyInput.interactable;

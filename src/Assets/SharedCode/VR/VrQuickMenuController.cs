@@ -307,13 +307,13 @@ public partial class VrQuickMenuController : MonoBehaviour
             return null;
         }
 
-        Slider slider = target.GetComponent<Slider>() ?? target.GetComponentInParent<Slider>();
+        Slider slider = target.GetComponentInParent<Slider>();
         if (slider != null)
         {
             return slider;
         }
 
-        VrSliderHitProxy proxy = target.GetComponent<VrSliderHitProxy>() ?? target.GetComponentInParent<VrSliderHitProxy>();
+        VrSliderHitProxy proxy = target.GetComponentInParent<VrSliderHitProxy>();
         return proxy != null ? proxy.target : null;
     }
 
