@@ -164,7 +164,7 @@ public class VrColorWheelControl : MonoBehaviour
         if (sharedWheelTexture != null)
             return sharedWheelTexture;
 
-        Texture2D texture = new Texture2D(TextureSize, TextureSize, TextureFormat.RGBA32, mipChain: false, linear: true);
+        Texture2D texture = new Texture2D(TextureSize, TextureSize, TextureFormat.RGBA32, mipChain: false, linear: false);
         texture.name = "VrColorWheelTexture";
         texture.wrapMode = TextureWrapMode.Clamp;
         texture.filterMode = FilterMode.Bilinear;
