@@ -443,6 +443,19 @@ public class KleinBottleGenerator : MonoBehaviour
 
         if (surfaceObject != null)
         {
+            MeshFilter surfaceFilter = surfaceObject.GetComponent<MeshFilter>();
+            if (surfaceFilter != null && surfaceFilter.sharedMesh != null)
+            {
+                if (Application.isPlaying)
+                {
+                    Destroy(surfaceFilter.sharedMesh);
+                }
+                else
+                {
+                    DestroyImmediate(surfaceFilter.sharedMesh);
+                }
+            }
+
             if (Application.isPlaying)
             {
                 Destroy(surfaceObject);
