@@ -37,6 +37,13 @@ public class GeometryCoreTests
         var tesseractCorners = new List<Vector4>(TesseractModel4D.GenerateUnitVertices());
         tesseractCorners.Add(Vector4.zero);
         AssertCounts(ConvexPolytopeGenerator4D.CreateConvexHull(tesseractCorners, 1f, 1e-4f), 16, 32, 24, 8);
+
+        // The twisted torus closes at its seam: its last ring meets the first as closely as neighbouring rings meet.
+        ShapeModel4D twisted = ShapeModelFactory4D.CreateTwistedTorus4D();
+        for (int j = 0; j < 18; j++)
+        {
+            Assert.True((twisted.Vertices[23 * 18 + j] - twisted.Vertices[j]).magnitude < (twisted.Vertices[18 + j] - twisted.Vertices[j]).magnitude * 1.01f);
+        }
     }
 
     [Fact]

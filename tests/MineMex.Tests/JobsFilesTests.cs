@@ -129,6 +129,11 @@ public class JobsFilesTests : SceneFixture
         Assert.False(ShapeAutomationExporter.TryReadLatestClipFile(folder, out ShapeAutomationImportResult missing));
         Assert.StartsWith("No automation", missing.message);
 
+        // A step curve holds the low value, then the high one; weighted keys keep their weights in both files.
+        AnimationCurve step = ShapeAutomationTrack.CreatePresetCurve(ShapeAutomationCurvePreset.Step, 0f, 1f);
+        Assert.Equal(new[] { 0f, 1f }, new[] { step.Evaluate(0.25f), step.Evaluate(0.75f) });
+        step.AddKey(new Keyframe(0.9f, 0.5f, 0f, 0f, 0.2f, 0.6f) { weightedMode = WeightedMode.Both });
+        player.clips[0].tracks[0].curve = step;
         Assert.True(ShapeAutomationExporter.WriteJsonAndCsv(player.clips, folder, "clip", out ShapeAutomationExportResult written));
         Assert.True(ShapeAutomationExporter.TryReadClipFile(written.jsonPath, out ShapeAutomationImportResult json));
         Assert.True(ShapeAutomationExporter.TryReadClipFile(written.csvPath, out ShapeAutomationImportResult csv));

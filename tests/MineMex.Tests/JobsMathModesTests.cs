@@ -45,6 +45,7 @@ public class JobsMathModesTests : SceneFixture
         Host.Frames(2);
         Assert.True(lab.IsActive && lab.workspaceRoot.activeInHierarchy);
         Assert.False(geometry.GetSelectedShapeFacesVisible());
+        lab.SetWorkspaceActive(true);
 
         ui.graphFunctionSaddleButton.onClick.Invoke();
         AssertSurfaceIs((x, y) => 0.15f * (x * x - y * y));
@@ -133,6 +134,8 @@ public class JobsMathModesTests : SceneFixture
         Assert.Equal("x^2-y^2", lab.grapher.customExpression);
         AssertSurfaceIs((x, y) => x * x - y * y);
         Assert.Contains("Preset applied: Calculus III / Saddle", messages);
+        Host.Frames(1);
+        Assert.NotNull(menu.contentRoot.Find("Section_Recent/Body/Preset_Saddle"));
 
         // The search keeps the matching presets (and the recent one when it matches); nothing matching shows a card.
         InputField search = menu.contentRoot.GetComponentInChildren<InputField>();
@@ -218,13 +221,17 @@ public class JobsMathModesTests : SceneFixture
         Assert.False(replay.won);
         Assert.Equal(new[] { RotationPlane4D.XY, RotationPlane4D.YW }, replay.steps.Select(s => s.plane));
 
-        // The sidebar's replay button turns the shape on screen back to the orientation the player reached.
+        // The sidebar's replay button turns the shape on screen back to the orientation the player reached;
+        // pressed again mid-playback, it restarts the replay and the keys turn the shape again afterwards.
         Tap(KeyCode.J);
         Assert.NotEqual(played, ShapeController().CurrentRotation);
-        GameObject.Find("playLastReplayButton").GetComponent<Button>().onClick.Invoke();
+        Button replayButton = GameObject.Find("playLastReplayButton").GetComponent<Button>();
+        replayButton.onClick.Invoke();
+        replayButton.onClick.Invoke();
         Host.Frames(10);
         Assert.False(recorder.IsPlayingBack);
         Assert.Equal(played, ShapeController().CurrentRotation);
+        Assert.True(recorder.rotationInput.inputEnabled);
         Assert.Empty(errors);
     }
 

@@ -18,5 +18,14 @@ public class MathLabTests
         Assert.False(MathExpressionCompiler.TryCompile("foo(x) + y", out _, out error));
         Assert.Contains("foo", error);
         Assert.False(MathExpressionCompiler.TryCompile("x = y", out _, out _));
+
+        // A dangling operator or a second function argument is refused; tanh of a large value is 1, not an overflow.
+        Assert.False(MathExpressionCompiler.TryCompile("x * y +", out _, out _));
+        Assert.False(MathExpressionCompiler.TryCompile("sin(x, y)", out _, out _));
+        Assert.True(MathExpressionCompiler.TryCompile("tanh(x)", out surface, out error), error);
+        Assert.Equal(1f, surface.Evaluate(50f, 0f, 0f), 4);
+
+        // An unbraced fraction argument is one character.
+        Assert.Equal("((x)/(2))+y", EquationTextNormalizer.NormalizeToExpression("z = \\frac{x}2+y"));
     }
 }

@@ -65,6 +65,9 @@ public class MathLabWorkspaceTests : SceneFixture
         Assert.Equal(GraphFunctionType.SineCosine, grapher.functionType);
 
         scanner.ConfigureLlmVision(server.BaseUrl + "v1", "vision-test", false);
+        scanner.ScanImageFile(Path.Combine(scanner.EnsureAndGetScanFolderPath(), "gone.png"));
+        Host.Frames(2);
+        Assert.Contains(messages, m => m.Contains("gone.png queued for retry (2 queued)") && m.Contains("unreadable image"));
         scanner.RetryQueuedScansNow(true);
         for (int i = 0; i < 400 && grapher.functionType != GraphFunctionType.CustomEquation; i++)
         {

@@ -16,6 +16,21 @@ public class PolytopeIncidenceTests
     }
 
     [Fact]
+    public void StarDualFacesRunAlongTheirEdges()
+    {
+        foreach (RegularStarPolychoronShape4D shape in new[]
+        {
+            RegularStarPolychoronIncidence4D.CreateSmallStellatedHundredTwentyCell(1f),
+            RegularStarPolychoronIncidence4D.CreateGreatGrandStellatedHundredTwentyCell(1f)
+        })
+        {
+            var edges = shape.Model.EdgePairs.Select(e => (System.Math.Min(e.x, e.y), System.Math.Max(e.x, e.y))).ToHashSet();
+            Assert.All(shape.Model.FacePolygons, face => Assert.All(face.Select((v, i) => (v, w: face[(i + 1) % face.Length])),
+                pair => Assert.Contains((System.Math.Min(pair.v, pair.w), System.Math.Max(pair.v, pair.w)), edges)));
+        }
+    }
+
+    [Fact]
     public void TruncatedHundredTwentyCellHasDecagonsTrianglesAndClosedCells()
     {
         H4UniformCellularShape4D shape = H4UniformIncidence4D.CreateTruncatedHundredTwentyCell(1f);
