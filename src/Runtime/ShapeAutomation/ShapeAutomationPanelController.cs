@@ -984,10 +984,10 @@ public sealed partial class ShapeAutomationPanelController : MonoBehaviour, IPoi
     public void NudgeSelectedCurveSegment(float normalizedDelta)
     {
         ShapeAutomationTrack selectedTrack;
-        float segmentStartTime;
-        float segmentEndTime;
+        float handleTime;
+        float handleValue;
         if (!TryGetSelectedTrack(out selectedTrack) ||
-            !TryGetSelectedCurveSegmentHandle(out segmentStartTime, out segmentEndTime))
+            !TryGetSelectedCurveSegmentHandle(out handleTime, out handleValue))
         {
             UpdateReadout("Select two curve dots to bend the segment between them.");
             return;
@@ -996,7 +996,7 @@ public sealed partial class ShapeAutomationPanelController : MonoBehaviour, IPoi
         float minRange = Mathf.Min(selectedTrack.minValue, selectedTrack.maxValue);
         float maxRange = Mathf.Max(selectedTrack.minValue, selectedTrack.maxValue);
         float rawValue = Mathf.Clamp(
-            segmentEndTime + normalizedDelta * Mathf.Abs(maxRange - minRange),
+            handleValue + normalizedDelta * Mathf.Abs(maxRange - minRange),
             minRange,
             maxRange);
         string reason;
