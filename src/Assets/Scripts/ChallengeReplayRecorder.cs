@@ -191,12 +191,10 @@ public class ChallengeReplayRecorder : MonoBehaviour
     {
         IsPlayingBack = true;
 
-        bool previousInputState = false;
         if (disableInputDuringPlayback && rotationInput != null)
         {
-            previousInputState = rotationInput.inputEnabled;
+            playbackPreviousInputState = rotationInput.inputEnabled;
             rotationInput.SetInputEnabled(false);
-            playbackPreviousInputState = previousInputState;
             playbackInputDisabled = true;
         }
 
@@ -217,12 +215,7 @@ public class ChallengeReplayRecorder : MonoBehaviour
             playbackController.ApplyRotation(RotationPlaneInput.ToAxes(step.plane), step.angle);
         }
 
-        if (disableInputDuringPlayback && rotationInput != null)
-        {
-            rotationInput.SetInputEnabled(previousInputState);
-            playbackInputDisabled = false;
-        }
-
+        RestorePlaybackInput();
         IsPlayingBack = false;
         GameEventBus.PublishMessage("Replay playback complete.");
     }
