@@ -250,19 +250,7 @@ public class ModeManager : MonoBehaviour
             modeEffectRoutine = null;
         }
 
-        if (pulseTargets != null && pulseBaseScales != null)
-        {
-            for (int i = 0; i < pulseTargets.Count; i++)
-            {
-                if (pulseTargets[i] != null)
-                {
-                    pulseTargets[i].localScale = pulseBaseScales[i];
-                }
-            }
-
-            pulseTargets = null;
-            pulseBaseScales = null;
-        }
+        RestorePulseScales();
 
         if (overlayEnabledByModeEffect && overlayManager != null)
         {
@@ -541,12 +529,22 @@ public class ModeManager : MonoBehaviour
             yield return null;
         }
 
-        for (int i = 0; i < validTargets.Count; i++)
+        RestorePulseScales();
+    }
+
+    private void RestorePulseScales()
+    {
+        if (pulseTargets == null || pulseBaseScales == null)
         {
-            Transform target = validTargets[i];
+            return;
+        }
+
+        for (int i = 0; i < pulseTargets.Count; i++)
+        {
+            Transform target = pulseTargets[i];
             if (target != null)
             {
-                target.localScale = baseScales[i];
+                target.localScale = pulseBaseScales[i];
             }
         }
 
