@@ -113,6 +113,19 @@ public class JobsMathModesTests : SceneFixture
         ui.graphScanLatestButton.onClick.Invoke();
         Host.Frames(2);
         Assert.Contains(messages, m => m.Contains("queued for retry (1 queued): RemoteOcr: no OCR endpoint configured"));
+
+        // The OCR service is another host: it is not handed the LLM vision key.
+        ui.graphLlmApiKeyInput.text = "llm-key";
+        ui.graphSaveLlmApiKeyButton.onClick.Invoke();
+        string authorization = "unasked";
+        using (ServeOnce(503, new byte[0], out string ocr, request => authorization = request.Headers["Authorization"]))
+        {
+            lab.equationScanner.remoteOcrEndpoint = ocr + "v1";
+            ui.graphScanLatestButton.onClick.Invoke();
+            StepUntil(() => authorization != "unasked" && messages.Exists(m => m.Contains("RemoteOcr: 503")), 400);
+        }
+
+        Assert.Null(authorization);
         ui.graphClearFailedScansButton.onClick.Invoke();
         Assert.Contains("Cleared 1 queued equation scan(s).", messages);
         Assert.Empty(errors);
@@ -197,6 +210,25 @@ public class JobsMathModesTests : SceneFixture
         Assert.Equal(InteractionMode.Explore, mode.currentMode);
         Assert.True(geometry.GetSelectedShapeAutoRotation());
         Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void HighlightAndDiceFlashTheLabelsThenGiveBackTheirColourAndVisibility()
+    {
+        Tap(KeyCode.N);
+        TMPro.TextMeshPro label = Array.Find(UnityEngine.Object.FindObjectsByType<TMPro.TextMeshPro>(FindObjectsSortMode.None), l => l.text == "V0");
+        Color authored = label.color;
+        Tap(KeyCode.F1);
+        Assert.False(label.gameObject.activeSelf);
+
+        Tap(KeyCode.Alpha5);
+        Assert.Equal(Color.yellow, label.color);
+        Tap(KeyCode.Alpha3);
+        Host.Frames(90);
+        Assert.Equal(authored, label.color);
+        Assert.False(label.gameObject.activeSelf);
+        Tap(KeyCode.F1);
+        Assert.True(label.gameObject.activeSelf);
     }
 
     [Fact]

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using UnityEngine;
 using UnityEngine.StandIn;
 using UnityEngine.UI;
@@ -19,26 +17,6 @@ public class JobsVisualsTests : SceneFixture
         UnityEngine.Object.FindAnyObjectByType<SelbeDexStartupIntro>().ForceDismiss();
         Host.Frames(2);
         return UnityEngine.Object.FindAnyObjectByType<GeometryManager>();
-    }
-
-    // Answers one request on a free 127.0.0.1 port with the given status and body.
-    private static HttpListener ServeOnce(int status, byte[] body, out string baseUrl)
-    {
-        TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        baseUrl = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
-        probe.Stop();
-        HttpListener server = new HttpListener();
-        server.Prefixes.Add(baseUrl);
-        server.Start();
-        server.BeginGetContext(result =>
-        {
-            HttpListenerContext context = server.EndGetContext(result);
-            context.Response.StatusCode = status;
-            context.Response.OutputStream.Write(body, 0, body.Length);
-            context.Response.Close();
-        }, null);
-        return server;
     }
 
     private static Renderer Part(GameObject root, string name)
@@ -101,6 +79,25 @@ public class JobsVisualsTests : SceneFixture
         Assert.Equal(EdgeVisibilityMode.FrontLayerOnly, geometry.GetSelectedShapeEdgeVisibilityMode());
         Assert.InRange(edgeMesh.GetIndices(0).Length, 2, 62);
         Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void VertexLabelsKeepTheirGroupOffsetAndComeBackWhenShownAgainWithoutPooling()
+    {
+        GeometryManager geometry = StartScene();
+        LabelManager labels = UnityEngine.Object.FindAnyObjectByType<LabelManager>();
+        labels.labelGroups[0].attachToTargetTransform = true;
+        labels.labelGroups[0].worldOffset = new Vector3(0f, 0.1f, 0f);
+        labels.usePooling = false;
+        Tap(KeyCode.V);
+        Tap(KeyCode.N);
+        TMPro.TextMeshPro label = Array.Find(UnityEngine.Object.FindObjectsByType<TMPro.TextMeshPro>(FindObjectsSortMode.None), l => l.text == "V0");
+        Assert.Equal(new Vector3(0f, 0.1f, 0f), label.transform.localPosition);
+
+        geometry.SetSelectionLabelsVisible(false);
+        geometry.SetSelectionLabelsVisible(true);
+        Host.Frames(1);
+        Assert.Contains(UnityEngine.Object.FindObjectsByType<TMPro.TextMeshPro>(FindObjectsSortMode.None), l => l.text == "V0" && l.gameObject.activeInHierarchy);
     }
 
     [Fact]

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using MineMex.Servers;
 using UnityEngine;
@@ -79,6 +81,27 @@ public abstract class SceneFixture : IDisposable
         Directory.CreateDirectory(dataDir);
         server = StandInServer.Start(0, new StandInServerOptions { ManifestPath = Path.Combine(dataDir, "release.json"), UploadDirectory = Path.Combine(dataDir, "uploads") });
         Environment.SetEnvironmentVariable(LicenseGateService.EnvVarActivationUrl, server.BaseUrl + "api/4d-shapes/activate");
+    }
+
+    // Answers one request on a free 127.0.0.1 port with the given status and body, showing the request to seen first.
+    protected static HttpListener ServeOnce(int status, byte[] body, out string baseUrl, Action<HttpListenerRequest> seen = null)
+    {
+        TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        baseUrl = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+        probe.Stop();
+        HttpListener server = new HttpListener();
+        server.Prefixes.Add(baseUrl);
+        server.Start();
+        server.BeginGetContext(result =>
+        {
+            HttpListenerContext context = server.EndGetContext(result);
+            seen?.Invoke(context.Request);
+            context.Response.StatusCode = status;
+            context.Response.OutputStream.Write(body, 0, body.Length);
+            context.Response.Close();
+        }, null);
+        return server;
     }
 
     // The main scene behind the licence gate; for a returning user the intro and the onboarding were seen before.

@@ -297,7 +297,7 @@ public class GraphEquationScanner : MonoBehaviour
             request.downloadHandler = new DownloadHandlerBuffer();
             request.timeout = requestTimeoutSeconds;
             request.SetRequestHeader("Content-Type", "application/json");
-            if (!string.IsNullOrEmpty(llmVisionApiKey))
+            if (!ocr && !string.IsNullOrEmpty(llmVisionApiKey))
             {
                 request.SetRequestHeader("Authorization", "Bearer " + llmVisionApiKey);
             }

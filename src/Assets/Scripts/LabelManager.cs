@@ -51,6 +51,7 @@ public class LabelManager : MonoBehaviour
     private readonly Dictionary<LabelScopeKey, Color> scopeColors = new Dictionary<LabelScopeKey, Color>();
     private readonly Dictionary<LabelType, bool> typeVisibility = new Dictionary<LabelType, bool>();
     private Coroutine highlightRoutine;
+    private readonly Dictionary<TextMeshPro, Color> highlightOriginalColors = new Dictionary<TextMeshPro, Color>();
 
     private static LabelScopeKey BuildScopeKey(LabelType type, string scopeKey)
     {
@@ -174,6 +175,7 @@ public class LabelManager : MonoBehaviour
             }
             else
             {
+                pooledLabels[key].Remove(label);
                 Destroy(label);
             }
         }
@@ -336,13 +338,16 @@ public class LabelManager : MonoBehaviour
             if (labelObjects == null || labelObjects.Count == 0) continue;
             if (!activeTargets.TryGetValue(key, out List<Transform> tracked) || tracked == null || tracked.Count == 0) continue;
 
+            LabelGroup group = labelGroups.Find(g => g.labelType == key.type);
+            if (group != null && group.attachToTargetTransform) continue;
+            Vector3 offset = group != null ? group.worldOffset : Vector3.zero;
             int count = Mathf.Min(labelObjects.Count, tracked.Count);
             for (int index = 0; index < count; index++)
             {
                 GameObject label = labelObjects[index];
                 Transform target = tracked[index];
                 if (label == null || target == null) continue;
-                label.transform.position = target.position;
+                label.transform.position = target.position + offset;
             }
         }
     }
@@ -407,9 +412,6 @@ public class LabelManager : MonoBehaviour
 
     private IEnumerator HighlightLabelsRoutine(float durationSeconds)
     {
-        List<TextMeshPro> labels = new List<TextMeshPro>();
-        List<Color> originalColors = new List<Color>();
-
         foreach (List<GameObject> labelList in activeLabels.Values)
         {
             foreach (GameObject label in labelList)
@@ -418,8 +420,10 @@ public class LabelManager : MonoBehaviour
                 TextMeshPro tmp = label.GetComponent<TextMeshPro>();
                 if (tmp == null) continue;
 
-                labels.Add(tmp);
-                originalColors.Add(tmp.color);
+                if (!highlightOriginalColors.ContainsKey(tmp))
+                {
+                    highlightOriginalColors[tmp] = tmp.color;
+                }
                 label.SetActive(true);
                 tmp.color = Color.yellow;
             }
@@ -432,11 +436,16 @@ public class LabelManager : MonoBehaviour
             yield return null;
         }
 
-        for (int i = 0; i < labels.Count; i++)
+        foreach (KeyValuePair<TextMeshPro, Color> original in highlightOriginalColors)
         {
-            TextMeshPro tmp = labels[i];
-            if (tmp == null) continue;
-            tmp.color = originalColors[i];
+            if (original.Key == null) continue;
+            original.Key.color = original.Value;
+        }
+
+        highlightOriginalColors.Clear();
+        foreach (LabelScopeKey key in activeLabels.Keys)
+        {
+            ApplyScopeVisibility(key);
         }
 
         highlightRoutine = null;
